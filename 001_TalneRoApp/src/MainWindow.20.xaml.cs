@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Concurrent;
+using System.Management;
+using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+using System.Windows.Media.Effects;
+using TalneRo.Core.Cases;
+using TalneRo.Core.Connectors;
+using TalneRo.Core.Connectors.Competence;
+using TalneRo.Core.Folders;
+using TalneRo.Core.Connectors.Provisioning;
+using TalneRo.Core.Rules;
+using TalneRo.Core.Settings;
+using TalneRo.Core.Localization;
+using TalneRo.Core.Pathways;
+using TalneRo.Core.Statistics;
+using TalneRo.Core.Storage;
+using TalneRo.Infrastructure.Connectors.CameraV3;
+using TalneRo.Infrastructure.Connectors.DsCore;
+using TalneRo.Infrastructure.Connectors.Dexis;
+using TalneRo.Infrastructure.Connectors.Medit;
+using TalneRo.Infrastructure.Connectors.OrderFormExports;
+using TalneRo.Infrastructure.Connectors.PM3D;
+using TalneRo.Infrastructure.Connectors.X3D;
+using TalneRo.Infrastructure.Connectors.CareStream;
+using TalneRo.Infrastructure.Connectors.Trios;
+using TalneRo.Infrastructure.Connectors.SmileProcessing;
+using TalneRo.Infrastructure.Connectors.Sopro;
+using TalneRo.Infrastructure.Connectors.Provisioning;
+using TalneRo.Infrastructure.Diagnostics;
+using TalneRo.Infrastructure.ExternalPrograms;
+using TalneRo.Infrastructure.EasyDent;
+using TalneRo.Infrastructure.Files;
+using TalneRo.Infrastructure.Folders;
+using TalneRo.Infrastructure.FtpUploads;
+using TalneRo.Infrastructure.LocalProcessing;
+using TalneRo.Infrastructure.Printing;
+using TalneRo.Infrastructure.Rules;
+using TalneRo.Infrastructure.Settings;
+using TalneRo.Infrastructure.Sync;
+using TalneRo.Infrastructure.Tray;
+using TalneRo.Infrastructure.Webhooks;
+using Microsoft.Win32;
+
+namespace TalneRo.App;
+
+public partial class MainWindow : Window
+{
+    private static partial class NativeMethods
+    {
+        public static void SetWindowDarkMode(nint handle, bool isDark)
+        {
+            // The attribute takes a 4-byte BOOL, so the flag is passed as an int of 1 or 0.
+            var value = isDark ? 1 : 0;
+            // DwmSetWindowAttribute returns an HRESULT, so any nonzero result is a failure. The
+            // request is then retried with the older attribute id used by Windows 10 builds before
+            // 20H1, and a failure there is ignored.
+            if (DwmSetWindowAttribute(handle, DwmwaUseImmersiveDarkMode, ref value, sizeof(int)) != 0)
+            {
+                DwmSetWindowAttribute(handle, DwmwaUseImmersiveDarkModeBefore20H1, ref value, sizeof(int));
+            }
+        }
+
+        public static void SetWindowCaptionColor(nint handle, string hexColor)
+        {
+            var color = ColorRefFromHex(hexColor);
+            // The result of the call is not checked, so a failure leaves the caption colour
+            // unchanged.
+            DwmSetWindowAttribute(handle, DwmwaCaptionColor, ref color, sizeof(int));
+        }
+
+        public static void SetWindowTextColor(nint handle, string hexColor)
+        {
+            var color = ColorRefFromHex(hexColor);
+            DwmSetWindowAttribute(handle, DwmwaTextColor, ref color, sizeof(int));
+        }
+
+        public static void DestroyIconHandle(nint handle)
+        {
+            // Zero means no icon, so nothing is released. A handle passed here must not be used
+            // again afterwards.
+            if (handle != IntPtr.Zero)
+            {
+                DestroyIcon(handle);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Record equality compares all three members, so signatures with different SeenAtUtc values
+    /// never compare equal.
+    /// </summary>
+    private sealed record RecentCaseSignature(string NormalizedPatientName, LabPlatform Platform, DateTimeOffset SeenAtUtc);
+    private sealed record CaseVolumeDayPoint(string DayLabel, string CountLabel, double BarHeight, string TooltipText);
+    private sealed record PlatformShareSlice(string Platform, string SummaryLabel, string TooltipText, Brush Color, Geometry Geometry);
+}

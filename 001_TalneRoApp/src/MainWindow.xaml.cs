@@ -1,0 +1,295 @@
+using TalneRo.App.ViewModels;
+using TalneRo.Core.Billing;
+using TalneRo.Core.Cases;
+using TalneRo.Core.Connectors.AlliedStar;
+using TalneRo.Core.Connectors.Dexis;
+using TalneRo.Core.Connectors.DsCore;
+using TalneRo.Core.Connectors.Medit;
+using TalneRo.Core.Connectors.Provisioning;
+using TalneRo.Core.Connectors.Shining3D;
+using TalneRo.Core.Connectors.Shining3D.Dental3DCloud;
+using TalneRo.Core.Connectors.ThreeShape;
+using TalneRo.Core.DevSpace;
+using TalneRo.Core.Exports.Storage;
+using TalneRo.Core.Licensing;
+using TalneRo.Core.Monitoring;
+using TalneRo.Core.Monitoring.ThreeShapeCaseDiscovery;
+using TalneRo.Core.Processing.PostProcessing;
+using TalneRo.Core.Reports;
+using TalneRo.Core.Statistics;
+using TalneRo.Core.Support;
+using TalneRo.Core.Updates;
+using TalneRo.Infrastructure.Activation.ServerApi;
+using TalneRo.Infrastructure.Printing.DocumentGenerator;
+using TalneRo.Infrastructure.Security;
+using Microsoft.Win32;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Threading;
+using DiagnosticsProcess = System.Diagnostics.Process;
+using ShiningLogEntry = TalneRo.Core.Connectors.Shining3D.LogEntry;
+using WpfButton = System.Windows.Controls.Button;
+using WpfColor = System.Windows.Media.Color;
+using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
+using WpfLabel = System.Windows.Controls.Label;
+using WpfListBox = System.Windows.Controls.ListBox;
+using WpfListBoxItem = System.Windows.Controls.ListBoxItem;
+using WpfMessageBox = System.Windows.MessageBox;
+using WpfPanel = System.Windows.Controls.Panel;
+using WpfTextBox = System.Windows.Controls.TextBox;
+using WindowsApplication = System.Windows.Forms.Application;
+using WindowsContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
+using WindowsForms = System.Windows.Forms;
+using WindowsIcon = System.Drawing.Icon;
+using WindowsResult = System.Windows.Forms.DialogResult;
+using WindowsStartupEventArgs = System.Windows.StartupEventArgs;
+using WindowsToolStripItem = System.Windows.Forms.ToolStripItem;
+using WindowsToolStripMenuItem = System.Windows.Forms.ToolStripMenuItem;
+using System.Management;
+using TalneRo.Core.Printing;
+
+namespace TalneRo.App
+{
+    public partial class MainWindow : Window
+    {
+        private const string CaseViewerPublicBaseUrl = "https://web.casehub.example";
+        private static readonly string[] DexisDownloadableStatuses;
+        private string _devSpaceSessionToken;
+        private DateTimeOffset? _devSpaceSessionExpiresAtUtc;
+        private PendingUpdateInfo _devSpacePendingUpdate;
+        private bool _isDevSpaceBusy;
+        private DateOnly? _lastTelemetryReportDate;
+        private static readonly VersionHistoryEntry[] VersionHistory;
+        private static readonly string AppVersion;
+        private static readonly Dictionary<string, (string, string, string, string, string, string, string)> ExtraLanguageTranslations;
+        private static readonly IReadOnlyList<(string, string)> ActivityTranslationPairs;
+        private static readonly IReadOnlyList<(string, string)> ActivityTranslationPairsByLength;
+        private static readonly IReadOnlyList<(string, string)> TranslationPairs;
+        private static readonly TimeSpan LegacyStatisticsMigrationLookback;
+        private StatisticsSnapshot _statisticsSnapshot;
+        private DateTimeOffset? _statisticsRulesLastWriteTimeUtc;
+        private string _selectedStatisticsDentist;
+        private StatisticsPeriodKind _statisticsPeriodKind;
+        private DateOnly? _statisticsCustomStartDate;
+        private DateOnly? _statisticsCustomEndDate;
+        private ContentControl _activeCasePreviewHost;
+        private Expander _activeCasePreviewExpander;
+        private static readonly JsonSerializerOptions EndpointOverrideJsonOptions;
+        private static readonly JsonSerializerOptions ConnectorBootstrapJsonOptions;
+        private static readonly JsonSerializerOptions LastDsCoreTestDownloadJsonOptions;
+        private SubscriptionViewModel _subscriptionViewModel;
+        private const int MaxBillingReturnPollAttempts = 40;
+        private const string DsCoreRequestedOrderState = "REQUESTED";
+        private const string Shining3DCheckCode = "<shining3d-check-code>";
+        private const string Shining3DRedirectUri = "http://localhost:39117/shining3d/oauth/callback";
+        private const string Shining3DDefaultDentalCloudAuthorizationEndpoint = "https://ff.dental3dcloud.com/p/index";
+        private const string Shining3DDefaultApiBaseUrl = "https://ffapi.shining3d.com";
+        private const string DefaultLicenseServerEndpoint = "https://license.casehub.example/api/licenses/validate";
+        private const string SupportTicketArchiveUrl = "https://update.casehub.example/api/tickets";
+        private const string LicenseApplicationCode = "AUTO_LABFLOW";
+        private const string InstallerRegistryKeyPath = "SOFTWARE\\TalneRo";
+        private static readonly string[] RequiredMeditScopes;
+        private static readonly TimeSpan LicenseServerRevalidationInterval;
+        private static readonly TimeSpan UserVisibleHistoryRetention;
+        private static readonly TimeSpan TechnicalLogRetention;
+        private static readonly TimeSpan ProcessedCaseRetention;
+        private const int MaximumCaseSheetPrintAttempts = 3;
+        private static readonly TimeSpan Shining3DRegularPollingInterval;
+        private static readonly TimeSpan Shining3DRetryPollingInterval;
+        private static readonly TimeSpan Shining3DDeepScanLookback;
+        private static readonly TimeSpan Shining3DRegularLookback;
+        private static readonly TimeSpan Shining3DMqttForcedPollWindow;
+        private static readonly TimeSpan Shining3DMqttTriggerDebounce;
+        private static readonly TimeSpan Shining3DReconnectNotificationCooldown;
+        private static readonly TimeSpan DexisPollingInterval;
+        private static readonly TimeSpan AlliedstarPollingInterval;
+        private static readonly TimeSpan[] Shining3DDownloadRetryDelays;
+        private static readonly TimeSpan MeditTransientServiceNotificationCooldown;
+        private static readonly TimeSpan MeditTransientServiceBackoffDelay;
+        private const int MeditTransientServiceBackoffFailureThreshold = 3;
+        private static readonly TimeSpan AlliedstarTransientServiceNotificationCooldown;
+        private static readonly TimeSpan AlliedstarTransientFirstBackoffDelay;
+        private static readonly TimeSpan AlliedstarTransientSecondBackoffDelay;
+        private static readonly TimeSpan AlliedstarTransientMaxBackoffDelay;
+        private const int AlliedstarWebhookMaxProcessingAttempts = 3;
+        private static readonly int[] CaseMilestoneThresholds;
+        private const int EstimatedManualMinutesPerCase = 3;
+        /// <summary>
+        /// 5 × 1024 × 1024 × 1024 = 5,368,709,120 bytes, which is 5 GiB.
+        /// </summary>
+        private const long LowDiskSpaceThresholdBytes = 5368709120L;
+        private static readonly TimeSpan LowDiskSpaceNotificationCooldown;
+        private static readonly TimeSpan DuplicateCaseDetectionWindow;
+        private readonly DispatcherTimer _monitoringTimer;
+        /// <summary>
+        /// Fixed manifest location. Every check, manual or otherwise, reads this same URL.
+        /// </summary>
+        private const string UpdateManifestUrl = "https://update.casehub.example/latest.json";
+        /// <summary>
+        /// Set only by an update check that found a newer version, and cleared when a check finds
+        /// none. Together with the version below, it backs the install and sidebar update buttons.
+        /// </summary>
+        private string _pendingUpdateInstallerUrl;
+        private string _pendingUpdateVersion;
+        /// <summary>
+        /// True only while CheckForUpdateAsync is running. It is reset in its finally block.
+        /// </summary>
+        private bool _isCheckingForUpdate;
+        private DateTimeOffset? _lastLowDiskSpaceNotificationUtc;
+        private DispatcherTimer _pauseResumeTimer;
+        private readonly DispatcherTimer _dailyCounterTimer;
+        private readonly WindowsForms.NotifyIcon _trayIcon;
+        private UiLanguage _language;
+        private bool _isRefreshingPlatformServiceStartControls;
+        private AppView _activeView;
+        private LabPlatform? _credentialsOverlayPlatform;
+        private System.Windows.Point _dragStartPoint;
+        private string _licenseKey;
+        private string _licenseServerApiToken;
+        private string _licenseServerEndpoint;
+        private string _hwidActivationServerApiToken;
+        private string _hwidActivationServerEndpoint;
+        private DateTimeOffset? _lastLicenseServerSuccessfulCheckUtc;
+        private DateOnly? _lastKnownServerExpiresOn;
+        private LicenseServerValidationStatus? _lastKnownServerStatus;
+        private string _lastKnownServerLicenseId;
+        private bool _lastKnownServerHasStripeSubscription;
+        private string _connectorDeviceToken;
+        private DateTimeOffset? _connectorDeviceTokenExpiresAtUtc;
+        private ConnectorBootstrapResponse _connectorBootstrap;
+        private DateTimeOffset? _lastConnectorBootstrapSuccessfulCheckUtc;
+        private int _casesToday;
+        private bool _isDarkTheme;
+        private bool _isWindowReady;
+        private bool _isRunning;
+        private bool _isProcessing;
+        private bool _isExitRequested;
+        private bool _hasCompletedShining3DDeepScan;
+        private bool _lastShining3DPollHadErrors;
+        private DateTimeOffset? _lastShining3DPollUtc;
+        private DateTimeOffset? _lastDexisPollUtc;
+        private DateTimeOffset? _lastAlliedstarPollUtc;
+        private DateTimeOffset? _shining3DForcePollUntilUtc;
+        private DateTimeOffset? _lastShining3DMqttTriggerUtc;
+        private string _lastShining3DMqttConnectionState;
+        private bool _isShining3DReconnectIncidentActive;
+        private DateTimeOffset? _lastShining3DReconnectNotificationUtc;
+        private bool _isMeditTransientServiceIncidentActive;
+        private DateTimeOffset? _lastMeditTransientServiceNotificationUtc;
+        private int _meditTransientServiceConsecutiveFailures;
+        private DateTimeOffset? _meditTransientServiceBackoffUntilUtc;
+        private bool _isAlliedstarTransientServiceIncidentActive;
+        private DateTimeOffset? _lastAlliedstarTransientServiceNotificationUtc;
+        private int _alliedstarTransientServiceConsecutiveFailures;
+        private DateTimeOffset? _alliedstarTransientServiceBackoffUntilUtc;
+        private Window _activeCaseNotificationWindow;
+        private DispatcherTimer _caseNotificationTimer;
+        private ActivityItem _lastNotifiedActivityItem;
+        private bool _isRefreshingLicenseState;
+        private bool _licenseRestrictedViewForced;
+        private DispatcherTimer _toastTimer;
+        private bool _isAwaitingBillingReturn;
+        private DispatcherTimer _billingReturnPollTimer;
+        private int _billingReturnPollAttempts;
+        private string _lastSeenChangelogVersion;
+        private string _activityFeedToken;
+        private int _unseenErrorCount;
+        private const string UserAgreementUrl = "https://update.casehub.example/legal/talnero-contrat-utilisation-latest.pdf";
+        private static readonly AppView[] CaseAccessGatedViews;
+        private const string RetiredLicenseServerEndpoint = "https://licence.retired-vendor.example/api/licenses/validate";
+
+        /// <summary>
+        /// Event handlers must return void, so this only forwards to the Task-returning method,
+        /// which other callers can also await.
+        /// </summary>
+        private async void CheckForUpdate_Click(object sender, RoutedEventArgs e)
+        {
+            await CheckForUpdateAsync();
+        }
+
+        private async Task CheckForUpdateAsync()
+        {
+            // Guards against overlapping checks, for example a second click while the first
+            // request is still awaited. A plain bool is enough because the await has no
+            // ConfigureAwait(false), so every step of this method, including the finally block,
+            // runs on the WPF UI thread.
+            if (_isCheckingForUpdate)
+            {
+                return;
+            }
+
+            // The flag and the disabled button must be set before the first await. Otherwise a
+            // second click could start another request before this one yields.
+            _isCheckingForUpdate = true;
+            CheckForUpdateButton.IsEnabled = false;
+            UpdateStatusTextBlock.Text = T("Vérification en cours...", "Checking for updates...");
+
+            try
+            {
+                // The current AppVersion goes to the client with the manifest URL. The client
+                // decides whether the manifest's version counts as newer, and this method only
+                // acts on its flags.
+                var result = await _updateManifestClient.CheckForUpdateAsync(UpdateManifestUrl, AppVersion);
+
+                // A failed check returns without touching the install buttons or the pending
+                // installer URL and version. Whatever an earlier successful check left stays as it
+                // was, and only the status text changes.
+                if (!result.Succeeded)
+                {
+                    // The client's error text is appended as-is after the translated prefix, so it
+                    // may stay in a different language than the rest of the line.
+                    UpdateStatusTextBlock.Text = T(
+                        "Vérification impossible : ",
+                        "Could not check for updates: ") + result.ErrorMessage;
+                    return;
+                }
+
+                if (!result.UpdateAvailable)
+                {
+                    UpdateStatusTextBlock.Text = T(
+                        "Vous utilisez la dernière version.",
+                        "You are using the latest version.");
+                    // Hides both buttons and clears both pending fields in one step. No button
+                    // then stays visible while pointing at a link from an older check.
+                    InstallUpdateButton.Visibility = Visibility.Collapsed;
+                    SidebarUpdateButton.Visibility = Visibility.Collapsed;
+                    _pendingUpdateInstallerUrl = null;
+                    _pendingUpdateVersion = null;
+                    return;
+                }
+
+                // Stores the link and version before the buttons become visible, so any click on
+                // them already finds the values set. Both values come straight from the result and
+                // are not checked for null here.
+                _pendingUpdateInstallerUrl = result.InstallerUrl;
+                _pendingUpdateVersion = result.LatestVersion;
+                // The status line shows the manifest version as-is, for example "New version
+                // available: " followed by that string.
+                UpdateStatusTextBlock.Text = T(
+                    "Nouvelle version disponible : ",
+                    "New version available: ") + result.LatestVersion;
+                InstallUpdateButton.Visibility = Visibility.Visible;
+                SidebarUpdateButton.Visibility = Visibility.Visible;
+            }
+            finally
+            {
+                _isCheckingForUpdate = false;
+                CheckForUpdateButton.IsEnabled = true;
+            }
+        }
+    }
+}
