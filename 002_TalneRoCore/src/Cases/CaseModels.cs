@@ -10,7 +10,8 @@ public enum LabPlatform
     Shining3D,
     Itero,
     Dexis,
-    Alliedstar
+    Alliedstar,
+    Unknown
 }
 
 public enum CaseFileKind
@@ -21,7 +22,9 @@ public enum CaseFileKind
     Source,
     Pdf,
     Photo,
-    Document
+    Document,
+    Radiography,
+    SecondaryMesh
 }
 
 public sealed record CaseFile

@@ -30,15 +30,15 @@ public static class DemoCaseFactory
         DateOnly receivedOn)
     {
         return new DentalCase(
-            platform: platform,
-            localCaseCode: localCaseCode,
-            visiblePlatformCode: visiblePlatformCode,
-            externalOrderId: externalOrderId,
-            externalCaseId: externalCaseId,
-            dentistName: dentistName,
-            patientName: patientName,
-            receivedOn: receivedOn,
-            files: CreateFiles(platform, externalOrderId));
+            Platform: platform,
+            LocalCaseCode: localCaseCode,
+            VisiblePlatformCode: visiblePlatformCode,
+            ExternalOrderId: externalOrderId,
+            ExternalCaseId: externalCaseId,
+            DentistName: dentistName,
+            PatientName: patientName,
+            ReceivedOn: receivedOn,
+            Files: CreateFiles(platform, externalOrderId));
     }
 
     private static IReadOnlyList<CaseFile> CreateFiles(LabPlatform platform, string externalOrderId)

@@ -158,7 +158,7 @@ public sealed class FolderNameBuilder
             return null;
         }
 
-        if (dentalCase.Platform == LabPlatform.MediT)
+        if (dentalCase.Platform == LabPlatform.Medit)
         {
             // Skips the code when the patient name already carries at least as many clone markers,
             // to avoid repeating "clone" in the folder name.
@@ -172,7 +172,7 @@ public sealed class FolderNameBuilder
 
         // For MediT, a code is kept only if it contains "Cloner" or the dentist is the matched
         // cabinet and the code looks like MF, CO or CE followed by at least four digits.
-        if (dentalCase.Platform == LabPlatform.MediT
+        if (dentalCase.Platform == LabPlatform.Medit
             && !visibleCode.Contains("Cloner", StringComparison.OrdinalIgnoreCase)
             && (!IsCabinetZentenor(dentalCase.DentistName)
                 || !Regex.IsMatch(visibleCode, @"\b(?:MF|CO|CE)\d{4,}\b", RegexOptions.IgnoreCase)))
@@ -185,7 +185,7 @@ public sealed class FolderNameBuilder
 
     private bool ShouldPlaceVisibleCodeBeforeDate(DentalCase dentalCase, string? visibleCode)
     {
-        return dentalCase.Platform == LabPlatform.MediT
+        return dentalCase.Platform == LabPlatform.Medit
             && !string.IsNullOrWhiteSpace(visibleCode)
             && IsCabinetZentenor(dentalCase.DentistName)
             && Regex.IsMatch(visibleCode, @"\b(?:MF|CO|CE)\d{4,}\b", RegexOptions.IgnoreCase);

@@ -6,7 +6,7 @@ namespace TalneRo.Core.Statistics;
 
 public static class DentistAliasResolver
 {
-    public static string Resolve(string dentistName, IReadOnlyList<DentistFolderNameMapping> mappings)
+    public static string Resolve(string? dentistName, IReadOnlyList<DentistFolderNameMapping> mappings)
     {
         var current = string.IsNullOrWhiteSpace(dentistName) ? string.Empty : dentistName.Trim();
         if (current.Length == 0 || mappings == null || mappings.Count == 0)

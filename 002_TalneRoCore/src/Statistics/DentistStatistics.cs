@@ -10,7 +10,7 @@ public sealed record DentistStatistics(
     double AveragePerWeek,
     double AveragePerMonth,
     DateOnly LastCaseDate,
-    string PrimaryPlatform,
+    string? PrimaryPlatform,
     double? CasesChangePercent,
     bool IsNew,
     bool IsInactive

@@ -74,8 +74,8 @@ public static class StatisticsEngine
                 busiestDay.Length,
                 busiestDayItem?.Day.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture),
                 busiestDayItem?.Cases ?? 0,
-                currentRecords.Count(record => record.Source.IsPartial),
-                currentRecords.Any(record => record.Source.IsPartial)));
+                currentRecords.Count(record => record.Source.IsPartial)),
+            currentRecords.Any(record => record.Source.IsPartial));
     }
 
     private static ResolvedRecord[] InPeriod(IEnumerable<ResolvedRecord> records, StatisticsPeriod period) =>

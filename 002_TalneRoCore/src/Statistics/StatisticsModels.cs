@@ -3,14 +3,14 @@ namespace TalneRo.Core.Statistics;
 public sealed record StatisticsDetails(
     int PreviousPeriodCases,
     int ActiveDays,
-    string BusiestDayLabel,
+    string? BusiestDayLabel,
     int BusiestDayCases,
     int PartialCases);
 
 /// <summary>
 /// Percent stays null unless given.
 /// </summary>
-public sealed record StatisticsAlert(StatisticsAlertKind Kind, string DentistName, double? Percent = null);
+public sealed record StatisticsAlert(StatisticsAlertKind Kind, string? DentistName, double? Percent = null);
 
 /// <summary>
 /// Equality compares these lists by reference, so snapshots built from separate but equal lists

@@ -78,10 +78,10 @@ public sealed class ZipCaseImporter
             var extension = Path.GetExtension(fileName).ToLowerInvariant();
             var kind = extension switch
             {
-                ".stl" or ".ply" or ".obj" => CaseFileKind.ThreeD,
-                ".dentalproject" or ".exocad" => CaseFileKind.DentalProject,
+                ".stl" or ".ply" or ".obj" => CaseFileKind.Scan,
+                ".dentalproject" or ".exocad" => CaseFileKind.Exocad,
                 ".pdf" => CaseFileKind.Document,
-                _ => CaseFileKind.Other,
+                _ => CaseFileKind.Source,
             };
 
             if (kind == CaseFileKind.Document)
@@ -167,7 +167,7 @@ public sealed class ZipCaseImporter
             "MM/dd/yyyy HH:mm:ss") ?? DateOnly.FromDateTime(DateTime.Today);
 
         return new ImportedCaseMetadata(
-            LabPlatform.ItaliaDental,
+            LabPlatform.Itero,
             $"IT-{visibleCode}",
             visibleCode,
             orderNumber,
@@ -203,7 +203,7 @@ public sealed class ZipCaseImporter
 
         // The local code prefers ProjectGUID, then the visible code, then the archive name.
         return new ImportedCaseMetadata(
-            LabPlatform.ShiningThree,
+            LabPlatform.Shining3D,
             $"SH-{projectGuid ?? visibleCode ?? Path.GetFileNameWithoutExtension(zipPath)}",
             visibleCode,
             projectGuid,
@@ -222,7 +222,7 @@ public sealed class ZipCaseImporter
             // The pattern checks only the digit shape, so an impossible date in the name makes
             // ParseExact throw and the import fails.
             return new ImportedCaseMetadata(
-                LabPlatform.ShiningThree,
+                LabPlatform.Shining3D,
                 $"SH-{baseName}",
                 CreateVisibleCode(
                     shiningMatch.Groups["doctorCode"].Value,

@@ -21,7 +21,7 @@ public sealed class ThreeShapeOrderPackageGenerator
     public CaseFile? TryBuild(DentalCase dentalCase, string? labConfigurationPath = null)
     {
         // Only this platform's orders are converted. Every other platform yields null.
-        if (dentalCase.Platform == LabPlatform.Shining3d)
+        if (dentalCase.Platform == LabPlatform.Shining3D)
             return TryBuildShining3D(dentalCase, labConfigurationPath);
 
         return null;
@@ -151,7 +151,7 @@ public sealed class ThreeShapeOrderPackageGenerator
             }
         }
 
-        return new CaseFile(packageFileName, CaseFileKind.Generated, zip.ToArray());
+        return new CaseFile(packageFileName, CaseFileKind.ThreeShapeOrder, zip.ToArray());
     }
 
     private static JsonDocument? TryParseContentJson(JsonElement order)

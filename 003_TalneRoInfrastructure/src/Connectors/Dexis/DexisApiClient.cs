@@ -479,9 +479,9 @@ public sealed class DexisApiClient
         {
             DownloadFormat.Stl => "STL",
             DownloadFormat.Ply => "PLY",
-            DownloadFormat.Dentalproject => "DENTALPROJECT",
+            DownloadFormat.Exocad => "DENTALPROJECT",
             DownloadFormat.Obj => "OBJ",
-            DownloadFormat.Xorder => "XORDER",
+            DownloadFormat.XOrder => "XORDER",
             _ => format.ToString().ToUpperInvariant()
         };
     }
@@ -492,9 +492,9 @@ public sealed class DexisApiClient
         {
             DownloadFormat.Stl => ".stl",
             DownloadFormat.Ply => ".ply",
-            DownloadFormat.Dentalproject => ".dentalproject",
+            DownloadFormat.Exocad => ".dentalproject",
             DownloadFormat.Obj => ".obj",
-            DownloadFormat.Xorder => ".xorder",
+            DownloadFormat.XOrder => ".xorder",
             _ => ".bin"
         };
     }
