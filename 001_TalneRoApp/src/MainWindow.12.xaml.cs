@@ -628,7 +628,7 @@ public partial class MainWindow
         // An expired or revoked server status sends the user to the subscription view without the
         // overlay. The return keeps the next block from showing the overlay on top.
         if (_licenseStatus.IsValid &&
-            _licenseServerStatus.Status == LicenseServerValidationStatus.ExpiredOrRevoked &&
+            _licenseServerStatus.Status is LicenseServerValidationStatus.Expired or LicenseServerValidationStatus.Revoked &&
             showOverlayWhenInvalid)
         {
             LicenseOverlay.Visibility = Visibility.Collapsed;

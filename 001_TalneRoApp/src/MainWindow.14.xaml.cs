@@ -388,7 +388,7 @@ public partial class MainWindow : Window
             var knownStatus = _lastKnownServerStatus!.Value;
             return new LicenseServerValidationResult(
                 knownStatus,
-                knownStatus == LicenseServerValidationStatus.Success,
+                knownStatus == LicenseServerValidationStatus.Active,
                 T("Verification serveur recente.", "Recent server verification."),
                 _lastKnownServerExpiresOn,
                 _lastLicenseServerSuccessfulCheckUtc,
@@ -411,30 +411,30 @@ public partial class MainWindow : Window
         ApplyConnectorDeviceToken(result);
 
         // Only these statuses replace the cached status, expiry and subscription flag.
-        // GraceOffline and any other status leave the previous server verdict in place.
-        if (result.Status is LicenseServerValidationStatus.Success
+        // OfflineGrace and any other status leave the previous server verdict in place.
+        if (result.Status is LicenseServerValidationStatus.Active
             or LicenseServerValidationStatus.Revoked
             or LicenseServerValidationStatus.Expired
-            or LicenseServerValidationStatus.Unknown)
+            or LicenseServerValidationStatus.InvalidResponse)
         {
             _lastKnownServerStatus = result.Status;
             _lastKnownServerExpiresOn = result.ExpiresOn;
             _lastKnownServerHasStripeSubscription = result.HasStripeSubscription;
         }
 
-        if (result.Status is LicenseServerValidationStatus.Success or LicenseServerValidationStatus.GraceOffline)
+        if (result.Status is LicenseServerValidationStatus.Active or LicenseServerValidationStatus.OfflineGrace)
         {
-            // GraceOffline also moves the last successful check time forward.
+            // OfflineGrace also sets it, from the result's CheckedAtUtc (the last success itself).
             _lastLicenseServerSuccessfulCheckUtc = result.CheckedAtUtc ?? DateTimeOffset.UtcNow;
         }
 
         // Settings are written only for statuses that changed cached state. Any other status
         // leaves the stored file untouched.
-        if (result.Status is LicenseServerValidationStatus.Success
+        if (result.Status is LicenseServerValidationStatus.Active
             or LicenseServerValidationStatus.Revoked
             or LicenseServerValidationStatus.Expired
-            or LicenseServerValidationStatus.Unknown
-            or LicenseServerValidationStatus.GraceOffline)
+            or LicenseServerValidationStatus.InvalidResponse
+            or LicenseServerValidationStatus.OfflineGrace)
         {
             SaveCurrentSettings();
         }

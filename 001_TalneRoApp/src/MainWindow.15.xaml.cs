@@ -274,8 +274,8 @@ public partial class MainWindow : Window
         // Statuses other than the two named ones add the server message only when it is not blank.
         return serverResult.Status switch
         {
-            LicenseServerValidationStatus.Success => baseDetail,
-            LicenseServerValidationStatus.OfflineTemporary => baseDetail + " - " + T("mode offline temporaire", "temporary offline mode"),
+            LicenseServerValidationStatus.Active => baseDetail,
+            LicenseServerValidationStatus.OfflineGrace => baseDetail + " - " + T("mode offline temporaire", "temporary offline mode"),
             _ => string.IsNullOrWhiteSpace(serverResult.Message) ? baseDetail : baseDetail + " - " + serverResult.Message
         };
     }

@@ -180,7 +180,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // Retry once after a short delay when the license server cannot be reached
         // at first launch (transient network issue, server just starting…) so a
         // perfectly valid licence is not flagged as invalid for that single run.
-        if (_licenseServerStatus.Status == LicenseServerValidationStatus.RetryLater)
+        if (_licenseServerStatus.Status == LicenseServerValidationStatus.Unreachable)
         {
             // Only one retry is made. If the server still asks to retry later, the activation
             // check runs anyway.

@@ -14,5 +14,6 @@ public enum LicenseServerValidationStatus
     PaymentRequired = 4,
     OfflineGrace = 5,
     Unreachable = 6,
-    InvalidResponse = 7
+    InvalidResponse = 7,
+    Revoked = 8
 }

@@ -225,3 +225,42 @@ public sealed class ConnectorOAuthTokenResponse
 
     public string? ApiBaseUrl { get; set; }
 }
+
+public sealed class Shining3DListCasesProxyRequest
+{
+    public string LicenseId { get; set; } = string.Empty;
+
+    public string MachineFingerprint { get; set; } = string.Empty;
+
+    public string ApplicationCode { get; set; } = "AUTO_LABFLOW";
+
+    public DateTimeOffset? UpdatedAfter { get; set; }
+
+    public List<string>? States { get; set; }
+
+    public int PageSize { get; set; } = 50;
+}
+
+public sealed class Shining3DDownloadCaseProxyRequest
+{
+    public string LicenseId { get; set; } = string.Empty;
+
+    public string MachineFingerprint { get; set; } = string.Empty;
+
+    public string ApplicationCode { get; set; } = "AUTO_LABFLOW";
+
+    public PlatformCaseSummary Case { get; set; } = null!;
+
+    public PlatformDownloadSettingsDto DownloadSettings { get; set; } = new();
+}
+
+public sealed class Shining3DAcceptOrderProxyRequest
+{
+    public string LicenseId { get; set; } = string.Empty;
+
+    public string MachineFingerprint { get; set; } = string.Empty;
+
+    public string ApplicationCode { get; set; } = "AUTO_LABFLOW";
+
+    public PlatformCaseSummary Order { get; set; } = null!;
+}
