@@ -173,6 +173,7 @@ public sealed class CaseSheetPrintRulesStore
                 ProfileName = currentRules.ProfileName,
                 Rules = currentRules.Rules,
                 PrintOptions = currentRules.PrintOptions,
+                FolderNaming = currentRules.FolderNaming,
                 DentistFolderRules = new DentistFolderRules
                 {
                     ExplicitMappings = mappings.ToArray()
