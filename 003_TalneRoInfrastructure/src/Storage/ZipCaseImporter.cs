@@ -80,11 +80,11 @@ public sealed class ZipCaseImporter
             {
                 ".stl" or ".ply" or ".obj" => CaseFileKind.Scan,
                 ".dentalproject" or ".exocad" => CaseFileKind.Exocad,
-                ".pdf" => CaseFileKind.Document,
+                ".pdf" => CaseFileKind.Pdf,
                 _ => CaseFileKind.Source,
             };
 
-            if (kind == CaseFileKind.Document)
+            if (kind == CaseFileKind.Pdf)
             {
                 hasPdf = true;
             }
@@ -100,7 +100,7 @@ public sealed class ZipCaseImporter
         {
             files.Add(new CaseFile(
                 "case-sheet.pdf",
-                CaseFileKind.Document,
+                CaseFileKind.Pdf,
                 CreateBasicCaseSheetPdf(metadata)));
         }
 
