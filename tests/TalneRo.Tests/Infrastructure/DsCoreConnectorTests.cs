@@ -1,8 +1,10 @@
 using System.Text;
 using TalneRo.Core.Cases;
 using TalneRo.Core.Connectors;
+using TalneRo.Core.Folders;
 using TalneRo.Core.Settings;
 using TalneRo.Infrastructure.Connectors.DsCore;
+using TalneRo.Infrastructure.Storage;
 using TalneRo.Stubs;
 
 namespace TalneRo.Tests.Infrastructure;
@@ -27,5 +29,12 @@ public sealed class DsCoreConnectorTests
         Assert.Equal(
             [("Maxillaire STL.zip", CaseFileKind.Scan, "stl di1"), ("Maxillaire EXOCAD.zip", CaseFileKind.Exocad, "exocad di1"), ("prescription.pdf", CaseFileKind.Document, "%PDF-1.4 prescription"), ("case-sheet.pdf", CaseFileKind.Pdf, "%PDF-1.4 sheet o1")],
             dentalCase.Files.Select(file => (file.FileName, file.Kind, Encoding.ASCII.GetString(file.Content))));
+
+        var root = Directory.CreateTempSubdirectory("talnero-dscore-").FullName;
+        var written = await new CaseFolderOrganizer(new FolderNameBuilder()).OrganizeAsync(root, dentalCase);
+        Assert.True(written.Created);
+        Assert.Equal("%PDF-1.4 sheet o1", File.ReadAllText(written.PdfPath!));
+        Assert.True(File.Exists(Path.Combine(written.CaseFolderPath, "Maxillaire EXOCAD.zip")));
+        Directory.Delete(root, recursive: true);
     }
 }
