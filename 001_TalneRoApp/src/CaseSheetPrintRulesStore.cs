@@ -129,12 +129,12 @@ public sealed class CaseSheetPrintRulesStore
         {
             var currentLastWriteTimeUtc = GetLastWriteTimeUtc();
             // A file that appeared, vanished or was rewritten since the caller's read fails here
-            // with canRetry set.
+            // as an external conflict.
             if (expectedLastWriteTimeUtc != currentLastWriteTimeUtc)
             {
                 return DentistMappingSaveResult.Failed(
                     "Le fichier file-rules.json a été modifié ailleurs. Recharge les statistiques avant de réessayer.",
-                    canRetry: true);
+                    isExternalConflict: true);
             }
 
             // A missing file is parsed as empty text, which must be acceptable to TryParse for the

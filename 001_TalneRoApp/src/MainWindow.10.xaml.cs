@@ -37,7 +37,7 @@ public partial class MainWindow : Window
 
         // Monthly points show only the month. Other granularities put the day number above the
         // month on two lines.
-        return point.Granularity == StatisticsTrendGranularity.Monthly
+        return point.Granularity == StatisticsTrendGranularity.Month
             ? month
             : $"{point.CurrentStart:dd}{Environment.NewLine}{month}";
     }
@@ -76,30 +76,7 @@ public partial class MainWindow : Window
     private void RefreshStatisticsAlerts()
     {
         if (_statisticsSnapshot is null) return;
-        StatisticsAlertsItemsControl.ItemsSource = _statisticsSnapshot.Alerts.Select(alert => new StatisticsAlertItem(
-                alert.Title,
-                alert.Message,
-                alert.Recommendation,
-                alert.Confidence,
-                alert.Severity switch
-                {
-                    StatisticsAlertSeverity.High => BrushFrom("#FFF2F0"),
-                    StatisticsAlertSeverity.Medium => BrushFrom("#FFF8E8"),
-                    _ => BrushFrom("#EEF2FF")
-                },
-                alert.Severity switch
-                {
-                    StatisticsAlertSeverity.High => BrushFrom("#F85149"),
-                    StatisticsAlertSeverity.Medium => BrushFrom("#D9822B"),
-                    _ => BrushFrom("#2F80ED")
-                },
-                alert.Severity switch
-                {
-                    StatisticsAlertSeverity.High => T("∅", "!"),
-                    StatisticsAlertSeverity.Medium => "◍",
-                    _ => "◔"
-                }))
-            .ToArray();
+        StatisticsAlertsItemsControl.ItemsSource = _statisticsSnapshot.Alerts.Select(CreateStatisticsAlertItem).ToArray();
         StatisticsAlertsEmptyTextBlock.Visibility = _statisticsSnapshot.Alerts.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 

@@ -64,7 +64,7 @@ namespace TalneRo.App;
 /// <summary>
 /// Logique d'interaction pour MainWindow.xaml
 /// </summary>
-public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+public partial class MainWindow : Window
 {
     private readonly DevSpaceClient _devSpaceClient = new();
     private readonly StatisticsCaseStore _statisticsCaseStore = new(GetStatisticsCasesFilePath());
@@ -86,10 +86,10 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 
     private readonly ObservableCollection<FolderPartOption> _folderParts =
     [
-        new(FolderNamePart.Patient, "Patient", "Patient", true),
+        new(FolderNamePart.PatientName, "Patient", "Patient", true),
         new(FolderNamePart.Date, "Date", "Date", true),
-        new(FolderNamePart.PlatformCode, "Code plateforme", "Platform code", true),
-        new(FolderNamePart.Dentist, "Dentiste", "Dentist", false)
+        new(FolderNamePart.VisiblePlatformCode, "Code plateforme", "Platform code", true),
+        new(FolderNamePart.DentistName, "Dentiste", "Dentist", false)
     ];
 
     private readonly UserSettingsStore _settingsStore = new(GetSettingsFilePath());
@@ -381,51 +381,6 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
             SupportReportStatusTextBlock.Text = T("Export support impossible : ", "Support export failed: ") + exception.Message;
             AddErrorMessage($"{DateTime.Now:HH:mm} - Support - {exception.Message}");
         }
-    }
-
-    private async void SendTicketButton_Click(object sender, RoutedEventArgs e)
-    {
-        var subject = TicketSubjectTextBox.Text.Trim();
-        var description = TicketDescriptionTextBox.Text.Trim();
-        // A new number is generated only while no number is stored from a completed send.
-        var ticketNumber = _lastTicketNumber ?? GenerateTicketNumber();
-
-        TicketStatusTextBlock.Foreground = (System.Windows.Media.Brush)Resources["MutedBrush"];
-        TicketStatusTextBlock.Text = T("Envoi du ticket...", "Sending ticket...");
-
-        try
-        {
-            await ArchiveSupportTicketAsync(
-                ticketNumber,
-                subject,
-                description,
-                IsTicketStaff() ? TicketTenantTextBox.Text.Trim() : StatisticsTenantLabelTextBox.Text.Trim()
-            );
-        }
-        catch (Exception exception)
-        {
-            TicketStatusTextBlock.Foreground = (System.Windows.Media.Brush)Resources["YellowBrush"];
-            TicketStatusTextBlock.Text = T("Ticket " + ticketNumber + " envoyé, avec archive serveur en attente.", "Ticket " + ticketNumber + " sent; server archive pending.");
-            ShowTicketSentToast(ticketNumber);
-            AddErrorMessage($"{DateTime.Now:HH:mm} - Ticket - {exception.Message}");
-            return;
-        }
-
-        var body =
-            $"Ticket: {ticketNumber}{Environment.NewLine}" +
-            $"Date: {DateTime.Now.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture)}{Environment.NewLine}" +
-            $"Cabinet: {StatisticsTenantLabelTextBox.Text.Trim()}{Environment.NewLine}{Environment.NewLine}" +
-            description;
-
-        var mailto =
-            $"mailto:support@helpdesk.example" +
-            $"?subject={Uri.EscapeDataString($"[{ticketNumber}] {subject}")}" +
-            $"&body={Uri.EscapeDataString(body)}";
-
-        Process.Start(new ProcessStartInfo(mailto) { UseShellExecute = true });
-        TicketStatusTextBlock.Text = T("Ticket " + ticketNumber + " envoyé", "Ticket " + ticketNumber + " sent");
-        _lastTicketNumber = ticketNumber;
-        ShowTicketSentToast(ticketNumber);
     }
 
     private static string GenerateTicketNumber()

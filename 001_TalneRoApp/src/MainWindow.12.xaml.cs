@@ -193,7 +193,7 @@ public partial class MainWindow
         }
     }
 
-    private void ShowNewCasePopupNotification(string title, string detail, ActivityItem activityItem)
+    private void ShowNewCasePopupNotification(string title, string detail, ActivityItem? activityItem = null)
     {
         // Only one popup is shown at a time. The previous popup and its timer are closed before a
         // new one is built.
@@ -233,7 +233,7 @@ public partial class MainWindow
         _caseNotificationTimer.Start();
     }
 
-    private Window BuildCaseNotificationWindow(string title, string detail, ActivityItem activityItem)
+    private Window BuildCaseNotificationWindow(string title, string detail, ActivityItem? activityItem)
     {
         var backgroundBrush = _isDarkTheme ? BrushFrom("#0B1D33") : BrushFrom("#FFFFFF");
         var borderBrush = _isDarkTheme ? BrushFrom("#2A4A77") : BrushFrom("#DCE3EC");
@@ -504,9 +504,9 @@ public partial class MainWindow
             return true;
         }
 
-        AddCaseActivity(dentalCase, FormatActivityStep(DateTime.Now, T(
+        AddCaseActivity(dentalCase, [FormatActivityStep(DateTime.Now, T(
             "Fiche telechargee - impression automatique arretee apres 3 echecs",
-            "Case sheet downloaded - automatic printing stopped after 3 failures")));
+            "Case sheet downloaded - automatic printing stopped after 3 failures"))]);
         // Marking the case processed after the third failure stops any further print attempts for
         // it.
         MarkCaseProcessed(caseKey, dentalCase);
@@ -735,21 +735,21 @@ public partial class MainWindow
     {
         // Only the first platform needing a reconnect is opened, in this fixed order. Later
         // platforms wait for another click.
-        if (IsPlatformReconnectRequired(LabPlatform.AnogsCnao))
+        if (IsPlatformReconnectRequired(LabPlatform.Medit))
         {
-            OpenPlatformCredentials(LabPlatform.AnogsCnao);
+            OpenPlatformCredentials(LabPlatform.Medit);
             return;
         }
 
-        if (IsPlatformReconnectRequired(LabPlatform.AnogsCliniqueOne))
+        if (IsPlatformReconnectRequired(LabPlatform.DsCore))
         {
-            OpenPlatformCredentials(LabPlatform.AnogsCliniqueOne);
+            OpenPlatformCredentials(LabPlatform.DsCore);
             return;
         }
 
-        if (IsPlatformReconnectRequired(LabPlatform.CnaoPlus))
+        if (IsPlatformReconnectRequired(LabPlatform.Dexis))
         {
-            OpenPlatformCredentials(LabPlatform.CnaoPlus);
+            OpenPlatformCredentials(LabPlatform.Dexis);
         }
     }
 

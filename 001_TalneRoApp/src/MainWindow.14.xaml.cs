@@ -77,7 +77,7 @@ public partial class MainWindow : Window
         _casesToday = Math.Max(0, storedValue);
         // This runs before the refresh so the displayed number is the checked value, not the raw
         // stored one.
-        EnsureCasesTodayCounterIsCurrent(quiet: true);
+        EnsureCasesTodayCounterIsCurrent(persist: false);
         RefreshCasesTodayCounter();
     }
 

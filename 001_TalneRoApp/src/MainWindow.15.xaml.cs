@@ -99,7 +99,7 @@ public partial class MainWindow : Window
 
             // Shining3D keeps its own copy of the values. They are trimmed, and the key and public
             // key are protected before being stored.
-            if (platform == LabPlatform.Shining3d)
+            if (platform == LabPlatform.Shining3D)
             {
                 if (!string.IsNullOrWhiteSpace(definition.ClientId))
                 {

@@ -48,7 +48,7 @@ public partial class MainWindow : Window
                 Text: T(
                     "Aucun cas de " + alert.DentistName + " depuis au moins 14 jours.",
                     "No case from " + alert.DentistName + " for at least 14 days.")),
-            StatisticsAlertKind.NewAccount => (
+            StatisticsAlertKind.New => (
                 Status: T("Nouveau", "New"),
                 Color: "#2EA44F",
                 Text: T(

@@ -597,9 +597,9 @@ public partial class MainWindow
         // platform value selects item 0.
         ModelingPlatformComboBox.SelectedIndex = settings.ModelingPlatform switch
         {
-            ModelingPlatform.Invisalign => 1,
-            ModelingPlatform.Crystal => 2,
-            ModelingPlatform.EnvisageTC => 3,
+            ModelingPlatform.ThreeShape => 1,
+            ModelingPlatform.Exocad => 2,
+            ModelingPlatform.ThreeShapeAndExocad => 3,
             _ => 0
         };
         ApplyPrintCaseSheetPlatformSettings(settings);

@@ -526,16 +526,16 @@ public partial class MainWindow
     // DS Core.
     private void DsCorePlatformCard_Click(object sender, MouseButtonEventArgs e)
     {
-        if (IsPlatformConfigured(LabPlatform.DSCore) && !IsPlatformReconnectRequired(LabPlatform.DSCore))
+        if (IsPlatformConfigured(LabPlatform.DsCore) && !IsPlatformReconnectRequired(LabPlatform.DsCore))
         {
             return;
         }
 
-        OpenPlatformCredentials(LabPlatform.DSCore);
+        OpenPlatformCredentials(LabPlatform.DsCore);
     }
 
     private void SettingsDsCoreConnectionButton_Click(object sender, RoutedEventArgs e)
     {
-        OpenPlatformCredentials(LabPlatform.DSCore);
+        OpenPlatformCredentials(LabPlatform.DsCore);
     }
 }

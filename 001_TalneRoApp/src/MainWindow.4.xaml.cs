@@ -27,10 +27,6 @@ namespace TalneRo.App;
 
 public partial class MainWindow : Window
 {
-    private const int MaxBillingReturnPollAttempts = 40;
-    private readonly UserSecretsStore _secretsStore;
-    private bool _isRunning;
-    private UserSecrets _secrets;
     /// <summary>
     /// Incident state for Medit outages: an active flag, the time of the last notice, a consecutive
     /// failure count and a backoff deadline, all cleared together on recovery.

@@ -241,7 +241,7 @@ public partial class MainWindow : Window
             var firstOrder = orders.Orders.FirstOrDefault();
             if (firstOrder is not null)
             {
-                await GetDsCoreOrderWithTokenAsync(tokenSet.AccessToken, firstOrder.OrderId, cancellationToken);
+                await GetDsCoreOrderWithTokenAsync(tokenSet.AccessToken, firstOrder.Id, cancellationToken);
             }
 
             return;
@@ -361,15 +361,15 @@ public partial class MainWindow : Window
     {
         return new PlatformCaseSummary(
             LabPlatform.DsCore,
-            order.OrderId,
-            order.OrderId,
+            order.Id,
+            order.Id,
             order.ReadableId,
             order.DentistName,
             order.PatientName,
-            order.ReceivedOn,
+            order.CreatedAt,
             order.State,
             order.UpdatedAt,
-            order.RawJson);
+            order.RawPayload);
     }
 
     /// <summary>

@@ -37,9 +37,9 @@ public partial class MainWindow : Window
             return false;
         }
 
-        var shining3DKey = PlatformKey(LabPlatform.Shining3DEyes);
+        var shining3DKey = PlatformKey(LabPlatform.Shining3D);
         var appId = FirstNonEmpty(
-            GetPlatformClientId(LabPlatform.Shining3DEyes),
+            GetPlatformClientId(LabPlatform.Shining3D),
             _secrets.Shining3D.AppId,
             TryGetDictionaryValue(fallbackSettings.PlatformClientIds, shining3DKey),
             fallbackSecrets.Shining3D.AppId,
@@ -47,7 +47,7 @@ public partial class MainWindow : Window
         var appKey = FirstNonEmpty(
             WindowsSecretProtector.Unprotect(_secrets.Shining3D.AppKeyProtected),
             WindowsSecretProtector.Unprotect(TryGetDictionaryValue(_secrets.PlatformClientSecretsProtected, shining3DKey)),
-            GetPlatformClientSecret(LabPlatform.Shining3DEyes),
+            GetPlatformClientSecret(LabPlatform.Shining3D),
             WindowsSecretProtector.Unprotect(fallbackSecrets.Shining3D.AppKeyProtected),
             WindowsSecretProtector.Unprotect(TryGetDictionaryValue(fallbackSecrets.PlatformClientSecretsProtected, shining3DKey)),
             WindowsSecretProtector.Unprotect(developerProtectedAppKey));
@@ -96,7 +96,7 @@ public partial class MainWindow : Window
         out Shining3DAuthorizationContext? context,
         bool requireAppKey = true)
     {
-        var shining3DKey = PlatformKey(LabPlatform.Shining3DEyes);
+        var shining3DKey = PlatformKey(LabPlatform.Shining3D);
         var shining = secrets.Shining3D;
         var expectedAppId = TryGetDictionaryValue(platformClientIds, shining3DKey);
         if (!string.IsNullOrWhiteSpace(shining?.AppId) &&
@@ -161,7 +161,7 @@ public partial class MainWindow : Window
     private bool EnsureShining3DSecretsImportedFromWorkspaceFallback(UserSecrets fallbackSecrets)
     {
         var changed = false;
-        var shining3DKey = PlatformKey(LabPlatform.Shining3DEyes);
+        var shining3DKey = PlatformKey(LabPlatform.Shining3D);
         var fallback = fallbackSecrets.Shining3D;
         var fallbackAppKeyProtected = FirstNonEmpty(
             fallback.AppKeyProtected,
@@ -196,12 +196,12 @@ public partial class MainWindow : Window
         var currentAppKey = FirstNonEmpty(
             WindowsSecretProtector.Unprotect(_secrets.Shining3D.AppKeyProtected),
             WindowsSecretProtector.Unprotect(TryGetDictionaryValue(_secrets.PlatformClientSecretsProtected, shining3DKey)),
-            GetPlatformClientSecret(LabPlatform.Shining3DEyes));
+            GetPlatformClientSecret(LabPlatform.Shining3D));
         if (!string.IsNullOrWhiteSpace(fallback.AppId) &&
             !string.Equals(localAppId, fallback.AppId, StringComparison.OrdinalIgnoreCase))
         {
             _secrets.Shining3D.AppId = fallback.AppId;
-            SetPlatformClientId(LabPlatform.Shining3DEyes, fallback.AppId);
+            SetPlatformClientId(LabPlatform.Shining3D, fallback.AppId);
             changed = true;
         }
 
@@ -277,7 +277,7 @@ public partial class MainWindow : Window
 
     private bool EnsureShining3DAppKeyImportedFromDeveloperSecrets()
     {
-        var shining3DKey = PlatformKey(LabPlatform.Shining3DEyes);
+        var shining3DKey = PlatformKey(LabPlatform.Shining3D);
         var currentAppKey = FirstNonEmpty(
             WindowsSecretProtector.Unprotect(_secrets.Shining3D.AppKeyProtected),
             WindowsSecretProtector.Unprotect(TryGetDictionaryValue(_secrets.PlatformClientSecretsProtected, shining3DKey)));
@@ -312,7 +312,7 @@ public partial class MainWindow : Window
             !string.Equals(localAppId, developerAppId, StringComparison.OrdinalIgnoreCase))
         {
             _secrets.Shining3D.AppId = developerAppId;
-            SetPlatformClientId(LabPlatform.Shining3DEyes, developerAppId);
+            SetPlatformClientId(LabPlatform.Shining3D, developerAppId);
         }
 
         _secrets.Shining3D.AppKeyProtected = protectedAppKey;

@@ -69,6 +69,8 @@ namespace TalneRo.App;
 
 public partial class MainWindow : Window, INotifyPropertyChanged
 {
+    public event PropertyChangedEventHandler? PropertyChanged;
+
     /// <summary>
     /// Lists only the top level of the folder, keeps the files MeshFileLoader accepts, and opens
     /// them together in a non-modal preview window.
@@ -175,7 +177,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// </summary>
     private async Task RunStartupLicenseChecksAsync()
     {
-        await RefreshLicenseStateAsync(bypassCache: true, userInitiated: false);
+        await RefreshLicenseStateAsync(showOverlayWhenInvalid: true, forceServerCheck: false);
 
         // Retry once after a short delay when the license server cannot be reached
         // at first launch (transient network issue, server just starting…) so a
@@ -185,7 +187,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             // Only one retry is made. If the server still asks to retry later, the activation
             // check runs anyway.
             await Task.Delay(TimeSpan.FromSeconds(4));
-            await RefreshLicenseStateAsync(bypassCache: true, userInitiated: true);
+            await RefreshLicenseStateAsync(showOverlayWhenInvalid: true, forceServerCheck: true);
         }
 
         await CheckHwidActivationAsync();

@@ -25,13 +25,13 @@ public partial class MainWindow
     /// <summary>
     /// Fetches the first order's detail, downloads it with the DS Core formats from settings, and
     /// writes it under the test root rather than the real destination. First throws if settings
-    /// hold no DentalSketcher entry.
+    /// hold no DsCore entry.
     /// </summary>
     private async Task<DsCoreDownloadTestResult> TestDsCoreFirstRequestedDownloadAsync(CancellationToken cancellationToken)
     {
         var order = await TestDsCoreFirstOrderDetailAsync(cancellationToken);
         var settings = ReadDownloadSettings();
-        var dsCoreDownloadSettings = settings.Platforms.First(platform => platform.Platform == LabPlatform.DentalSketcher);
+        var dsCoreDownloadSettings = settings.Platforms.First(platform => platform.Platform == LabPlatform.DsCore);
         // The order detail has already been fetched at this point, but nothing is downloaded
         // unless at least one format is enabled.
         if (dsCoreDownloadSettings.EnabledFormats().Count == 0)
@@ -65,7 +65,7 @@ public partial class MainWindow
         PlatformDownloadSettings downloadSettings,
         CancellationToken cancellationToken)
     {
-        var accessToken = await GetUsablePlatformAccessTokenAsync(LabPlatform.DentalSketcher, cancellationToken);
+        var accessToken = await GetUsablePlatformAccessTokenAsync(LabPlatform.DsCore, cancellationToken);
         Exception? lastAuthorizationException = null;
 
         foreach (var authorization in CreateAuthorizationHeaderCandidates(accessToken))
@@ -86,9 +86,9 @@ public partial class MainWindow
 
         // Reached only when every header form was refused. A refresh that fails or yields a blank
         // token skips the second round.
-        if (await TryRefreshPlatformAccessTokenAsync(LabPlatform.DentalSketcher, cancellationToken))
+        if (await TryRefreshPlatformAccessTokenAsync(LabPlatform.DsCore, cancellationToken))
         {
-            var refreshedToken = GetPlatformAccessToken(LabPlatform.DentalSketcher);
+            var refreshedToken = GetPlatformAccessToken(LabPlatform.DsCore);
             if (!string.IsNullOrWhiteSpace(refreshedToken))
             {
                 foreach (var authorization in CreateAuthorizationHeaderCandidates(refreshedToken))
@@ -145,7 +145,7 @@ public partial class MainWindow
     /// </summary>
     private async Task AcceptDsCoreOrderWithTokenAsync(string orderId, CancellationToken cancellationToken)
     {
-        var accessToken = await GetUsablePlatformAccessTokenAsync(LabPlatform.DentalSketcher, cancellationToken);
+        var accessToken = await GetUsablePlatformAccessTokenAsync(LabPlatform.DsCore, cancellationToken);
         DsCoreApiException? lastAuthorizationException = null;
 
         foreach (var authorization in CreateAuthorizationHeaderCandidates(accessToken))
@@ -161,9 +161,9 @@ public partial class MainWindow
             }
         }
 
-        if (await TryRefreshPlatformAccessTokenAsync(LabPlatform.DentalSketcher, cancellationToken))
+        if (await TryRefreshPlatformAccessTokenAsync(LabPlatform.DsCore, cancellationToken))
         {
-            var refreshedToken = GetPlatformAccessToken(LabPlatform.DentalSketcher);
+            var refreshedToken = GetPlatformAccessToken(LabPlatform.DsCore);
             if (!string.IsNullOrWhiteSpace(refreshedToken))
             {
                 foreach (var authorization in CreateAuthorizationHeaderCandidates(refreshedToken))
@@ -207,14 +207,14 @@ public partial class MainWindow
     private static DentalCase CreateFallbackDsCoreCase(DsCoreOrderSummary order)
     {
         return new DentalCase(
-            LabPlatform.DentalSketcher,
-            "DS-" + order.OrderId,
+            LabPlatform.DsCore,
+            "DS-" + order.Id,
             order.ReadableId,
-            order.OrderId,
+            order.Id,
             null,
             order.DentistName,
             order.PatientName,
-            order.ReceivedOn,
+            order.CreatedAt,
             Array.Empty<CaseFile>());
     }
 
@@ -350,7 +350,7 @@ public partial class MainWindow
             // The inner catch-all also catches cancellation, so this check at the top of each
             // iteration is what stops the loop once cancellation is requested.
             cancellationToken.ThrowIfCancellationRequested();
-            StartCaseProgress(TechnicalPlatformName(LabPlatform.DentalSketcher), index, _dsCoreRequestedStatusOrders.Count, Platform(LabPlatform.DentalSketcher));
+            StartCaseProgress(TechnicalPlatformName(LabPlatform.DsCore), index, _dsCoreRequestedStatusOrders.Count, Platform(LabPlatform.DsCore));
 
             try
             {
@@ -359,19 +359,19 @@ public partial class MainWindow
                 {
                     // The case is downloaded from the freshly fetched order detail, not from the
                     // listed summary.
-                    var orderDetail = await GetDsCoreOrderWithTokenAsync(await EnsurePlatformAccessTokenAsync(LabPlatform.DentalSketcher, cancellationToken), order.OrderId, cancellationToken);
+                    var orderDetail = await GetDsCoreOrderWithTokenAsync(await EnsurePlatformAccessTokenAsync(LabPlatform.DsCore, cancellationToken), order.Id, cancellationToken);
                     dentalCase = await DownloadDsCoreCaseWithTokenAsync(orderDetail, dsCoreDownloadSettings, cancellationToken);
                 }
                 catch (DsCoreApiException exception) when (exception.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
                 {
-                    await logWriter.WarningAsync($"dscore-process detail-lookup-unauthorized orderId={order.OrderId} status={exception.StatusCode}", cancellationToken);
+                    await logWriter.WarningAsync($"dscore-process detail-lookup-unauthorized orderId={order.Id} status={exception.StatusCode}", cancellationToken);
                     await SetCaseProgressWarningAsync(T("jeton DS Core refusé après rafraîchissement, commande ignorée", "DS Core token refused after refresh, order skipped"), 100);
                     detailLookupFailedCount++;
                     continue;
                 }
                 catch (Exception exception)
                 {
-                    await logWriter.WarningAsync($"dscore-process detail-lookup-failed orderId={order.OrderId} reason={exception.Message}", cancellationToken);
+                    await logWriter.WarningAsync($"dscore-process detail-lookup-failed orderId={order.Id} reason={exception.Message}", cancellationToken);
                     await SetCaseProgressWarningAsync(T("détail indisponible, commande ignorée", "order detail unavailable, order skipped"), 100);
                     detailLookupFailedCount++;
                     continue;
@@ -407,7 +407,7 @@ public partial class MainWindow
                 // counts as a failure even though the folder already exists.
                 if (string.Equals(order.State, "TO_ACCEPT", StringComparison.OrdinalIgnoreCase))
                 {
-                    await AcceptDsCoreOrderWithTokenAsync(order.OrderId, cancellationToken);
+                    await AcceptDsCoreOrderWithTokenAsync(order.Id, cancellationToken);
                     await SetCaseProgressWarningAsync(T("commande DS Core acceptée", "DS Core order accepted"), 100);
                 }
 
@@ -446,17 +446,17 @@ public partial class MainWindow
                 var reason = exception.StatusCode is HttpStatusCode.Forbidden
                     ? T("DS Core refuse l'accès à la commande après rafraîchissement du jeton", "DS Core refused access to the order after token refresh")
                     : T("jeton DS Core manquant", "DS Core token is missing");
-                await logWriter.ErrorAsync($"dscore-process orderId={order.OrderId} failed authorization reason={reason}", cancellationToken);
+                await logWriter.ErrorAsync($"dscore-process orderId={order.Id} failed authorization reason={reason}", cancellationToken);
                 // Only the first authorization failure of the run writes the full snapshot. Later
                 // ones log a single line each. Generic failures below always write a snapshot.
                 if (failedCount == 1)
                 {
                     await logWriter.ErrorAsync(CreateAutomationFailureSnapshot(
-                        TechnicalPlatformName(LabPlatform.DentalSketcher),
+                        TechnicalPlatformName(LabPlatform.DsCore),
                         null,
                         null,
                         null,
-                        $"step=dscore-process orderId={order.OrderId} reason={reason} status={exception.StatusCode}"));
+                        $"step=dscore-process orderId={order.Id} reason={reason} status={exception.StatusCode}"));
                 }
 
                 await CompleteCaseProgressAsync(reason);
@@ -464,13 +464,13 @@ public partial class MainWindow
             catch (Exception exception)
             {
                 failedCount++;
-                await logWriter.ErrorAsync($"dscore-process orderId={order.OrderId} failed reason={exception.Message}", cancellationToken);
+                await logWriter.ErrorAsync($"dscore-process orderId={order.Id} failed reason={exception.Message}", cancellationToken);
                 await logWriter.ErrorAsync(CreateAutomationFailureSnapshot(
-                    TechnicalPlatformName(LabPlatform.DentalSketcher),
+                    TechnicalPlatformName(LabPlatform.DsCore),
                     null,
                     null,
                     null,
-                    $"step=dscore-process orderId={order.OrderId} reason={exception.Message}"));
+                    $"step=dscore-process orderId={order.Id} reason={exception.Message}"));
                 await CompleteCaseProgressAsync(T("échec téléchargement", "download failed"));
             }
         }

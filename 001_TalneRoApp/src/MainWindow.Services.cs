@@ -26,7 +26,7 @@ using System.Text.Json.Serialization;
 
 namespace TalneRo.App;
 
-public partial class MainWindow : Window, IComponentConnector
+public partial class MainWindow : Window
 {
     /// <summary>
     /// The handler is async void, so every exception has to be caught here. The final catch-all
@@ -353,13 +353,13 @@ public partial class MainWindow : Window, IComponentConnector
             .Take(10)
             .Select((order, index) =>
             {
-                // A blank ReadableId falls back to OrderId, and a blank state is shown as "-".
-                var label = string.IsNullOrWhiteSpace(order.ReadableId) ? order.OrderId : order.ReadableId;
+                // A blank ReadableId falls back to Id, and a blank state is shown as "-".
+                var label = string.IsNullOrWhiteSpace(order.ReadableId) ? order.Id : order.ReadableId;
                 var state = string.IsNullOrWhiteSpace(order.State) ? "-" : order.State;
                 // UpdatedAt is shown in local time with hours and minutes. Without it, only the
-                // ReceivedOn date is shown.
+                // CreatedAt date is shown.
                 var date = order.UpdatedAt?.ToLocalTime().ToString("dd/MM/yyyy HH:mm")
-                    ?? order.ReceivedOn.ToString("dd/MM/yyyy");
+                    ?? order.CreatedAt.ToString("dd/MM/yyyy");
                 return $"{index + 1}. {label} | {state} | {date}";
             });
 
@@ -372,9 +372,9 @@ public partial class MainWindow : Window, IComponentConnector
     /// </summary>
     private string BuildDsCoreSafeOrderDetailPreview(DsCoreOrderSummary order)
     {
-        using var document = JsonDocument.Parse(order.RawJson);
+        using var document = JsonDocument.Parse(order.RawPayload);
         var root = document.RootElement;
-        var label = string.IsNullOrWhiteSpace(order.ReadableId) ? order.OrderId : order.ReadableId;
+        var label = string.IsNullOrWhiteSpace(order.ReadableId) ? order.Id : order.ReadableId;
         var state = string.IsNullOrWhiteSpace(order.State) ? "-" : order.State;
         var fileCount = CountJsonArray(root, "files");
         var itemCount = CountJsonArray(root, "items");
@@ -392,7 +392,7 @@ public partial class MainWindow : Window, IComponentConnector
             T("Résumé sans données patient :", "Summary without patient data:") + Environment.NewLine +
             "Code: " + label + Environment.NewLine +
             "Status: " + state + Environment.NewLine +
-            "Date: " + (order.UpdatedAt?.ToLocalTime().ToString("dd/MM/yyyy HH:mm") ?? order.ReceivedOn.ToString("dd/MM/yyyy")) + Environment.NewLine +
+            "Date: " + (order.UpdatedAt?.ToLocalTime().ToString("dd/MM/yyyy HH:mm") ?? order.CreatedAt.ToString("dd/MM/yyyy")) + Environment.NewLine +
             $"Files: {fileCount}" + Environment.NewLine +
             $"External files: {externalFileCount}" + Environment.NewLine +
             $"Items: {itemCount}" + Environment.NewLine +
@@ -559,7 +559,7 @@ public partial class MainWindow : Window, IComponentConnector
 
         try
         {
-            return await GetDsCoreOrderWithTokenAsync(accessToken, firstOrder.OrderId, cancellationToken);
+            return await GetDsCoreOrderWithTokenAsync(accessToken, firstOrder.Id, cancellationToken);
         }
         catch (DsCoreApiException ex) when (ex.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
         {
@@ -574,7 +574,7 @@ public partial class MainWindow : Window, IComponentConnector
                 throw;
             }
 
-            return await GetDsCoreOrderWithTokenAsync(refreshedToken, firstOrder.OrderId, cancellationToken);
+            return await GetDsCoreOrderWithTokenAsync(refreshedToken, firstOrder.Id, cancellationToken);
         }
     }
 }

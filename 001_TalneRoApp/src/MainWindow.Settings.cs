@@ -35,7 +35,7 @@ public partial class MainWindow
             UseDentistSubfolders = UseDentistFoldersCheckBox.IsChecked == true,
             DentistFolderNameMappings = _caseSheetPrintRules.BuildDentistFolderNameMappings(),
             DateSource = _caseSheetPrintRules.FolderNaming.DateSource,
-            Rule = FolderNamingRule.DentistThenPatient
+            Rule = FolderNamingRule.DentistThenPatientDateCode
         };
     }
 
@@ -132,7 +132,7 @@ public partial class MainWindow
         return new DownloadSettings(
         [
             new PlatformDownloadSettings(
-                LabPlatform.MeditLink,
+                LabPlatform.Medit,
                 MeditStlCheckBox.IsChecked == true,
                 MeditPlyCheckBox.IsChecked == true,
                 false,
@@ -148,7 +148,7 @@ public partial class MainWindow
                 false,
                 false),
             new PlatformDownloadSettings(
-                LabPlatform.DexisIs,
+                LabPlatform.Dexis,
                 DexisStlCheckBox.IsChecked == true,
                 DexisPlyCheckBox.IsChecked == true,
                 DexisDentalProjectCheckBox.IsChecked == true,
@@ -197,14 +197,14 @@ public partial class MainWindow
     {
         // Supporting files such as documents, X-rays, photos, secondary meshes and metadata are
         // always kept, whatever formats are chosen.
-        if (file.Kind is CaseFileKind.PatientDocument or CaseFileKind.Radiography or CaseFileKind.Photo or CaseFileKind.SecondaryMesh or CaseFileKind.Metadata)
+        if (file.Kind is CaseFileKind.Document or CaseFileKind.Radiography or CaseFileKind.Photo or CaseFileKind.SecondaryMesh or CaseFileKind.Source)
         {
             return true;
         }
 
-        // The kind is checked before the extension. An ExocadData file follows the exocad flag
+        // The kind is checked before the extension. An Exocad file follows the exocad flag
         // even when its extension would match another format.
-        if (file.Kind == CaseFileKind.ExocadData)
+        if (file.Kind == CaseFileKind.Exocad)
         {
             return settings.DownloadExocad;
         }
@@ -225,13 +225,13 @@ public partial class MainWindow
     private ModelingPlatform ReadModelingPlatform()
     {
         // The mapping depends on the order of the combo box items. Index 0, -1 (no selection) and
-        // any other value fall back to Medit.
+        // any other value fall back to None.
         return ModelingPlatformComboBox.SelectedIndex switch
         {
             1 => ModelingPlatform.ThreeShape,
             2 => ModelingPlatform.Exocad,
-            3 => ModelingPlatform.Meshmixer,
-            _ => ModelingPlatform.Medit
+            3 => ModelingPlatform.ThreeShapeAndExocad,
+            _ => ModelingPlatform.None
         };
     }
 
@@ -274,7 +274,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// ExocadData is logged as DENTALPROJECT. Any enum value not listed falls back to its
+    /// Exocad is logged as DENTALPROJECT. Any enum value not listed falls back to its
     /// upper-cased name, so a new format still shows up in the log.
     /// </summary>
     private static string FormatDownloadFormatForLog(DownloadFormat format) => format switch
@@ -282,7 +282,7 @@ public partial class MainWindow
         DownloadFormat.Stl => "STL",
         DownloadFormat.Ply => "PLY",
         DownloadFormat.ThreeShapePly => "3SHAPE_PLY",
-        DownloadFormat.ExocadData => "DENTALPROJECT",
+        DownloadFormat.Exocad => "DENTALPROJECT",
         DownloadFormat.Obj => "OBJ",
         DownloadFormat.XOrder => "XORDER",
         _ => format.ToString().ToUpperInvariant()

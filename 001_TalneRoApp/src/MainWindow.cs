@@ -121,13 +121,13 @@ public partial class MainWindow : Window
 
     private void ThemeToggle_Checked(object sender, RoutedEventArgs e)
     {
-        ApplyTheme(darkTheme: true);
+        ApplyTheme(isDark: true);
         SaveCurrentSettings();
     }
 
     private void ThemeToggle_Unchecked(object sender, RoutedEventArgs e)
     {
-        ApplyTheme(darkTheme: false);
+        ApplyTheme(isDark: false);
         SaveCurrentSettings();
     }
 
@@ -456,9 +456,9 @@ public partial class MainWindow : Window
 
     private static string NormalizeActivityDetail(string platform, string? detail)
     {
-        // Only Meditplus details are rewritten; other platforms pass through unchanged, with null
+        // Only Medit details are rewritten; other platforms pass through unchanged, with null
         // becoming empty.
-        if (string.IsNullOrWhiteSpace(detail) || !string.Equals(platform, LabPlatform.Meditplus.DisplayName(), StringComparison.OrdinalIgnoreCase))
+        if (string.IsNullOrWhiteSpace(detail) || !string.Equals(platform, LabPlatform.Medit.DisplayName(), StringComparison.OrdinalIgnoreCase))
         {
             return detail ?? string.Empty;
         }
@@ -752,11 +752,11 @@ public partial class MainWindow : Window
     {
         return platform switch
         {
-            LabPlatform.Meditplus => BrushFrom("#4C8DFF"),
-            LabPlatform.Webdent => BrushFrom("#34C759"),
-            LabPlatform.Ezlabor => BrushFrom("#FF9F0A"),
-            LabPlatform.Evolog => BrushFrom("#AF52DE"),
-            LabPlatform.Digitalab => BrushFrom("#5AC8FA"),
+            LabPlatform.Medit => BrushFrom("#4C8DFF"),
+            LabPlatform.DsCore => BrushFrom("#34C759"),
+            LabPlatform.Shining3D => BrushFrom("#FF9F0A"),
+            LabPlatform.Dexis => BrushFrom("#AF52DE"),
+            LabPlatform.Alliedstar => BrushFrom("#5AC8FA"),
             _ => BrushFrom("#8E8E93")
         };
     }

@@ -73,13 +73,56 @@ namespace TalneRo.App
         private PendingUpdateInfo _devSpacePendingUpdate;
         private bool _isDevSpaceBusy;
         private DateOnly? _lastTelemetryReportDate;
-        private static readonly VersionHistoryEntry[] VersionHistory;
-        private static readonly string AppVersion;
-        private static readonly Dictionary<string, (string, string, string, string, string, string, string)> ExtraLanguageTranslations;
-        private static readonly IReadOnlyList<(string, string)> ActivityTranslationPairs;
-        private static readonly IReadOnlyList<(string, string)> ActivityTranslationPairsByLength;
-        private static readonly IReadOnlyList<(string, string)> TranslationPairs;
-        private static readonly TimeSpan LegacyStatisticsMigrationLookback;
+        private static readonly VersionHistoryEntry[] VersionHistory =
+        [
+            new(
+                "1.0.0",
+                "01/08/2026",
+                "Première version de TalneRo.",
+                "First release of TalneRo.",
+                "Primera versión de TalneRo.",
+                "Erste Version von TalneRo.",
+                "Prima versione di TalneRo.",
+                "TalneRo 首个版本。",
+                "הגרסה הראשונה של TalneRo.",
+                "Primeira versão do TalneRo.",
+                "Первая версия TalneRo.")
+        ];
+        private static readonly string AppVersion = "1.0.0";
+        /// <summary>
+        /// Keyed by the French text. A pair without an entry shows English in the other languages.
+        /// </summary>
+        private static readonly Dictionary<string, (string Spanish, string German, string Italian, string SimplifiedChinese, string Hebrew, string Portuguese, string Russian)> ExtraLanguageTranslations = new(StringComparer.Ordinal);
+        /// <summary>
+        /// The fixed phrases the window writes into activity titles and steps.
+        /// </summary>
+        private static readonly IReadOnlyList<(string, string)> ActivityTranslationPairs =
+        [
+            ("Commande", "Order"),
+            (" detectee", " detected"),
+            ("Fichiers telecharges", "Files downloaded"),
+            (" - Fiche imprimee x", " - Case sheet printed x"),
+            ("Commande acceptee", "Order accepted"),
+            ("Commande deja avancee cote Shining", "Order already moved forward in Shining"),
+            ("Commande non acceptee automatiquement", "Order not automatically accepted"),
+            ("Fiche telechargee - impression automatique arretee apres 3 echecs", "Case sheet downloaded - automatic printing stopped after 3 failures"),
+            ("MQTT reconnexion", "MQTT reconnecting"),
+            ("Reconnexion au flux Shining en cours", "Reconnecting to Shining stream"),
+            ("Tentative de reconnexion MQTT", "Trying MQTT reconnection"),
+            ("MQTT connecté", "MQTT connected"),
+            ("Ecoute temps reel active", "Real-time listening active"),
+            ("Le flux Shining temps reel est pret", "The Shining real-time stream is ready"),
+            ("MQTT inactif", "MQTT inactive"),
+            ("Le flux temps reel Shining 3D n'est pas actif", "The Shining 3D real-time stream is not active"),
+            ("Verifier la connexion Shining 3D", "Check the Shining 3D connection")
+        ];
+        /// <summary>
+        /// Longest French phrase first, so a phrase is replaced before any shorter one it contains.
+        /// </summary>
+        private static readonly IReadOnlyList<(string, string)> ActivityTranslationPairsByLength =
+            ActivityTranslationPairs.OrderByDescending(pair => pair.Item1.Length).ToArray();
+        private static readonly IReadOnlyList<(string, string)> TranslationPairs = [];
+        private static readonly TimeSpan LegacyStatisticsMigrationLookback = TimeSpan.FromDays(731);
         private StatisticsSnapshot _statisticsSnapshot;
         private DateTimeOffset? _statisticsRulesLastWriteTimeUtc;
         private string _selectedStatisticsDentist;
@@ -88,9 +131,9 @@ namespace TalneRo.App
         private DateOnly? _statisticsCustomEndDate;
         private ContentControl _activeCasePreviewHost;
         private Expander _activeCasePreviewExpander;
-        private static readonly JsonSerializerOptions EndpointOverrideJsonOptions;
-        private static readonly JsonSerializerOptions ConnectorBootstrapJsonOptions;
-        private static readonly JsonSerializerOptions LastDsCoreTestDownloadJsonOptions;
+        private static readonly JsonSerializerOptions EndpointOverrideJsonOptions = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+        private static readonly JsonSerializerOptions ConnectorBootstrapJsonOptions = new(JsonSerializerDefaults.Web);
+        private static readonly JsonSerializerOptions LastDsCoreTestDownloadJsonOptions = new(JsonSerializerDefaults.Web) { WriteIndented = true };
         private SubscriptionViewModel _subscriptionViewModel;
         private const int MaxBillingReturnPollAttempts = 40;
         private const string DsCoreRequestedOrderState = "REQUESTED";
@@ -102,38 +145,40 @@ namespace TalneRo.App
         private const string SupportTicketArchiveUrl = "https://update.casehub.example/api/tickets";
         private const string LicenseApplicationCode = "AUTO_LABFLOW";
         private const string InstallerRegistryKeyPath = "SOFTWARE\\TalneRo";
-        private static readonly string[] RequiredMeditScopes;
-        private static readonly TimeSpan LicenseServerRevalidationInterval;
-        private static readonly TimeSpan UserVisibleHistoryRetention;
-        private static readonly TimeSpan TechnicalLogRetention;
-        private static readonly TimeSpan ProcessedCaseRetention;
+        /// <summary>
+        /// One scope per part of the Medit API the window calls: the user and group, orders, cases
+        /// and files.
+        /// </summary>
+        private static readonly string[] RequiredMeditScopes = ["USER", "ORDER", "CASE", "FILE"];
+        private static readonly TimeSpan LicenseServerRevalidationInterval = TimeSpan.FromHours(6);
+        private static readonly TimeSpan UserVisibleHistoryRetention = TimeSpan.FromDays(30);
+        private static readonly TimeSpan TechnicalLogRetention = TimeSpan.FromDays(30);
+        private static readonly TimeSpan ProcessedCaseRetention = TimeSpan.FromDays(90);
         private const int MaximumCaseSheetPrintAttempts = 3;
-        private static readonly TimeSpan Shining3DRegularPollingInterval;
-        private static readonly TimeSpan Shining3DRetryPollingInterval;
-        private static readonly TimeSpan Shining3DDeepScanLookback;
-        private static readonly TimeSpan Shining3DRegularLookback;
-        private static readonly TimeSpan Shining3DMqttForcedPollWindow;
-        private static readonly TimeSpan Shining3DMqttTriggerDebounce;
-        private static readonly TimeSpan Shining3DReconnectNotificationCooldown;
+        private static readonly TimeSpan Shining3DRegularPollingInterval = TimeSpan.FromMinutes(5);
+        private static readonly TimeSpan Shining3DRetryPollingInterval = TimeSpan.FromMinutes(1);
+        private static readonly TimeSpan Shining3DDeepScanLookback = TimeSpan.FromDays(30);
+        private static readonly TimeSpan Shining3DRegularLookback = TimeSpan.FromDays(2);
+        private static readonly TimeSpan Shining3DMqttForcedPollWindow = TimeSpan.FromMinutes(2);
+        private static readonly TimeSpan Shining3DMqttTriggerDebounce = TimeSpan.FromSeconds(10);
+        private static readonly TimeSpan Shining3DReconnectNotificationCooldown = TimeSpan.FromMinutes(15);
         private static readonly TimeSpan DexisPollingInterval;
         private static readonly TimeSpan AlliedstarPollingInterval;
-        private static readonly TimeSpan[] Shining3DDownloadRetryDelays;
-        private static readonly TimeSpan MeditTransientServiceNotificationCooldown;
-        private static readonly TimeSpan MeditTransientServiceBackoffDelay;
+        private static readonly TimeSpan[] Shining3DDownloadRetryDelays = [TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(15), TimeSpan.FromSeconds(30)];
         private const int MeditTransientServiceBackoffFailureThreshold = 3;
-        private static readonly TimeSpan AlliedstarTransientServiceNotificationCooldown;
-        private static readonly TimeSpan AlliedstarTransientFirstBackoffDelay;
-        private static readonly TimeSpan AlliedstarTransientSecondBackoffDelay;
-        private static readonly TimeSpan AlliedstarTransientMaxBackoffDelay;
+        private static readonly TimeSpan AlliedstarTransientServiceNotificationCooldown = TimeSpan.FromMinutes(15);
+        private static readonly TimeSpan AlliedstarTransientFirstBackoffDelay = TimeSpan.FromMinutes(2);
+        private static readonly TimeSpan AlliedstarTransientSecondBackoffDelay = TimeSpan.FromMinutes(5);
+        private static readonly TimeSpan AlliedstarTransientMaxBackoffDelay = TimeSpan.FromMinutes(15);
         private const int AlliedstarWebhookMaxProcessingAttempts = 3;
-        private static readonly int[] CaseMilestoneThresholds;
+        private static readonly int[] CaseMilestoneThresholds = [100, 500, 1000, 5000, 10000];
         private const int EstimatedManualMinutesPerCase = 3;
         /// <summary>
         /// 5 × 1024 × 1024 × 1024 = 5,368,709,120 bytes, which is 5 GiB.
         /// </summary>
         private const long LowDiskSpaceThresholdBytes = 5368709120L;
-        private static readonly TimeSpan LowDiskSpaceNotificationCooldown;
-        private static readonly TimeSpan DuplicateCaseDetectionWindow;
+        private static readonly TimeSpan LowDiskSpaceNotificationCooldown = TimeSpan.FromHours(6);
+        private static readonly TimeSpan DuplicateCaseDetectionWindow = TimeSpan.FromHours(24);
         private readonly DispatcherTimer _monitoringTimer;
         /// <summary>
         /// Fixed manifest location. Every check, manual or otherwise, reads this same URL.
@@ -188,10 +233,6 @@ namespace TalneRo.App
         private string _lastShining3DMqttConnectionState;
         private bool _isShining3DReconnectIncidentActive;
         private DateTimeOffset? _lastShining3DReconnectNotificationUtc;
-        private bool _isMeditTransientServiceIncidentActive;
-        private DateTimeOffset? _lastMeditTransientServiceNotificationUtc;
-        private int _meditTransientServiceConsecutiveFailures;
-        private DateTimeOffset? _meditTransientServiceBackoffUntilUtc;
         private bool _isAlliedstarTransientServiceIncidentActive;
         private DateTimeOffset? _lastAlliedstarTransientServiceNotificationUtc;
         private int _alliedstarTransientServiceConsecutiveFailures;
@@ -209,7 +250,7 @@ namespace TalneRo.App
         private string _activityFeedToken;
         private int _unseenErrorCount;
         private const string UserAgreementUrl = "https://update.casehub.example/legal/talnero-contrat-utilisation-latest.pdf";
-        private static readonly AppView[] CaseAccessGatedViews;
+        private static readonly AppView[] CaseAccessGatedViews = [AppView.Dashboard, AppView.Activity, AppView.Statistics, AppView.Errors];
         private const string RetiredLicenseServerEndpoint = "https://licence.retired-vendor.example/api/licenses/validate";
 
         /// <summary>

@@ -21,7 +21,7 @@ internal sealed class PreviewArchGroup : ObservableObject
         JawSide = jawSide;
         ScanKind = scanKind;
         FileName = fileName;
-        _isVisible = jawSide != JawModelSide.Occlusion; // Occlusion invisible par défaut.
+        _isVisible = jawSide != JawModelSide.Bite; // Occlusion invisible par défaut.
     }
 
     public JawModelSide JawSide { get; }
@@ -58,7 +58,7 @@ internal sealed class PreviewArchGroup : ObservableObject
     /// </summary>
     private string GetThumbnailPath()
     {
-        if (JawSide == JawModelSide.Occlusion)
+        if (JawSide == JawModelSide.Bite)
         {
             return "/Assets/3DPreview/occlusion.png";
         }
@@ -74,7 +74,7 @@ internal sealed class PreviewArchGroup : ObservableObject
         }
 
         if (ScanKind is JawModelKind.Preoperation or
-            JawModelKind.ComplementaryScan)
+            JawModelKind.Additional)
         {
             return "/Assets/3DPreview/preoperation.png";
         }
@@ -90,12 +90,12 @@ internal sealed class PreviewArchGroup : ObservableObject
     /// </summary>
     private string GetTypeLabel()
     {
-        if (JawSide == JawModelSide.Occlusion)
+        if (JawSide == JawModelSide.Bite)
         {
             return "Occlusion";
         }
 
-        // For sides other than Upper and Lower, each kind gets its bare label. JawArch has no such
+        // For sides other than Upper and Lower, each kind gets its bare label. Arch has no such
         // case and, like unknown kinds, falls to "Modèle 3D".
         return (ScanKind, JawSide) switch
         {
@@ -108,13 +108,13 @@ internal sealed class PreviewArchGroup : ObservableObject
             (JawModelKind.Preoperation, JawModelSide.Upper) => "Préopération maxillaire",
             (JawModelKind.Preoperation, JawModelSide.Lower) => "Préopération mandibulaire",
             (JawModelKind.Preoperation, _) => "Préopération",
-            (JawModelKind.ComplementaryScan, JawModelSide.Upper) =>
+            (JawModelKind.Additional, JawModelSide.Upper) =>
                 "Scan complémentaire maxillaire",
-            (JawModelKind.ComplementaryScan, JawModelSide.Lower) =>
+            (JawModelKind.Additional, JawModelSide.Lower) =>
                 "Scan complémentaire mandibulaire",
-            (JawModelKind.ComplementaryScan, _) => "Scan complémentaire",
-            (JawModelKind.JawArch, JawModelSide.Upper) => "Arcade maxillaire",
-            (JawModelKind.JawArch, JawModelSide.Lower) => "Arcade mandibulaire",
+            (JawModelKind.Additional, _) => "Scan complémentaire",
+            (JawModelKind.Arch, JawModelSide.Upper) => "Arcade maxillaire",
+            (JawModelKind.Arch, JawModelSide.Lower) => "Arcade mandibulaire",
             _ => "Modèle 3D"
         };
     }

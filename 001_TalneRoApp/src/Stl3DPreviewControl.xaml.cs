@@ -108,6 +108,62 @@ public partial class Stl3DPreviewControl : UserControl
         _loadCancellationTokenSource.Cancel();
     }
 
+    /// <summary>
+    /// One group per file, sorted by side and scan kind, each drawn in its file's own colour or
+    /// the fallback colour. The scene is then centred and scaled on all models together.
+    /// </summary>
+    private void ApplyLoadedModels(IReadOnlyList<LoadedPreviewModel> loadedModels)
+    {
+        var bounds = Rect3D.Empty;
+        var groups = new List<PreviewArchGroup>();
+        foreach (var loadedModel in loadedModels)
+        {
+            var (side, kind) = ClassifyModelFile(loadedModel.FilePath);
+            var group = new PreviewArchGroup(side, kind, Path.GetFileName(loadedModel.FilePath));
+            // Not frozen: the opacity slider changes the brush.
+            var brush = new SolidColorBrush(loadedModel.LoadResult.NativeColor ?? GetFallbackColor(loadedModel.FilePath, side));
+            var material = new DiffuseMaterial(brush);
+            var model = new GeometryModel3D(loadedModel.LoadResult.Mesh, material) { BackMaterial = material };
+            group.Parts.Add(new PreviewModelPart(model, [new PreviewBrushLayer(brush, 1.0)]));
+            groups.Add(group);
+            _loadedMeshResults.Add(loadedModel.LoadResult);
+            bounds.Union(loadedModel.LoadResult.Mesh.Bounds);
+        }
+
+        if (!bounds.IsEmpty)
+        {
+            NormalizeTransform(bounds);
+        }
+
+        foreach (var group in groups.OrderBy(GetDisplayOrder))
+        {
+            _modelGroups.Add(group);
+            ApplyGroupState(group);
+        }
+
+        UpdateAllModelsVisibilityButtonState();
+    }
+
+    /// <summary>
+    /// Reads the jaw side and scan kind from words in the file name, in English or French, ignoring
+    /// case, spaces, dashes and underscores. A name with none of them is an arch of unknown side.
+    /// </summary>
+    private static (JawModelSide Side, JawModelKind Kind) ClassifyModelFile(string filePath)
+    {
+        var name = new string(Path.GetFileNameWithoutExtension(filePath).ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
+        var side = name.Contains("occlusion") || name.Contains("bite") ? JawModelSide.Bite
+            : name.Contains("upper") || name.Contains("maxill") || name.Contains("haut") ? JawModelSide.Upper
+            : name.Contains("lower") || name.Contains("mandib") || name.Contains("bas") ? JawModelSide.Lower
+            : JawModelSide.Unknown;
+        var kind = side == JawModelSide.Bite ? JawModelKind.Bite
+            : name.Contains("scanbody") ? JawModelKind.ScanBody
+            : name.Contains("scanpost") ? JawModelKind.ScanPost
+            : name.Contains("preop") ? JawModelKind.Preoperation
+            : name.Contains("additional") || name.Contains("complement") ? JawModelKind.Additional
+            : JawModelKind.Arch;
+        return (side, kind);
+    }
+
     private static List<LoadedPreviewModel> LoadModelFiles(IReadOnlyList<string> modelFilePaths, CancellationToken cancellationToken)
     {
         var loadedModels = new List<LoadedPreviewModel>(modelFilePaths.Count);
@@ -136,7 +192,7 @@ public partial class Stl3DPreviewControl : UserControl
     private static int GetDisplayOrder(PreviewArchGroup group)
     {
         // Occlusion groups always sort after every other group.
-        if (group.JawSide == JawModelSide.Occlusion)
+        if (group.JawSide == JawModelSide.Bite)
         {
             return int.MaxValue;
         }
@@ -146,18 +202,18 @@ public partial class Stl3DPreviewControl : UserControl
         // 7.
         int sideOrder = group.JawSide switch
         {
-            JawModelSide.Maxillary => 0,
-            JawModelSide.Mandibular => 5,
+            JawModelSide.Upper => 0,
+            JawModelSide.Lower => 5,
             _ => 10
         };
 
         int scanOrder = group.ScanKind switch
         {
-            JawModelKind.Pre => 0,
-            JawModelKind.Occlusion => 1,
-            JawModelKind.Post => 2,
-            JawModelKind.Composite => 3,
-            JawModelKind.Final => 3,
+            JawModelKind.Preoperation => 0,
+            JawModelKind.Bite => 1,
+            JawModelKind.ScanPost => 2,
+            JawModelKind.ScanBody => 3,
+            JawModelKind.Arch => 3,
             _ => 4
         };
 
@@ -168,9 +224,9 @@ public partial class Stl3DPreviewControl : UserControl
     {
         return side switch
         {
-            JawModelSide.Maxillary => Color.FromRgb(0xF2, 0xE6, 0xD5),
-            JawModelSide.Mandibular => Color.FromRgb(0xE9, 0xEC, 0xEF),
-            JawModelSide.Occlusion => Color.FromRgb(0xE3, 0xD9, 0xC9),
+            JawModelSide.Upper => Color.FromRgb(0xF2, 0xE6, 0xD5),
+            JawModelSide.Lower => Color.FromRgb(0xE9, 0xEC, 0xEF),
+            JawModelSide.Bite => Color.FromRgb(0xE3, 0xD9, 0xC9),
             _ => Color.FromRgb(0xDD, 0xDD, 0xDD)
         };
     }
@@ -321,7 +377,7 @@ public partial class Stl3DPreviewControl : UserControl
         _cameraState.PanScreenSpace(
             new System.Numerics.Vector2((float)delta.X, (float)delta.Y),
             viewportHeight: (float)ViewportHost.ActualHeight,
-            verticalFieldOfView: (float)Camera.FieldOfView);
+            fieldOfViewDegrees: (float)Camera.FieldOfView);
         RequestCameraUpdate();
     }
 
@@ -357,7 +413,7 @@ public partial class Stl3DPreviewControl : UserControl
         var shouldShowAll = _modelGroups.All(group => !group.IsVisible);
         foreach (var group in _modelGroups)
         {
-            group.IsVisible = shouldShowAll && group.JawSide != JawModelSide.Occlusion;
+            group.IsVisible = shouldShowAll && group.JawSide != JawModelSide.Bite;
             ApplyGroupState(group);
         }
 
