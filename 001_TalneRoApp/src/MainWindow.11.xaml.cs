@@ -7,7 +7,7 @@ using TalneRo.Core.Folders;
 using TalneRo.Core.iTero;
 using TalneRo.Core.PlatformSync;
 using TalneRo.Core.Print;
-using TalneRo.Core.Shining3D;
+using TalneRo.Infrastructure.Connectors.Shining3D;
 using TalneRo.Core.Licensing;
 using TalneRo.Core.Exocad3dMasters;
 using TalneRo.Core.OrderCenter;
