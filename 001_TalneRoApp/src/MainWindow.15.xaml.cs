@@ -1,10 +1,8 @@
-using TalneRo.Core.Branding;
 using TalneRo.Core.Cases;
 using TalneRo.Core.Connectors;
 using TalneRo.Core.Connectors.OAuth;
 using TalneRo.Core.Connectors.Provisioning;
 using TalneRo.Core.Licensing;
-using TalneRo.Core.Compensation;
 using System.Buffers.Binary;
 using System.IO;
 using System.ComponentModel;

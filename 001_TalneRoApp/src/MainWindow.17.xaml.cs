@@ -10,16 +10,8 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using TalneRo.Core.Assets;
-using TalneRo.Core.Distribution;
-using TalneRo.Core.Dropbox;
-using TalneRo.Core.Install;
-using TalneRo.Core.Inventory;
-using TalneRo.Core.Models;
-using TalneRo.Core.Outlook;
 using TalneRo.Core.Statistics;
 using TalneRo.Core.Updates;
-using TalneRo.Infrastructure.Windows;
 
 namespace TalneRo.App;
 

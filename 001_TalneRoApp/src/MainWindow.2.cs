@@ -11,12 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
-using TalneRo.Core.Services;
 using TalneRo.Core.Settings;
-using TalneRo.Core.Workflow;
-using TalneRo.Infrastructure.FileWatching;
-using TalneRo.Infrastructure.Local;
-using TalneRo.Infrastructure.Platforms.Invisalign;
 using Microsoft.Win32;
 namespace TalneRo.App;
 

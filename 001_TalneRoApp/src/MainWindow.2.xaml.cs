@@ -17,17 +17,10 @@ using TalneRo.App.Printing;
 using TalneRo.Core.Cases;
 using TalneRo.Core.Connectors;
 using TalneRo.Core.Connectors.Provisioning;
-using TalneRo.Core.Connectors.ThreeShape;
 using TalneRo.Core.Licensing;
 using TalneRo.Core.Settings;
-using TalneRo.Infrastructure.Automation;
 using TalneRo.Infrastructure.Connectors.Dexis;
-using TalneRo.Infrastructure.Connectors.Provisioning;
-using TalneRo.Infrastructure.Connectors.Provisioning.Csv;
-using TalneRo.Infrastructure.Connectors.ThreeShape;
-using TalneRo.Infrastructure.Licensing;
 using TalneRo.Infrastructure.Logging;
-using TalneRo.Infrastructure.Security;
 using TalneRo.Infrastructure.Storage;
 using Microsoft.Win32;
 

@@ -20,13 +20,10 @@ using TalneRo.Core.Cases;
 using TalneRo.Core.Connectors;
 using TalneRo.Core.Connectors.OAuth;
 using TalneRo.Core.Folders;
-using TalneRo.Core.Mappings;
 using TalneRo.Core.Settings;
 using TalneRo.Infrastructure.Connectors.Medit;
 using TalneRo.Infrastructure.Logging;
-using TalneRo.Infrastructure.Queue;
 using TalneRo.Infrastructure.Storage;
-using TalneRo.Infrastructure.Watching;
 using Microsoft.Win32;
 
 namespace TalneRo.App;

@@ -18,7 +18,6 @@ using TalneRo.Infrastructure.Connectors.Medit;
 using TalneRo.Core.Cases;
 using TalneRo.Core.Connectors;
 using TalneRo.Core.Settings;
-using TalneRo.App.Services;
 using TalneRo.Infrastructure.Logging;
 using TalneRo.Infrastructure.Storage;
 using Microsoft.Win32;

@@ -22,14 +22,9 @@ using TalneRo.Core.Cases;
 using TalneRo.Core.Connectors;
 using TalneRo.Core.Connectors.DsCore;
 using TalneRo.Core.Connectors.Provisioning;
-using TalneRo.Core.Connectors.LabberApi;
-using TalneRo.Core.Connectors.Dexis;
-using TalneRo.Core.Connectors.Medit;
 using TalneRo.Core.Connectors.OAuth;
 using TalneRo.Core.Connectors.Shining3D;
 using TalneRo.Core.Licensing;
-using TalneRo.Core.Logging;
-using TalneRo.Core.Orders;
 using TalneRo.Core.Rules;
 using Microsoft.Win32;
 

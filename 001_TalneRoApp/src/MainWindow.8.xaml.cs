@@ -18,7 +18,6 @@ using TalneRo.Core.Licensing;
 using Microsoft.Win32;
 using TalneRo.Infrastructure.Connectors;
 using TalneRo.Infrastructure.Connectors.Shining3D;
-using TalneRo.Infrastructure.Persistence;
 using System.Windows.Threading;
 using ProtectedData = System.Security.Cryptography.ProtectedData;
 using WinForms = System.Windows.Forms;

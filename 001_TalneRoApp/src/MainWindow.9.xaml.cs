@@ -47,23 +47,11 @@ using WpfStackPanel = System.Windows.Controls.StackPanel;
 using WpfTextChangedEventArgs = System.Windows.Controls.TextChangedEventArgs;
 using WpfTextCompositionEventArgs = System.Windows.Input.TextCompositionEventArgs;
 using TalneRo.Core.Settings;
-using TalneRo.Infrastructure.Automation;
 using TalneRo.Infrastructure.Storage;
-using TalneRo.Infrastructure.Platforms;
-using TalneRo.Infrastructure.Services;
-using TalneRo.Core.Platforms;
-using TalneRo.Infrastructure.Printing;
-using TalneRo.Infrastructure.Threeshape;
-using TalneRo.Infrastructure.Reporting;
 using TalneRo.Core.Cases;
 using TalneRo.Core.Statistics;
-using TalneRo.Core.PrintRules;
-using TalneRo.Core.Machines;
-using TalneRo.Core.Materials;
 using TalneRo.Core.Updates;
 using TalneRo.Core.Licensing;
-using TalneRo.Infrastructure.Updates;
-using TalneRo.Infrastructure.Dtx;
 
 namespace TalneRo.App;
 

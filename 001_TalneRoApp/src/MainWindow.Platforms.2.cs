@@ -10,10 +10,8 @@ using TalneRo.Core.Licensing;
 using TalneRo.Core.Rules;
 using TalneRo.Core.Settings;
 using TalneRo.Infrastructure.Connectors.Shining3D;
-using TalneRo.Infrastructure.Connectors.Trios;
 using TalneRo.Infrastructure.Logging;
 using TalneRo.Infrastructure.Storage;
-using TalneRo.Infrastructure.UsbImport;
 using TalneRo.App.Printing;
 
 namespace TalneRo.App;

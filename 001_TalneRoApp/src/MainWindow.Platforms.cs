@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using TalneRo.Core.Licensing;
 using TalneRo.Core.Cases;
-using TalneRo.Core.Connectors.PlatformApi;
-using TalneRo.Core.Connectors.Protocols;
 using TalneRo.Core.Connectors.Provisioning;
 using TalneRo.Infrastructure.Connectors;
 using TalneRo.Infrastructure.OAuth;

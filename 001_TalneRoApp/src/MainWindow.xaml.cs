@@ -1,27 +1,12 @@
 using TalneRo.App.ViewModels;
-using TalneRo.Core.Billing;
 using TalneRo.Core.Cases;
-using TalneRo.Core.Connectors.AlliedStar;
-using TalneRo.Core.Connectors.Dexis;
 using TalneRo.Core.Connectors.DsCore;
-using TalneRo.Core.Connectors.Medit;
 using TalneRo.Core.Connectors.Provisioning;
 using TalneRo.Core.Connectors.Shining3D;
-using TalneRo.Core.Connectors.Shining3D.Dental3DCloud;
-using TalneRo.Core.Connectors.ThreeShape;
 using TalneRo.Core.DevSpace;
-using TalneRo.Core.Exports.Storage;
 using TalneRo.Core.Licensing;
-using TalneRo.Core.Monitoring;
-using TalneRo.Core.Monitoring.ThreeShapeCaseDiscovery;
-using TalneRo.Core.Processing.PostProcessing;
-using TalneRo.Core.Reports;
 using TalneRo.Core.Statistics;
-using TalneRo.Core.Support;
 using TalneRo.Core.Updates;
-using TalneRo.Infrastructure.Activation.ServerApi;
-using TalneRo.Infrastructure.Printing.DocumentGenerator;
-using TalneRo.Infrastructure.Security;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -41,7 +26,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using DiagnosticsProcess = System.Diagnostics.Process;
-using ShiningLogEntry = TalneRo.Core.Connectors.Shining3D.LogEntry;
 using WpfButton = System.Windows.Controls.Button;
 using WpfColor = System.Windows.Media.Color;
 using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
@@ -60,7 +44,6 @@ using WindowsStartupEventArgs = System.Windows.StartupEventArgs;
 using WindowsToolStripItem = System.Windows.Forms.ToolStripItem;
 using WindowsToolStripMenuItem = System.Windows.Forms.ToolStripMenuItem;
 using System.Management;
-using TalneRo.Core.Printing;
 
 namespace TalneRo.App
 {

@@ -1,5 +1,4 @@
 using System.Windows.Media;
-using TalneRo.Assets;
 
 namespace TalneRo.App;
 
