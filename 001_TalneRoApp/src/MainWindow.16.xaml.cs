@@ -2,6 +2,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Shapes;
+using System.Windows.Data;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using TalneRo.App.ViewModels;
+using TalneRo.Core.Statistics;
 
 namespace TalneRo.App;
 
@@ -12,7 +17,8 @@ public partial class MainWindow : Window
     /// a fresh set of controls and reassigns the fields. Controls from an earlier call keep their
     /// handlers attached, so this is meant to run once per window. Handlers are attached here,
     /// before any control gets a value. Any later assignment of Text, IsChecked, SelectedDate or a
-    /// selection from code therefore raises the same handlers a user edit would.
+    /// selection from code therefore raises the same handlers a user edit would. The controls are
+    /// then placed in the window, which takes them as its content.
     /// </summary>
     private void CreateLayoutElements()
     {
@@ -542,5 +548,356 @@ public partial class MainWindow : Window
         DevSpaceLoginErrorTextBlock = new TextBlock();
         DevSpaceLoginButton = new Button();
         DevSpaceLoginButton.Click += DevSpaceLoginButton_Click;
+
+        // Placement: a sidebar with the navigation, the views stacked in one cell (SetActiveView
+        // shows one at a time) and the overlays above everything. Static texts are French;
+        // ApplyLanguageTo translates them with the rest of the window.
+        Border PlatformCard(Border card, Ellipse statusDot, string name, TextBlock status, TextBlock format)
+        {
+            statusDot.Width = statusDot.Height = 10;
+            card.Width = 210;
+            return Card(card, Row(statusDot, Caption(name, 15, FontWeights.SemiBold)), status, Styled(format, 12, foregroundKey: "TextSecondaryBrush"));
+        }
+
+        Border Kpi(string caption, params TextBlock[] values)
+            => Card([Styled(Caption(caption), 12, foregroundKey: "TextSecondaryBrush"), Styled(values[0], 24, FontWeights.SemiBold), .. values[1..]]);
+
+        Border PlatformSettings(string name, Button connect, Button disconnect, CheckBox autoAccept, DatePicker serviceStart, params CheckBox[] formats)
+            => Card(
+                Row(Caption(name, 15, FontWeights.SemiBold), Labeled(connect, "Connexion"), Labeled(disconnect, "Déconnecter")),
+                Row([Caption("Formats :"), .. formats]),
+                Labeled(autoAccept, "Accepter automatiquement les nouveaux cas"),
+                Row(Caption("Début du service"), serviceStart));
+
+        logoImage.Source = new BitmapImage(new Uri("pack://application:,,,/Assets/logo-talnero.png", UriKind.Absolute));
+        logoImage.Height = 48;
+        Button[] navButtons = [DashboardNavButton, ActivityNavButton, StatisticsNavButton, ErrorsNavButton, TicketNavButton, SubscriptionNavButton, SettingsNavButton, UpdatesNavButton, AboutNavButton];
+        foreach (var navButton in navButtons)
+        {
+            navButton.HorizontalContentAlignment = HorizontalAlignment.Left;
+            navButton.Padding = new Thickness(12, 8, 12, 8);
+            navButton.BorderThickness = new Thickness(3, 0, 0, 0);
+        }
+
+        var sidebar = new Border
+        {
+            Width = 230,
+            Padding = new Thickness(16),
+            Child = Stack([logoImage, .. navButtons, Styled(LicenseStatusTextBlock, 13, FontWeights.SemiBold),
+                Styled(LicenseCustomerTextBlock, 12, foregroundKey: "TextSecondaryBrush"), Styled(LicenseExpiryTextBlock, 12, foregroundKey: "TextSecondaryBrush"),
+                Styled(SidebarVersionTextBlock, 12, foregroundKey: "TextSecondaryBrush"), Labeled(SidebarUpdateButton, "Installer la mise à jour")])
+        };
+        sidebar.SetResourceReference(Border.BackgroundProperty, "SidebarBrush");
+        SidebarUpdateButton.Visibility = InstallUpdateButton.Visibility = Visibility.Collapsed;
+
+        TimeSavedTitleTextBlock.Text = "Temps gagné ce mois";
+        TimeSavedSubtitleTextBlock.Text = "Estimation : 3 minutes par cas";
+        PlatformShareTitleTextBlock.Text = "Répartition par plateforme";
+        PlatformShareSubtitleTextBlock.Text = "7 derniers jours";
+        PlatformShareEmptyTextBlock.Text = "Aucun cas sur les 7 derniers jours.";
+        LowDiskSpaceWarningCard.Child = LowDiskSpaceWarningTextBlock;
+        LowDiskSpaceWarningCard.Padding = new Thickness(10);
+        LowDiskSpaceWarningCard.BorderThickness = new Thickness(1);
+        LowDiskSpaceWarningCard.SetResourceReference(Border.BorderBrushProperty, "OrangeBrush");
+        View(DashboardView,
+            Row(Styled(GreetingTextBlock, 24, FontWeights.SemiBold), ReconnectAllButton, Labeled(ThemeToggle, "Mode sombre")),
+            Card(Styled(StatusTitleTextBlock, 16, FontWeights.SemiBold), StatusSubtitleTextBlock, Row(RunDemoButton, Labeled(StopButton, "Arrêter"))),
+            Row(PlatformCard(MeditPlatformCard, MeditStatusDot, "Medit", MeditStatusTextBlock, MeditFormatTextBlock),
+                PlatformCard(DsCorePlatformCard, DsCoreStatusDot, "DS Core", DsCoreStatusTextBlock, DsCoreFormatTextBlock),
+                PlatformCard(ShiningPlatformCard, ShiningStatusDot, "Shining 3D", ShiningStatusTextBlock, ShiningFormatTextBlock),
+                PlatformCard(DexisPlatformCard, DexisStatusDot, "Dexis", DexisStatusTextBlock, DexisFormatTextBlock),
+                PlatformCard(IteroPlatformCard, IteroStatusDot, "Alliedstar", IteroStatusTextBlock, IteroFormatTextBlock)),
+            Row(Card(CasesTodaySummaryCard, Caption("Cas aujourd'hui"), Styled(CasesTodayTextBlock, 28, FontWeights.SemiBold), Styled(LastUpdateTextBlock, 12, foregroundKey: "TextSecondaryBrush")),
+                Card(ErrorsSummaryCard, Caption("Erreurs"), Styled(ErrorCountTextBlock, 28, FontWeights.SemiBold), Labeled(viewErrorsButton, "Voir les erreurs")),
+                Card(TimeSavedTitleTextBlock, Styled(TimeSavedTextBlock, 28, FontWeights.SemiBold), Styled(TimeSavedSubtitleTextBlock, 12, foregroundKey: "TextSecondaryBrush"))),
+            Card(Caption("Dossier de destination", 15, FontWeights.SemiBold),
+                Row(Sized(DestinationPathTextBox, 420), Labeled(browseButton, "Parcourir..."), Labeled(TestDestinationButton, "Tester")),
+                LowDiskSpaceWarningCard),
+            Row(Card(Styled(CaseVolumeTitleTextBlock, 15, FontWeights.SemiBold), Styled(CaseVolumeSubtitleTextBlock, 12, foregroundKey: "TextSecondaryBrush"),
+                    Items(CaseVolumeItemsControl,
+                        "<StackPanel Width='44' VerticalAlignment='Bottom' ToolTip='{Binding TooltipText}'><TextBlock Text='{Binding CountLabel}' HorizontalAlignment='Center'/>" +
+                        "<Rectangle Width='24' Height='{Binding BarHeight}' RadiusX='3' RadiusY='3' Fill='{DynamicResource BlueBrush}'/><TextBlock Text='{Binding DayLabel}' HorizontalAlignment='Center'/></StackPanel>",
+                        "<StackPanel Orientation='Horizontal' Height='130'/>")),
+                Card(Styled(PlatformShareTitleTextBlock, 15, FontWeights.SemiBold), Styled(PlatformShareSubtitleTextBlock, 12, foregroundKey: "TextSecondaryBrush"), PlatformShareEmptyTextBlock,
+                    Row(Items(PlatformShareItemsControl, "<Path Data='{Binding Geometry}' Fill='{Binding Color}' ToolTip='{Binding TooltipText}'/>", "<Grid Width='140' Height='140'/>"),
+                        Items(PlatformShareLegendItemsControl,
+                            "<StackPanel Orientation='Horizontal'><Ellipse Width='10' Height='10' Margin='0,0,6,0' Fill='{Binding Color}'/>" +
+                            "<TextBlock Text='{Binding Platform}' FontWeight='SemiBold' Margin='0,0,4,0'/><TextBlock Text='{Binding SummaryLabel}'/></StackPanel>")))));
+
+        ShareActivityFeedButton.SetResourceReference(ContentProperty, "ActivityFeedShareLabel");
+        ShareActivityFeedButton.SetResourceReference(ToolTipProperty, "ActivityFeedShareToolTip");
+        var activityHeader = Factory(typeof(WrapPanel), BoundText(nameof(ActivityItem.Time), "MutedText"), BoundText(nameof(ActivityItem.Platform)), BoundText(nameof(ActivityItem.Title)));
+        var activitySteps = Factory(typeof(ItemsControl));
+        activitySteps.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(ActivityItem.Steps)));
+        activitySteps.SetResourceReference(ForegroundProperty, "TextSecondaryBrush");
+        var previewHost = Factory(typeof(ContentControl));
+        previewHost.SetValue(HeightProperty, 420.0);
+        // The Expander is the 3D view toggle; its ContentControl receives the preview.
+        var previewExpander = Factory(typeof(Expander), previewHost);
+        previewExpander.SetResourceReference(HeaderedContentControl.HeaderProperty, "ActivityVisualizeLabel");
+        previewExpander.SetResourceReference(ToolTipProperty, "ActivityVisualizeToolTip");
+        previewExpander.SetBinding(IsEnabledProperty, new Binding(nameof(ActivityItem.HasCaseFolder)));
+        previewExpander.AddHandler(Expander.ExpandedEvent, new RoutedEventHandler(ActivityPreviewExpander_Expanded));
+        previewExpander.AddHandler(Expander.CollapsedEvent, new RoutedEventHandler(ActivityPreviewExpander_Collapsed));
+        ActivityListBox.ItemTemplate = new DataTemplate
+        {
+            VisualTree = Factory(typeof(StackPanel), activityHeader, BoundText(nameof(ActivityItem.DisplayDetail)), activitySteps,
+                Factory(typeof(WrapPanel), ActivityItemButton("ActivitySheet", ActivitySheetButton_Click), ActivityItemButton("ActivityFolder", ActivityFolderButton_Click)),
+                previewExpander)
+        };
+        ActivityListBox.GroupStyle.Add(new GroupStyle { HeaderTemplate = (DataTemplate)ParseMarkup("DataTemplate", "<TextBlock Text='{Binding Name}' FontWeight='SemiBold' Margin='0,12,0,4'/>") });
+        ActivityListBox.HorizontalContentAlignment = HorizontalAlignment.Stretch;
+        View(ActivityView,
+            Row(Styled(ActivityTitleTextBlock, 22, FontWeights.SemiBold), Labeled(CopyActivityButton, "Copier"), Labeled(ExportActivityCsvButton, "Exporter en CSV"), ClearActivityLogButton, ShareActivityFeedButton),
+            Row(ActivitySearchLabelTextBlock, Sized(ActivitySearchTextBox, 320)),
+            ActivityListBox);
+
+        StatisticsAlertsEmptyTextBlock.Text = "Aucune alerte sur la période.";
+        StatisticsDentistEmptyTextBlock.Text = "Aucun dentiste sur la période.";
+        StatisticsPlatformEmptyTextBlock.Text = "Aucune plateforme sur la période.";
+        StatisticsRenameSummaryTextBlock.Text = "Donne un nom personnalisé aux dentistes détectés.";
+        StatisticsDentistPanel.Visibility = Visibility.Collapsed;
+        const string dentistColumns = "<Grid.ColumnDefinitions><ColumnDefinition Width='2*'/><ColumnDefinition Width='60'/><ColumnDefinition Width='80'/>" +
+            "<ColumnDefinition Width='80'/><ColumnDefinition Width='100'/><ColumnDefinition Width='*'/><ColumnDefinition Width='80'/><ColumnDefinition Width='80'/></Grid.ColumnDefinitions>";
+        var statisticsContent = Stack(
+            Row(Styled(StatisticsTitleTextBlock, 22, FontWeights.SemiBold), Labeled(openDentistRenameButton, "Renommer les dentistes"), Labeled(exportStatisticsCsvButton, "Exporter en CSV")),
+            Styled(StatisticsPeriodSummaryTextBlock, 12, foregroundKey: "TextSecondaryBrush"),
+            Row(Labeled(Statistics7DaysButton, "7 jours", nameof(StatisticsPeriodKind.Last7Days)),
+                Labeled(Statistics30DaysButton, "30 jours", nameof(StatisticsPeriodKind.Last30Days)),
+                Labeled(Statistics90DaysButton, "90 jours", nameof(StatisticsPeriodKind.Last90Days)),
+                Labeled(StatisticsYearButton, "Année en cours", nameof(StatisticsPeriodKind.CurrentYear)),
+                Labeled(StatisticsCustomButton, "Personnalisée", nameof(StatisticsPeriodKind.Custom))),
+            AddChildren(StatisticsCustomPeriodPanel, [Caption("Du (JJ/MM/AAAA)"), Sized(StatisticsCustomStartTextBox, 110), Caption("au"), Sized(StatisticsCustomEndTextBox, 110),
+                Labeled(applyCustomPeriodButton, "Appliquer")], spaced: true),
+            Styled(StatisticsPeriodErrorTextBlock, 13, foregroundKey: "RedBrush"),
+            Styled(StatisticsPartialDataTextBlock, 12, foregroundKey: "OrangeBrush"),
+            StatisticsExportStatusTextBlock,
+            Row(Kpi("Cas sur la période", StatisticsTotalValueTextBlock, StatisticsTotalComparisonTextBlock), Kpi("Aujourd'hui", StatisticsTodayValueTextBlock),
+                Kpi("7 derniers jours", Statistics7DaysValueTextBlock), Kpi("30 derniers jours", Statistics30DaysValueTextBlock),
+                Kpi("Moyenne par jour", StatisticsAverageDayValueTextBlock), Kpi("Moyenne par semaine", StatisticsAverageWeekValueTextBlock),
+                Kpi("Dentistes actifs", StatisticsActiveDentistsValueTextBlock), Kpi("Plateforme dominante", StatisticsDominantPlatformValueTextBlock),
+                Kpi("Dentiste le plus actif", StatisticsTopDentistValueTextBlock)),
+            Card(Caption("Tendance", 15, FontWeights.SemiBold),
+                Items(StatisticsTrendItemsControl,
+                    "<StackPanel Margin='0,0,6,0' VerticalAlignment='Bottom' ToolTip='{Binding Tooltip}'><StackPanel Orientation='Horizontal' HorizontalAlignment='Center'>" +
+                    "<Rectangle Width='10' VerticalAlignment='Bottom' Height='{Binding PreviousHeight}' Fill='{DynamicResource BorderBrushSoft}'/>" +
+                    "<Rectangle Width='10' VerticalAlignment='Bottom' Height='{Binding CurrentHeight}' Fill='{DynamicResource BlueBrush}'/></StackPanel>" +
+                    "<TextBlock Text='{Binding Label}' TextAlignment='Center' FontSize='11'/></StackPanel>",
+                    "<StackPanel Orientation='Horizontal' Height='180'/>")),
+            Card(Caption("Alertes", 15, FontWeights.SemiBold), StatisticsAlertsEmptyTextBlock,
+                Items(StatisticsAlertsItemsControl,
+                    "<Border BorderBrush='{Binding Color}' BorderThickness='3,0,0,0' Padding='8,4' Margin='0,0,0,6'><StackPanel>" +
+                    "<TextBlock Text='{Binding Status}' Foreground='{Binding Color}' FontWeight='SemiBold'/><TextBlock Text='{Binding Text}' TextWrapping='Wrap'/></StackPanel></Border>")),
+            Card(Caption("Dentistes", 15, FontWeights.SemiBold), Row(Caption("Rechercher"), Sized(StatisticsDentistSearchTextBox, 260)),
+                (UIElement)ParseMarkup("Grid", dentistColumns + "<TextBlock Text='Dentiste'/><TextBlock Grid.Column='1' Text='Cas'/><TextBlock Grid.Column='2' Text='Moy./sem.'/>" +
+                    "<TextBlock Grid.Column='3' Text='Moy./mois'/><TextBlock Grid.Column='4' Text='Dernier cas'/><TextBlock Grid.Column='5' Text='Plateforme'/>" +
+                    "<TextBlock Grid.Column='6' Text='Évolution'/><TextBlock Grid.Column='7' Text='Statut'/>"),
+                StatisticsDentistEmptyTextBlock,
+                Items(StatisticsDentistItemsControl,
+                    "<Grid Margin='0,4'>" + dentistColumns + "<StackPanel><TextBlock Text='{Binding Name}' FontWeight='SemiBold'/><TextBlock Text='{Binding Aliases}' FontSize='11'/></StackPanel>" +
+                    "<TextBlock Grid.Column='1' Text='{Binding Cases}'/><TextBlock Grid.Column='2' Text='{Binding AverageWeek}'/><TextBlock Grid.Column='3' Text='{Binding AverageMonth}'/>" +
+                    "<TextBlock Grid.Column='4' Text='{Binding LastCase}'/><TextBlock Grid.Column='5' Text='{Binding Platform}'/><TextBlock Grid.Column='6' Text='{Binding Trend}'/>" +
+                    "<TextBlock Grid.Column='7' Text='{Binding Status}' Foreground='{Binding StatusColor}'/></Grid>")),
+            Card(StatisticsDentistPanel,
+                Row(Styled(StatisticsDentistPanelTitleTextBlock, 16, FontWeights.SemiBold), Labeled(closeDentistPanelButton, "Fermer")),
+                StatisticsDentistPanelSummaryTextBlock,
+                Caption("Alias"), StatisticsDentistAliasesTextBlock,
+                Caption("Historique"), StatisticsDentistHistoryItemsControl,
+                Caption("Plateformes"),
+                Items(StatisticsDentistPlatformItemsControl, "<StackPanel Orientation='Horizontal'><TextBlock Text='{Binding Name}' Width='160'/><TextBlock Text='{Binding Cases}'/></StackPanel>")),
+            Row(Card(Caption("Plateformes", 15, FontWeights.SemiBold), StatisticsPlatformEmptyTextBlock,
+                    Items(StatisticsPlatformDonutItemsControl, "<Path Data='{Binding Geometry}' Fill='{Binding Color}' ToolTip='{Binding Name}'/>", "<Grid Width='144' Height='144'/>")),
+                Card(Caption("Classement", 15, FontWeights.SemiBold),
+                    Items(StatisticsPlatformRankingItemsControl,
+                        "<StackPanel Orientation='Horizontal'><TextBlock Text='{Binding Rank}' Width='24'/><TextBlock Text='{Binding Name}' Width='130' FontWeight='SemiBold'/>" +
+                        "<TextBlock Text='{Binding CasesLabel}' Width='80'/><TextBlock Text='{Binding Share}'/></StackPanel>")),
+                Card(Caption("Détails", 15, FontWeights.SemiBold),
+                    Items(StatisticsDetailItemsControl, "<StackPanel Orientation='Horizontal'><TextBlock Text='{Binding Label}' Width='200'/><TextBlock Text='{Binding Value}' FontWeight='SemiBold'/></StackPanel>"))));
+        AddChildren(StatisticsView, [
+            new ScrollViewer { Content = statisticsContent, Padding = new Thickness(24), VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
+            Overlay(StatisticsRenameOverlay,
+                Row(Caption("Renommer les dentistes", 18, FontWeights.SemiBold), Labeled(closeDentistRenameButton, "Fermer")),
+                StatisticsRenameSummaryTextBlock,
+                new ScrollViewer
+                {
+                    MaxHeight = 420,
+                    VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+                    Content = Items(StatisticsDentistRenameItemsControl,
+                        "<StackPanel Orientation='Horizontal' Margin='0,0,0,6'><TextBlock Text='{Binding DetectedName}' Width='150' VerticalAlignment='Center'/>" +
+                        "<TextBlock Text='{Binding ExistingRuleDisplay}' Width='110' VerticalAlignment='Center'/>" +
+                        "<TextBox Text='{Binding CustomName, UpdateSourceTrigger=PropertyChanged}' Width='170'/></StackPanel>")
+                },
+                StatisticsRenameStatusTextBlock,
+                Labeled(saveDentistRenameButton, "Enregistrer"))]);
+
+        View(ErrorsView,
+            Row(Styled(ErrorsTitleTextBlock, 22, FontWeights.SemiBold), Labeled(CopyErrorsButton, "Copier"), AcknowledgeErrorsButton),
+            Row(ErrorsSearchLabelTextBlock, Sized(ErrorsSearchTextBox, 320)),
+            AddChildren(ErrorsEmptyState, [Caption("Aucune erreur", 15, FontWeights.SemiBold), Caption("Tout fonctionne normalement.")]),
+            ErrorListBox);
+
+        foreach (var language in new[] { "Français", "English", "Español", "Deutsch", "Italiano", "中文", "עברית", "Português", "Русский" })
+        {
+            LanguageComboBox.Items.Add(language);
+        }
+
+        // Same order as ReadModelingPlatform's indexes.
+        foreach (var modelingPlatform in new[] { "Medit", "3Shape", "Exocad", "Meshmixer" })
+        {
+            ModelingPlatformComboBox.Items.Add(modelingPlatform);
+        }
+
+        var folderPartCheckBox = Factory(typeof(CheckBox));
+        folderPartCheckBox.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(FolderPartOption.IsSelected)));
+        folderPartCheckBox.SetBinding(ContentProperty, new Binding(nameof(FolderPartOption.DisplayName)));
+        folderPartCheckBox.AddHandler(ToggleButton.CheckedEvent, new RoutedEventHandler(FolderPartCheckBox_Changed));
+        folderPartCheckBox.AddHandler(ToggleButton.UncheckedEvent, new RoutedEventHandler(FolderPartCheckBox_Changed));
+        FolderPartsListBox.ItemTemplate = new DataTemplate { VisualTree = Factory(typeof(WrapPanel), BoundText(nameof(FolderPartOption.OrderLabel), "MutedText"), folderPartCheckBox) };
+        FolderPartsListBox.AllowDrop = true;
+        HwidTextBox.IsReadOnly = true;
+        View(SettingsView,
+            Caption("Paramètres", 22, FontWeights.SemiBold),
+            Card(Caption("Général", 15, FontWeights.SemiBold),
+                Row(Caption("Langue"), Sized(LanguageComboBox, 180)),
+                Labeled(RunInBackgroundCheckBox, "Continuer en arrière-plan à la fermeture de la fenêtre"),
+                Labeled(StartWithWindowsCheckBox, "Lancer TalneRo au démarrage de Windows"),
+                Labeled(AutoStartMonitoringCheckBox, "Démarrer la surveillance au lancement")),
+            Card(Caption("Impression", 15, FontWeights.SemiBold),
+                Labeled(PrintCaseSheetCheckBox, "Imprimer la fiche de chaque cas"),
+                Row(Labeled(PrintSheetMeditCheckBox, "Medit"), Labeled(PrintSheetDsCoreCheckBox, "DS Core"), Labeled(PrintSheetShiningCheckBox, "Shining 3D"),
+                    Labeled(PrintSheetDexisCheckBox, "Dexis"), Labeled(PrintSheetIteroCheckBox, "Alliedstar")),
+                Row(Caption("Copies"), Labeled(CopiesMinusButton, "−"), PrintCopiesTextBlock, Labeled(CopiesPlusButton, "+"))),
+            Card(Caption("Dossiers", 15, FontWeights.SemiBold),
+                Labeled(UseDentistFoldersCheckBox, "Ranger les cas dans un sous-dossier par dentiste"),
+                Caption("Nom du dossier : coche les éléments et glisse-les pour les ordonner."),
+                Sized(FolderPartsListBox, 420),
+                FolderRulePreviewTextBlock),
+            Card(Caption("Plateformes", 15, FontWeights.SemiBold),
+                PlatformSettings("Medit", meditConnectionButton, meditDisconnectButton, MeditAutoAcceptCheckBox, MeditServiceStartDatePicker,
+                    Labeled(MeditStlCheckBox, "STL"), Labeled(MeditPlyCheckBox, "PLY")),
+                PlatformSettings("DS Core", dsCoreConnectionButton, dsCoreDisconnectButton, DsCoreAutoAcceptCheckBox, DsCoreServiceStartDatePicker,
+                    Labeled(DsCoreStlCheckBox, "STL"), Labeled(DsCorePlyCheckBox, "PLY"), Labeled(DsCoreExocadCheckBox, "exocad")),
+                PlatformSettings("Shining 3D", shiningConnectionButton, shiningDisconnectButton, ShiningAutoAcceptCheckBox, ShiningServiceStartDatePicker,
+                    Labeled(ShiningStlCheckBox, "STL"), Labeled(ShiningPlyCheckBox, "PLY"), Labeled(ShiningExocadCheckBox, "exocad"), Labeled(ShiningThreeShapePlyCheckBox, "PLY 3Shape")),
+                PlatformSettings("Dexis", dexisConnectionButton, dexisDisconnectButton, DexisAutoAcceptCheckBox, DexisServiceStartDatePicker,
+                    Labeled(DexisStlCheckBox, "STL"), Labeled(DexisPlyCheckBox, "PLY"), Labeled(DexisXOrderCheckBox, "XORDER"), Labeled(DexisDentalProjectCheckBox, "dentalProject"), Labeled(DexisObjCheckBox, "OBJ")),
+                PlatformSettings("Alliedstar", iteroConnectionButton, alliedstarDisconnectButton, IteroAutoAcceptCheckBox, AlliedstarServiceStartDatePicker,
+                    Labeled(IteroStlCheckBox, "STL"), Labeled(IteroPlyCheckBox, "PLY")),
+                Row(Caption("Logiciel de modélisation"), Sized(ModelingPlatformComboBox, 180)),
+                Labeled(SilentHistoricalCaseAcceptanceCheckBox, "Accepter sans notification les cas antérieurs au début du service")),
+            Card(Caption("Tests des API", 15, FontWeights.SemiBold),
+                Row(Caption("DS Core"), Labeled(TestDsCoreApiButton, "Connexion"), Labeled(TestDsCoreOrderDetailsButton, "Détails d'une commande"),
+                    Labeled(TestDsCoreDownloadButton, "Téléchargement"), Labeled(TestDsCorePrintButton, "Impression"), Labeled(TestDsCoreAcceptButton, "Acceptation")),
+                DsCoreApiTestResultTextBlock,
+                Row(Caption("Medit"), Labeled(TestMeditConnectionButton, "Connexion"), Labeled(TestMeditOrdersButton, "Commandes"),
+                    Labeled(TestMeditDownloadButton, "Téléchargement"), Labeled(TestMeditAcceptButton, "Acceptation"), Labeled(TestMeditFinalButton, "Test complet")),
+                MeditApiTestResultTextBlock),
+            Card(Caption("Licence et support", 15, FontWeights.SemiBold),
+                Styled(SettingsLicenseStatusTextBlock, 13, FontWeights.SemiBold), SettingsLicenseDetailTextBlock,
+                Row(Labeled(changeLicenseButton, "Changer de licence"), Labeled(exportSupportReportButton, "Exporter un rapport pour le support")),
+                SupportReportStatusTextBlock,
+                Caption("Identifiant de la machine (HWID)"),
+                Row(Sized(HwidTextBox, 360), Labeled(CopyHwidButton, "Copier"))));
+
+        View(AboutView,
+            Caption("À propos", 22, FontWeights.SemiBold),
+            Labeled(downloadUserAgreementButton, "Télécharger le contrat d'utilisation"),
+            Card(Styled(ChangelogTitleTextBlock, 16, FontWeights.SemiBold), Styled(ChangelogVersionTextBlock, 12, foregroundKey: "TextSecondaryBrush"), ChangelogEntriesPanel));
+
+        View(UpdatesView,
+            Styled(UpdatesTitleTextBlock, 22, FontWeights.SemiBold),
+            Styled(UpdatesSubtitleTextBlock, 13, foregroundKey: "TextSecondaryBrush"),
+            Card(UpdateStatusTextBlock, Row(Labeled(CheckForUpdateButton, "Rechercher une mise à jour"), Labeled(InstallUpdateButton, "Installer la mise à jour"))),
+            VersionHistoryPanel);
+
+        View(DevSpaceView,
+            Row(Caption("Espace développeur", 22, FontWeights.SemiBold), Labeled(RefreshDevSpaceButton, "Actualiser"), Labeled(exitDevSpaceButton, "Quitter l'espace développeur")),
+            Row(Kpi("Licences actives", DevSpaceActiveLicensesTextBlock), Kpi("Licences au total", DevSpaceTotalLicensesTextBlock),
+                Kpi("Appareils connectés", DevSpaceConnectedDevicesTextBlock), Kpi("Cas traités", DevSpaceTotalCasesTextBlock)),
+            Card(Caption("Version en attente", 15, FontWeights.SemiBold), DevSpacePendingUpdateTextBlock, DevSpacePendingUpdateNotesTextBlock,
+                Row(Labeled(DevSpaceDownloadTestButton, "Télécharger pour tester"), Labeled(DevSpacePromoteButton, "Publier")), DevSpaceStatusTextBlock),
+            Card(Caption("Aperçu STL / PLY", 15, FontWeights.SemiBold), DevSpacePreviewFolderTextBlock,
+                Row(Labeled(DevSpaceLoadPreviewFolderButton, "Charger l'aperçu"), Labeled(DevSpaceBrowsePreviewFolderButton, "Choisir un dossier..."),
+                    Labeled(DevSpaceOpenPreviewFolderButton, "Ouvrir le dossier")),
+                DevSpacePreviewStatusTextBlock));
+
+        foreach (var subject in new[] { "Problème technique", "Question", "Licence et abonnement", "Suggestion" })
+        {
+            TicketSubjectComboBox.Items.Add(new ComboBoxItem { Content = subject });
+        }
+
+        TicketSubjectComboBox.SelectedIndex = 0;
+        TicketDescriptionTextBox.AcceptsReturn = true;
+        TicketDescriptionTextBox.TextWrapping = TextWrapping.Wrap;
+        TicketDescriptionTextBox.Height = 180;
+        View(TicketView,
+            Styled(TicketTitleTextBlock, 22, FontWeights.SemiBold),
+            Card(Caption("Sujet"), Sized(TicketSubjectComboBox, 320), Caption("Description"), TicketDescriptionTextBox, Row(SendTicketButton), TicketStatusTextBlock));
+
+        // Bindings of the subscription view read SubscriptionViewModel, the view's DataContext.
+        SubscriptionPayButton.SetBinding(ButtonBase.CommandProperty, nameof(SubscriptionViewModel.PayCommand));
+        SubscriptionPayButton.SetBinding(IsEnabledProperty, nameof(SubscriptionViewModel.IsPayButtonEnabled));
+        SubscriptionManageButton.SetBinding(ButtonBase.CommandProperty, nameof(SubscriptionViewModel.ManageCommand));
+        SubscriptionManageButton.SetBinding(IsEnabledProperty, nameof(SubscriptionViewModel.IsManageButtonEnabled));
+        SubscriptionManageButton.SetBinding(VisibilityProperty, new Binding(nameof(SubscriptionViewModel.IsManageButtonVisible)) { Converter = new BooleanToVisibilityConverter() });
+        View(SubscriptionView,
+            Styled(SubscriptionTitleTextBlock, 22, FontWeights.SemiBold),
+            Card((UIElement)ParseMarkup("StackPanel",
+                    "<StackPanel.Resources><BooleanToVisibilityConverter x:Key='visible'/><c:PercentToGridLengthConverter x:Key='percent'/></StackPanel.Resources>" +
+                    "<TextBlock Text='{Binding PlanText}' FontSize='18' FontWeight='SemiBold'/><TextBlock Text='{Binding StatusBadgeText}' FontWeight='SemiBold' Foreground='{DynamicResource BlueBrush}'/>" +
+                    "<TextBlock Text='{Binding CustomerText}' TextWrapping='Wrap' Visibility='{Binding IsCustomerTextVisible, Converter={StaticResource visible}}'/>" +
+                    "<TextBlock Text='{Binding ExpiryText}'/><TextBlock Text='{Binding DaysRemainingText}'/>" +
+                    "<Grid Height='8' Margin='0,8'><Grid.ColumnDefinitions><ColumnDefinition Width='{Binding ProgressPercent, Converter={StaticResource percent}}'/>" +
+                    "<ColumnDefinition Width='{Binding ProgressPercent, Converter={StaticResource percent}, ConverterParameter=Remainder}'/></Grid.ColumnDefinitions>" +
+                    "<Border Background='{DynamicResource BlueBrush}'/><Border Grid.Column='1' Background='{DynamicResource BorderBrushSoft}'/></Grid>" +
+                    "<TextBlock Text='{Binding UsageText}' Visibility='{Binding IsUsageVisible, Converter={StaticResource visible}}'/>" +
+                    "<Button Content='Passer au palier supérieur' HorizontalAlignment='Left' Margin='0,8,0,0' Command='{Binding UpgradeCommand}' Visibility='{Binding IsUpgradeButtonVisible, Converter={StaticResource visible}}'/>" +
+                    "<ItemsControl Margin='0,8,0,0' ItemsSource='{Binding Activations}' Visibility='{Binding IsActivationsVisible, Converter={StaticResource visible}}'><ItemsControl.ItemTemplate><DataTemplate>" +
+                    "<StackPanel Orientation='Horizontal' Margin='0,4,0,0'><TextBlock Text='{Binding DisplayName}' Width='200' FontWeight='SemiBold'/><TextBlock Text='{Binding ApplicationCode}' Width='100'/>" +
+                    "<TextBlock Text='{Binding LastSeenText}' Width='130'/><Button Content='Déconnecter' Command='{Binding DisconnectCommand}'/></StackPanel>" +
+                    "</DataTemplate></ItemsControl.ItemTemplate></ItemsControl>"),
+                Row(SubscriptionPayButton, SubscriptionManageButton)));
+
+        AlliedstarSessionPanel.Header = "Session Alliedstar";
+        AlliedstarSessionPanel.Content = Stack(Caption("OpenID"), AlliedstarOpenIdTextBox, Caption("UnionID"), AlliedstarUnionIdTextBox);
+        AppToastNotification.Child = AppToastTextBlock;
+        AppToastNotification.Background = new SolidColorBrush(Color.FromArgb(0xE6, 0x14, 0x20, 0x33));
+        AppToastNotification.Padding = new Thickness(16, 10, 16, 10);
+        AppToastNotification.Margin = new Thickness(24);
+        AppToastNotification.CornerRadius = new CornerRadius(8);
+        AppToastNotification.HorizontalAlignment = HorizontalAlignment.Center;
+        AppToastNotification.VerticalAlignment = VerticalAlignment.Bottom;
+        AppToastNotification.IsHitTestVisible = false;
+        AppToastNotification.Visibility = Visibility.Collapsed;
+        AppToastTextBlock.Foreground = Brushes.White;
+        Grid.SetColumnSpan(AppToastNotification, 2);
+
+        var views = AddChildren(new Grid(), [DashboardView, ActivityView, StatisticsView, ErrorsView, SettingsView, AboutView, TicketView, SubscriptionView, UpdatesView, DevSpaceView]);
+        Grid.SetColumn(views, 1);
+        Content = AddChildren(new Grid { ColumnDefinitions = { new ColumnDefinition { Width = GridLength.Auto }, new ColumnDefinition() } }, [
+            sidebar,
+            views,
+            Overlay(PlatformCredentialsOverlay,
+                Row(Styled(PlatformCredentialsTitleTextBlock, 18, FontWeights.SemiBold), Labeled(closePlatformCredentialsButton, "Fermer")),
+                Styled(PlatformCredentialsHelperTextBlock, 12, foregroundKey: "TextSecondaryBrush"),
+                PlatformClientIdLabelTextBlock, PlatformClientIdTextBox,
+                PlatformClientSecretLabelTextBlock, PlatformClientSecretPasswordBox,
+                AddChildren(ShiningConnectionPublicKeyPanel, [Caption("Clé publique de connexion"), ShiningConnectionPublicKeyPasswordBox]),
+                AddChildren(PlatformApiKeyPanel, [Caption("Clé API"), PlatformApiKeyPasswordBox]),
+                AlliedstarSessionPanel,
+                Styled(PlatformCredentialsErrorTextBlock, 13, foregroundKey: "RedBrush"),
+                PlatformCredentialsInfoTextBlock,
+                Row(Labeled(SavePlatformCredentialsButton, "Enregistrer"), SaveAndConnectPlatformButton)),
+            Overlay(LicenseOverlay,
+                Row(Caption("Activation de la licence", 18, FontWeights.SemiBold), Labeled(LicenseOverlayCloseButton, "Fermer")),
+                LicenseOverlayMessageTextBlock, LicenseKeyTextBox,
+                Styled(LicenseActivationErrorTextBlock, 13, foregroundKey: "RedBrush"),
+                Labeled(activateLicenseButton, "Activer")),
+            Overlay(DevSpaceLoginOverlay,
+                Row(Caption("Espace développeur", 18, FontWeights.SemiBold), Labeled(DevSpaceLoginCloseButton, "Fermer")),
+                Caption("Mot de passe"), DevSpacePasswordBox,
+                Styled(DevSpaceLoginErrorTextBlock, 13, foregroundKey: "RedBrush"),
+                Labeled(DevSpaceLoginButton, "Se connecter")),
+            AppToastNotification]);
     }
 }
