@@ -655,7 +655,6 @@ public partial class MainWindow : Window
         StatisticsAlertsEmptyTextBlock.Text = "Aucune alerte sur la période.";
         StatisticsDentistEmptyTextBlock.Text = "Aucun dentiste sur la période.";
         StatisticsPlatformEmptyTextBlock.Text = "Aucune plateforme sur la période.";
-        StatisticsRenameSummaryTextBlock.Text = "Donne un nom personnalisé aux dentistes détectés.";
         StatisticsDentistPanel.Visibility = Visibility.Collapsed;
         const string dentistColumns = "<Grid.ColumnDefinitions><ColumnDefinition Width='2*'/><ColumnDefinition Width='60'/><ColumnDefinition Width='80'/>" +
             "<ColumnDefinition Width='80'/><ColumnDefinition Width='100'/><ColumnDefinition Width='*'/><ColumnDefinition Width='80'/><ColumnDefinition Width='80'/></Grid.ColumnDefinitions>";
