@@ -392,7 +392,7 @@ public partial class MainWindow
             return true;
         }
 
-        await TryRefreshConnectorBootstrapAsync(_licenseStatus.Payload, updateAppIdBootstrap: true);
+        await TryRefreshConnectorBootstrapAsync(_licenseStatus.Payload, force: true);
         if (GetProvisionedConnectorDefinition(LabPlatform.Dexis) is not null || string.IsNullOrWhiteSpace(_licenseServerEndpoint))
         {
             return true;

@@ -47,6 +47,7 @@ using WpfStackPanel = System.Windows.Controls.StackPanel;
 using WpfTextChangedEventArgs = System.Windows.Controls.TextChangedEventArgs;
 using WpfTextCompositionEventArgs = System.Windows.Input.TextCompositionEventArgs;
 using TalneRo.Core.Settings;
+using TalneRo.Infrastructure.Printing;
 using TalneRo.Infrastructure.Storage;
 using TalneRo.Core.Cases;
 using TalneRo.Core.Statistics;
