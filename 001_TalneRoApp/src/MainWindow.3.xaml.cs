@@ -71,7 +71,7 @@ public partial class MainWindow : Window
             source,
             client,
             context,
-            new PlatformCaseQuery(Statuses: ["PENDING"], Top: 10),
+            new PlatformCaseQuery(States: ["PENDING"], PageSize: 10),
             events,
             cancellationToken);
         return new MeditListCasesTestResult(cases, events);
@@ -97,7 +97,7 @@ public partial class MainWindow : Window
             source,
             client,
             context,
-            new PlatformCaseQuery(Statuses: ["PENDING"], Top: 10),
+            new PlatformCaseQuery(States: ["PENDING"], PageSize: 10),
             events,
             cancellationToken);
         if (cases.Count == 0)
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
             source,
             client,
             context,
-            new PlatformCaseQuery(Statuses: ["PENDING"], Top: 10),
+            new PlatformCaseQuery(States: ["PENDING"], PageSize: 10),
             events,
             cancellationToken);
         if (cases.Count == 0)
@@ -356,7 +356,7 @@ public partial class MainWindow : Window
             source,
             apiClient,
             context,
-            new PlatformCaseQuery(Statuses: ["PENDING"], Top: 10),
+            new PlatformCaseQuery(States: ["PENDING"], PageSize: 10),
             events,
             cancellationToken);
         if (cases.Count == 0)

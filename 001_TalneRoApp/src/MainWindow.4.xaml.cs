@@ -476,7 +476,7 @@ public partial class MainWindow : Window
             []);
     }
 
-    private async Task<(int Created, int Signaled, int Deduplicated)> ProcessMeditPendingCasesAsync(
+    private async Task<(int SuccessCount, int ErrorCount, int VisibleOrderCount)> ProcessMeditPendingCasesAsync(
         string destinationRoot,
         PlatformDownloadSettings meditDownloadSettings,
         CaseFolderOrganizer folderOrganizer,
@@ -484,40 +484,77 @@ public partial class MainWindow : Window
         TechnicalLogWriter logWriter,
         CancellationToken cancellationToken)
     {
-        MeditCaseConnector connector = new(new MeditApiCaseSource());
-        await InitializeMeditPollingStateAsync(connector, logWriter, cancellationToken);
+        // During a service incident's backoff, Medit is not called at all.
+        if (ShouldSkipMeditForTransientBackoff(DateTimeOffset.UtcNow))
+        {
+            await logWriter.InfoAsync("medit-transient-backoff-skip", cancellationToken);
+            return (0, 0, 0);
+        }
 
-        IReadOnlyList<DentalCase> pendingCases = await connector.GetPendingCasesAsync(cancellationToken);
+        // Without a saved Medit connection the platform is skipped quietly.
+        MeditApiAuthorizationContext context;
+        try
+        {
+            context = await BuildMeditAuthorizationContextAsync(cancellationToken);
+        }
+        catch (InvalidOperationException exception) when (IsMissingMeditAuthorization(exception))
+        {
+            await logWriter.InfoAsync("medit-auth-required-skip", cancellationToken);
+            return (0, 0, 0);
+        }
+
+        using HttpClient httpClient = new();
+        MeditApiOptions options = CreateMeditApiOptions();
+        MeditApiClient apiClient = new(httpClient, options);
+        MeditApiCaseSource source = new(apiClient, _ => ValueTask.FromResult(context), options, _ => { });
+        MeditConnector connector = new(source);
+
+        // A 504/CloudFront-type failure of the listing counts one error and feeds the incident
+        // state; any other failure propagates. A listing that succeeds ends an active incident.
+        IReadOnlyList<MeditCaseSummary> pendingCases;
+        try
+        {
+            pendingCases = await source.ListCasesAsync(new PlatformCaseQuery(), cancellationToken);
+        }
+        catch (Exception exception) when (IsMeditTransientServiceError(exception))
+        {
+            AddMeditTransientServiceErrorIfNeeded();
+            await logWriter.WarningAsync(
+                "medit-transient-service-error",
+                cancellationToken,
+                ("status", exception is HttpRequestException { StatusCode: { } statusCode } ? ((int)statusCode).ToString(CultureInfo.InvariantCulture) : "-"));
+            return (0, 1, 0);
+        }
+
+        await MarkMeditTransientServiceRecoveredAsync(logWriter, cancellationToken);
         // With nothing pending, zeros are returned before any queue or presenter work.
         if (pendingCases.Count == 0)
         {
             return (0, 0, 0);
         }
 
-        LatestAcceptanceResult();
         int created = 0;
         int signaled = 0;
-        int deduplicated = 0;
-        IReadOnlyList<string> idsBefore = GetQueueCaseIds(LabPlatform.Medit);
 
-        foreach (DentalCase dentalCase in pendingCases)
+        foreach (MeditCaseSummary summary in pendingCases)
         {
-            FolderScanResult folderResult;
+            // Stands for the case in logs until the download has produced the real one.
+            DentalCase dentalCase = CreateFallbackMeditCase(summary);
+            CaseFolderResult folderResult;
             try
             {
-                folderResult = await connector.CreateFolderStructureAsync(
-                    dentalCase,
-                    destinationRoot,
-                    meditDownloadSettings,
-                    cancellationToken);
+                dentalCase = ApplyModelingPlatformSelection(await connector.DownloadCaseAsync(
+                    new PlatformCaseDownloadRequest(ToPlatformCaseSummary(summary), meditDownloadSettings),
+                    cancellationToken));
+                folderResult = await folderOrganizer.OrganizeAsync(destinationRoot, dentalCase, cancellationToken);
             }
-            catch (MeditApiException exception) when (exception.StatusCode == HttpStatusCode.Unauthorized ||
+            catch (HttpRequestException exception) when (exception.StatusCode == HttpStatusCode.Unauthorized ||
                 exception.StatusCode == HttpStatusCode.Forbidden)
             {
                 await logWriter.WarningAsync(
                     "medit-auth-expired",
                     cancellationToken,
-                    ("caseId", dentalCase.Id),
+                    ("caseId", dentalCase.LocalCaseCode),
                     ("status", ((int)(exception.StatusCode ?? HttpStatusCode.Unauthorized)).ToString(CultureInfo.InvariantCulture)));
                 HandleExpiredMeditSession();
                 throw new HttpRequestException(BuildMeditExpiredSessionMessage(), exception, exception.StatusCode);
@@ -528,49 +565,53 @@ public partial class MainWindow : Window
                     "medit-download-failed",
                     exception.GetType().Name,
                     cancellationToken,
-                    ("caseId", dentalCase.Id));
+                    ("caseId", dentalCase.LocalCaseCode));
                 throw;
             }
 
-            // Acceptance happens only after every file has been mapped into the case folder.
-            folderResult = await WaitForMeditAllFilesMappedAsync(dentalCase, folderResult, folderOrganizer, cancellationToken);
+            // Acceptance happens only after every file has been written into the case folder,
+            // which OrganizeAsync completes before it returns.
             await logWriter.InfoAsync(
                 "medit-download-client-satisfied",
                 cancellationToken,
-                ("caseId", dentalCase.Id),
+                ("caseId", dentalCase.LocalCaseCode),
                 ("caseFolderPath", folderResult.CaseFolderPath),
                 ("sourceFileCount", folderResult.SourceFileCount.ToString(CultureInfo.InvariantCulture)),
-                ("filesystemFileCount", MeditProductFileLayout.GetSupportedProductFileKinds(folderResult.CaseFolderPath).Count().ToString(CultureInfo.InvariantCulture)));
+                ("filesystemFileCount", Directory.EnumerateFiles(folderResult.CaseFolderPath, "*", SearchOption.AllDirectories).Count().ToString(CultureInfo.InvariantCulture)));
             await logWriter.InfoAsync(
                 "medit-direct-print-disabled",
                 cancellationToken,
-                ("caseId", dentalCase.Id));
+                ("caseId", dentalCase.LocalCaseCode));
 
             // A failed acceptance is recorded and the loop moves on to the next case. Only
-            // accepted cases count toward Created.
-            AcceptanceResult result = await connector.AcceptCaseAsync(dentalCase, folderResult, cancellationToken);
-            if (result.IsSuccess)
+            // accepted cases count toward SuccessCount; refused ones count as errors.
+            MeditAcceptOrderResult result = await apiClient.AcceptOrderWithTokenAsync(
+                new MeditAcceptOrderRequest(summary.ExternalOrderId, context.GroupUuid, 0),
+                context.AuthorizationHeaderValue,
+                context.ClientId,
+                cancellationToken);
+            if (result.Success)
             {
-                CaseActionResultPresenter.ApplyFinalResult(overviewCases, result, dentalCase.Id);
-                LatestAcceptanceResult();
+                AddCaseActivity(dentalCase, [FormatActivityStep(DateTime.Now, T("Commande acceptee", "Order accepted"))], folderResult.CaseFolderPath);
+                MarkCaseProcessed($"{LabPlatform.Medit}|{summary.ExternalOrderId}", dentalCase);
                 created++;
                 await logWriter.InfoAsync(
                     "medit-case-accepted-silent",
                     cancellationToken,
-                    ("caseId", dentalCase.Id),
-                    ("source", result.Source));
+                    ("caseId", dentalCase.LocalCaseCode));
                 continue;
             }
 
-            CaseActionResultPresenter.ApplyFinalResult(overviewCases, result, dentalCase.Id);
+            AddError(dentalCase, new InvalidOperationException(result.Message));
+            signaled++;
             await logWriter.ErrorAsync(
                 "medit-case-accept-failed",
-                result.FailureCode ?? "unknown",
+                string.IsNullOrWhiteSpace(result.Message) ? "unknown" : result.Message,
                 cancellationToken,
-                ("caseId", dentalCase.Id));
+                ("caseId", dentalCase.LocalCaseCode));
         }
 
-        return (created, signaled, deduplicated);
+        return (created, signaled, pendingCases.Count);
     }
 
     private void IteroPlatformCard_Click(object sender, MouseButtonEventArgs e)
