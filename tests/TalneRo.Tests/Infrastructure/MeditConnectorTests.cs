@@ -1,6 +1,10 @@
 using System.Net;
+using TalneRo.Core.Cases;
 using TalneRo.Core.Connectors;
+using TalneRo.Core.Folders;
+using TalneRo.Core.Settings;
 using TalneRo.Infrastructure.Connectors.Medit;
+using TalneRo.Infrastructure.Storage;
 using TalneRo.Stubs;
 
 namespace TalneRo.Tests.Infrastructure;
@@ -53,6 +57,34 @@ public sealed class MeditConnectorTests : IAsyncLifetime
 
         Assert.Equal(["ORD-1", "ORD-2", "ORD-3"], cases.Select(item => item.ExternalOrderId));
         Assert.Equal(("case-2", "Cabinet 2", "PATIENT 2", "PENDING"), (cases[1].ExternalCaseId, cases[1].DentistName, cases[1].PatientName, cases[1].Status));
+    }
+
+    [Fact]
+    public async Task Order_case_is_downloaded_with_enabled_scans_and_pdf_and_written()
+    {
+        _medit.AddCase("case-7", "MARTIN Paul", "Martin Paul", ("upper.stl", [1, 2]), ("lower.ply", [3]), ("order.pdf", [37, 80, 68, 70]), ("notes.txt", [4]));
+        _medit.AddOrder("ORD-7", "case-7", "Cabinet Sud");
+        var connector = new MeditConnector(Connect().Source);
+        var summary = (await connector.ListCasesAsync(new PlatformCaseQuery())).Single();
+        var root = Path.Combine(Path.GetTempPath(), "talnero-medit-" + Guid.NewGuid().ToString("N"));
+
+        try
+        {
+            var dentalCase = await connector.DownloadCaseAsync(new PlatformCaseDownloadRequest(summary, new PlatformDownloadSettings(LabPlatform.Medit, true, false, false, false, false, false)));
+            var folder = await new CaseFolderOrganizer(new FolderNameBuilder()).OrganizeAsync(root, dentalCase);
+
+            Assert.Equal(("ORD-7", "case-7"), (dentalCase.ExternalOrderId, dentalCase.ExternalCaseId));
+            Assert.Equal(["upper.stl", "order.pdf"], dentalCase.Files.Select(file => file.FileName));
+            Assert.Equal([37, 80, 68, 70], File.ReadAllBytes(folder.PdfPath!));
+            Assert.Equal([1, 2], File.ReadAllBytes(Path.Combine(folder.CaseFolderPath, "upper.stl")));
+        }
+        finally
+        {
+            if (Directory.Exists(root))
+            {
+                Directory.Delete(root, recursive: true);
+            }
+        }
     }
 
     [Fact]
