@@ -68,7 +68,7 @@ public partial class MainWindow : Window
             source,
             client,
             context,
-            new PlatformCaseQuery(Statuses: ["PENDING"], Top: 10),
+            new PlatformCaseQuery(States: ["PENDING"], PageSize: 10),
             events,
             cancellationToken);
         return new MeditListCasesTestResult(cases, events);
@@ -94,7 +94,7 @@ public partial class MainWindow : Window
             source,
             client,
             context,
-            new PlatformCaseQuery(Statuses: ["PENDING"], Top: 10),
+            new PlatformCaseQuery(States: ["PENDING"], PageSize: 10),
             events,
             cancellationToken);
         if (cases.Count == 0)
@@ -153,7 +153,7 @@ public partial class MainWindow : Window
             source,
             client,
             context,
-            new PlatformCaseQuery(Statuses: ["PENDING"], Top: 10),
+            new PlatformCaseQuery(States: ["PENDING"], PageSize: 10),
             events,
             cancellationToken);
         if (cases.Count == 0)
@@ -353,7 +353,7 @@ public partial class MainWindow : Window
             source,
             apiClient,
             context,
-            new PlatformCaseQuery(Statuses: ["PENDING"], Top: 10),
+            new PlatformCaseQuery(States: ["PENDING"], PageSize: 10),
             events,
             cancellationToken);
         if (cases.Count == 0)
