@@ -741,7 +741,7 @@ public partial class MainWindow : Window
         }
 
         // Same order as ReadModelingPlatform's indexes.
-        foreach (var modelingPlatform in new[] { "Medit", "3Shape", "Exocad", "Meshmixer" })
+        foreach (var modelingPlatform in new[] { "Aucun", "3Shape", "Exocad", "3Shape + Exocad" })
         {
             ModelingPlatformComboBox.Items.Add(modelingPlatform);
         }
