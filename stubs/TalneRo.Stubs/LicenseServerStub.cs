@@ -78,6 +78,7 @@ public sealed class LicenseServerStub(string apiToken) : StubHost
             "/api/client/connectors/{platformCode}/oauth/exchange",
             "/api/client/connectors/{platformCode}/oauth/refresh",
             "/api/client/connectors/shining3d/cases/{action}",
+            "/api/client/connectors/alliedstar/cases/{action}",
             "/api/client/connectors/alliedstar/authorization-url",
             "/api/client/connectors/{platformCode}/session"
         })

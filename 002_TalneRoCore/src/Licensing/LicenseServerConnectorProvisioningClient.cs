@@ -35,6 +35,21 @@ public sealed class LicenseServerConnectorProvisioningClient
     public Task AcceptShining3DOrderAsync(Uri uri, string accessToken, Shining3DAcceptOrderProxyRequest request, CancellationToken cancellationToken = default) =>
         LicenseServerHttp.SendAsync<object>(HttpMethod.Post, uri, accessToken, request, cancellationToken);
 
+    /// <summary>
+    /// The reply is a JSON array of case summaries.
+    /// </summary>
+    public async Task<IReadOnlyList<PlatformCaseSummary>?> ListAlliedstarCasesAsync(Uri uri, string accessToken, AlliedstarListCasesProxyRequest request, CancellationToken cancellationToken = default) =>
+        await LicenseServerHttp.SendAsync<List<PlatformCaseSummary>>(HttpMethod.Post, uri, accessToken, request, cancellationToken);
+
+    /// <summary>
+    /// The reply is the whole case with its files' content.
+    /// </summary>
+    public Task<DentalCase?> DownloadAlliedstarCaseAsync(Uri uri, string accessToken, AlliedstarDownloadCaseProxyRequest request, CancellationToken cancellationToken = default) =>
+        LicenseServerHttp.SendAsync<DentalCase>(HttpMethod.Post, uri, accessToken, request, cancellationToken);
+
+    public Task AcceptAlliedstarOrderAsync(Uri uri, string accessToken, AlliedstarAcceptOrderProxyRequest request, CancellationToken cancellationToken = default) =>
+        LicenseServerHttp.SendAsync<object>(HttpMethod.Post, uri, accessToken, request, cancellationToken);
+
     public Task<AlliedstarAuthorizationUrlProxyResponse?> CreateAlliedstarAuthorizationUrlAsync(Uri uri, string accessToken, AlliedstarAuthorizationUrlProxyRequest request, CancellationToken cancellationToken = default) =>
         LicenseServerHttp.SendAsync<AlliedstarAuthorizationUrlProxyResponse>(HttpMethod.Post, uri, accessToken, request, cancellationToken);
 
