@@ -11,6 +11,7 @@ using TalneRo.App.Printing;
 using TalneRo.Core.Cases;
 using TalneRo.Core.Connectors;
 using TalneRo.Core.Folders;
+using TalneRo.Core.Jobs;
 using TalneRo.Core.Settings;
 using TalneRo.Infrastructure.Connectors.DsCore;
 using TalneRo.Infrastructure.Connectors.Medit;
@@ -319,11 +320,27 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Processes each requested order in turn. Detail or download errors skip the order without
-    /// counting as a failure. Errors after that point count as failures and make the whole run end
-    /// as Failed.
+    /// The requested orders of the current DS Core pass, as listed at its start.
     /// </summary>
-    private async Task<(int createdCount, int existingCount, int failedCount)> ProcessDsCoreRequestedCasesAsync(
+    private IReadOnlyList<DsCoreOrderSummary> _dsCoreRequestedStatusOrders = [];
+
+    /// <summary>
+    /// The order being processed as the status line shows it, e.g. "DS Core 2/5".
+    /// </summary>
+    private string _caseProgressText = string.Empty;
+
+    /// <summary>
+    /// The step run on each DS Core case once written. The window offers none to set up, so it
+    /// stays null.
+    /// </summary>
+    private readonly Func<DentalCase, CaseFolderResult, CancellationToken, Task<string>>? _automationSettings = null;
+
+    /// <summary>
+    /// Lists the requested orders, then processes each in turn. Detail or download errors skip the
+    /// order without counting as a failure. Errors after that point count as failures and make the
+    /// whole run end as Failed. Returns (created, failed, listed).
+    /// </summary>
+    private async Task<(int SuccessCount, int ErrorCount, int VisibleOrderCount)> ProcessDsCoreRequestedCasesAsync(
         string destinationRoot,
         PlatformDownloadSettings dsCoreDownloadSettings,
         CaseFolderOrganizer folderOrganizer,
@@ -343,6 +360,7 @@ public partial class MainWindow
         var failedCount = 0;
         var completedCount = 0;
         var index = 0;
+        _dsCoreRequestedStatusOrders = (await TestDsCoreOrdersAsync(cancellationToken, GetPlatformServiceStartedAtUtc(LabPlatform.DsCore))).Orders;
 
         foreach (var order in _dsCoreRequestedStatusOrders)
         {
@@ -350,7 +368,7 @@ public partial class MainWindow
             // The inner catch-all also catches cancellation, so this check at the top of each
             // iteration is what stops the loop once cancellation is requested.
             cancellationToken.ThrowIfCancellationRequested();
-            StartCaseProgress(TechnicalPlatformName(LabPlatform.DentalSketcher), index, _dsCoreRequestedStatusOrders.Count, Platform(LabPlatform.DentalSketcher));
+            StartCaseProgress(LabPlatform.DsCore.Code(), index, _dsCoreRequestedStatusOrders.Count, LabPlatform.DsCore.DisplayName());
 
             try
             {
@@ -359,7 +377,7 @@ public partial class MainWindow
                 {
                     // The case is downloaded from the freshly fetched order detail, not from the
                     // listed summary.
-                    var orderDetail = await GetDsCoreOrderWithTokenAsync(await EnsurePlatformAccessTokenAsync(LabPlatform.DentalSketcher, cancellationToken), order.OrderId, cancellationToken);
+                    var orderDetail = await GetDsCoreOrderWithTokenAsync(await GetUsablePlatformAccessTokenAsync(LabPlatform.DsCore, cancellationToken), order.Id, cancellationToken);
                     dentalCase = await DownloadDsCoreCaseWithTokenAsync(orderDetail, dsCoreDownloadSettings, cancellationToken);
                 }
                 catch (DsCoreApiException exception) when (exception.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
@@ -387,7 +405,7 @@ public partial class MainWindow
                 {
                     try
                     {
-                        printResult = await pdfPrinter.PrintIfConfiguredAsync(ToWindowsPrinterSettings(_printerSettings), folderResult.PdfPath, cancellationToken);
+                        printResult = await pdfPrinter.PrintIfConfiguredAsync(GetCaseSheetPrintCopies(dentalCase), folderResult.PdfPath, cancellationToken);
                     }
                     catch (Exception printException)
                     {
@@ -413,17 +431,17 @@ public partial class MainWindow
 
                 var automationResult = await RunAutomationIfConfiguredAsync(_automationSettings, dentalCase, folderResult, logWriter, cancellationToken);
                 completedCount++;
-                // Created false means the folder was already there, so the order is recorded as
-                // EXISTING rather than PROCESSED.
+                // Created false means the folder was already there, so, like a case already
+                // downloaded, the order is marked processed without its case.
                 if (folderResult.Created)
                 {
                     createdCount++;
-                    RecordDsCoreSyncState(dentalCase, "PROCESSED");
+                    MarkCaseProcessed($"{LabPlatform.DsCore}|{order.Id}", dentalCase);
                 }
                 else
                 {
                     existingCount++;
-                    RecordDsCoreSyncState(dentalCase, "EXISTING");
+                    MarkCaseProcessed($"{LabPlatform.DsCore}|{order.Id}");
                 }
 
                 // Three outcomes: printed, no print result at all, or a result that did not print,
@@ -452,7 +470,7 @@ public partial class MainWindow
                 if (failedCount == 1)
                 {
                     await logWriter.ErrorAsync(CreateAutomationFailureSnapshot(
-                        TechnicalPlatformName(LabPlatform.DentalSketcher),
+                        LabPlatform.DsCore.Code(),
                         null,
                         null,
                         null,
@@ -466,7 +484,7 @@ public partial class MainWindow
                 failedCount++;
                 await logWriter.ErrorAsync($"dscore-process orderId={order.OrderId} failed reason={exception.Message}", cancellationToken);
                 await logWriter.ErrorAsync(CreateAutomationFailureSnapshot(
-                    TechnicalPlatformName(LabPlatform.DentalSketcher),
+                    LabPlatform.DsCore.Code(),
                     null,
                     null,
                     null,
@@ -477,15 +495,101 @@ public partial class MainWindow
 
         // Processed counts created plus existing orders, and skipped ones are left out. For
         // example, 5 requested, 3 created, 1 existing and 1 skipped report 4 processed with status
-        // Completed.
+        // Succeeded.
         var treatedCount = createdCount + existingCount;
         CompleteOperation(T(
             $"DS Core traitées : {treatedCount}, créées : {createdCount}, existantes : {existingCount}, PDF imprimés : {printedCount}, impression impossible : {printFailedCount}, demandées : {_dsCoreRequestedStatusOrders.Count}, terminées : {completedCount}, échecs : {failedCount}, détail ignoré : {detailLookupFailedCount}, rafraîchissement jeton ignoré : {tokenRefreshFailedCount}{FormatTokenRefreshFailure(lastTokenRefreshFailure)}",
             $"DS Core processed: {treatedCount}, created: {createdCount}, existing: {existingCount}, PDF printed: {printedCount}, printing failed: {printFailedCount}, requested: {_dsCoreRequestedStatusOrders.Count}, completed: {completedCount}, errors: {failedCount}, detail skipped: {detailLookupFailedCount}, token refresh skipped: {tokenRefreshFailedCount}{FormatTokenRefreshFailure(lastTokenRefreshFailure)}"),
-            failedCount == 0 ? TransferStatus.Completed : TransferStatus.Failed);
+            failedCount == 0 ? JobStatus.Succeeded : JobStatus.Failed);
 
-        return (createdCount, existingCount, failedCount);
+        return (createdCount, failedCount, _dsCoreRequestedStatusOrders.Count);
     }
+
+    /// <summary>
+    /// Puts the order being processed on the status line, e.g. "DS Core 2/5". The technical name
+    /// is not shown.
+    /// </summary>
+    private void StartCaseProgress(string technicalPlatformName, int index, int total, string platformName)
+    {
+        _caseProgressText = $"{platformName} {index}/{total}";
+        SetStatus(T("Surveillance active", "Monitoring active"), _caseProgressText);
+    }
+
+    /// <summary>
+    /// Adds a step of the current order to its status line, e.g. "DS Core 2/5 - commande DS Core
+    /// acceptée". The percentage is not shown.
+    /// </summary>
+    private Task SetCaseProgressWarningAsync(string message, int percent)
+    {
+        SetStatus(T("Surveillance active", "Monitoring active"), $"{_caseProgressText} - {message}");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Ends the current order on a failure: the reason goes to the Errors tab and, in red, to the
+    /// status line.
+    /// </summary>
+    private Task CompleteCaseProgressAsync(string reason)
+    {
+        AddErrorMessage($"{DateTime.Now:HH:mm} - {_caseProgressText} - {reason}");
+        SetAttentionStatus(T("Surveillance active - vérification requise", "Monitoring active - review required"), $"{_caseProgressText} - {reason}");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Shows a run's summary on the status line, in red when the run failed.
+    /// </summary>
+    private void CompleteOperation(string summary, JobStatus status)
+    {
+        if (status == JobStatus.Failed)
+        {
+            SetAttentionStatus(T("Surveillance active - vérification requise", "Monitoring active - review required"), summary);
+            return;
+        }
+
+        SetStatus(T("Surveillance active", "Monitoring active"), summary);
+    }
+
+    /// <summary>
+    /// Empty without a failure, otherwise " (failure)" to close the run's summary.
+    /// </summary>
+    private static string FormatTokenRefreshFailure(string? failure) =>
+        string.IsNullOrWhiteSpace(failure) ? string.Empty : $" ({failure})";
+
+    /// <summary>
+    /// Keeps a status on one line and cuts it to 80 characters plus "...".
+    /// </summary>
+    private static string TruncateStatus(string status)
+    {
+        var singleLine = ToSingleLineLogValue(status);
+        return singleLine.Length <= 80 ? singleLine : singleLine[..80] + "...";
+    }
+
+    /// <summary>
+    /// Runs the configured step on a written case and returns its report. None can be set up in
+    /// the window, so nothing runs and the report says so.
+    /// </summary>
+    private Task<string> RunAutomationIfConfiguredAsync(
+        Func<DentalCase, CaseFolderResult, CancellationToken, Task<string>>? automation,
+        DentalCase dentalCase,
+        CaseFolderResult folderResult,
+        TechnicalLogWriter logWriter,
+        CancellationToken cancellationToken) =>
+        automation is null
+            ? Task.FromResult(T("aucune automatisation", "no automation"))
+            : automation(dentalCase, folderResult, cancellationToken);
+
+    /// <summary>
+    /// One log line for a failed step: the platform, the case's tracking code, order id and folder
+    /// ("-" when unknown), then the details.
+    /// </summary>
+    private static string CreateAutomationFailureSnapshot(
+        string platformName,
+        string? trackingCode,
+        string? orderId,
+        string? caseFolderPath,
+        string details) =>
+        $"automation-failure platform={platformName} trackingCode={ToSingleLineLogValue(trackingCode ?? string.Empty)} orderId={ToSingleLineLogValue(orderId ?? string.Empty)} folder={ToSingleLineLogValue(caseFolderPath ?? string.Empty)} {details}";
 
     /// <summary>
     /// A configured card that does not need reconnecting ignores the click. Otherwise the

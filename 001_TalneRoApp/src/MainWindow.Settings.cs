@@ -164,7 +164,7 @@ public partial class MainWindow
                 false,
                 false),
             new PlatformDownloadSettings(
-                LabPlatform.Itero,
+                LabPlatform.Alliedstar,
                 IteroStlCheckBox.IsChecked == true,
                 IteroPlyCheckBox.IsChecked == true,
                 false,

@@ -19,6 +19,20 @@ public sealed class WindowsPdfPrinter
         await PrintWithDiagnosticsAsync(pdfPath, copies, cancellationToken);
     }
 
+    /// <summary>
+    /// Prints only when Windows has a default printer; without one nothing is printed and the
+    /// result says so. Print failures throw as in PrintAsync.
+    /// </summary>
+    public async Task<PrintPdfResult> PrintIfConfiguredAsync(int copies, string? pdfPath, CancellationToken cancellationToken = default)
+    {
+        var defaultPrinter = new System.Drawing.Printing.PrinterSettings();
+        if (!defaultPrinter.IsValid || string.IsNullOrWhiteSpace(defaultPrinter.PrinterName))
+            return new PrintPdfResult(false);
+
+        await PrintAsync(pdfPath ?? string.Empty, copies, cancellationToken);
+        return new PrintPdfResult(true);
+    }
+
     public async Task<string> PrintWithDiagnosticsAsync(string pdfPath, int copies, CancellationToken cancellationToken = default)
     {
         try
