@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Runtime.InteropServices;
@@ -6,9 +7,11 @@ using System.Threading.Tasks;
 using System.Windows;
 using TalneRo.Core.Cases;
 using TalneRo.Core.Connectors;
+using TalneRo.Core.Connectors.Provisioning;
 using TalneRo.Core.Licensing;
 using TalneRo.Core.Rules;
 using TalneRo.Core.Settings;
+using TalneRo.Infrastructure.Connectors.Dexis;
 using TalneRo.Infrastructure.Connectors.Shining3D;
 using TalneRo.Infrastructure.Connectors.Trios;
 using TalneRo.Infrastructure.Logging;
@@ -25,7 +28,7 @@ public partial class MainWindow
     /// the same as an empty list. The poll-state fields set here decide the next call's interval
     /// and lookback.
     /// </summary>
-    private async Task<(int SuccessCount, int ErrorCount, int ListedCount)> ProcessShiningPendingCasesAsync(
+    private async Task<(int SuccessCount, int ErrorCount, int VisibleOrderCount)> ProcessShiningPendingCasesAsync(
         string destinationRoot,
         PlatformDownloadSettings shiningDownloadSettings,
         CaseFolderOrganizer folderOrganizer,
@@ -359,6 +362,471 @@ public partial class MainWindow
         {
             httpClient?.Dispose();
         }
+    }
+
+    /// <summary>
+    /// Polls Dexis once and returns (downloaded, failed, listed). Every listed case not yet
+    /// processed is pending; Dexis shows no status to accept one with, so none is accepted. Every
+    /// skip returns (0,0,0).
+    /// </summary>
+    private async Task<(int SuccessCount, int ErrorCount, int VisibleOrderCount)> ProcessDexisPendingCasesAsync(
+        string destinationRoot,
+        PlatformDownloadSettings dexisDownloadSettings,
+        CaseFolderOrganizer folderOrganizer,
+        WindowsPdfPrinter pdfPrinter,
+        TechnicalLogWriter logWriter,
+        CancellationToken cancellationToken)
+    {
+        if (!_caseSheetPrintRules.IsDownloadAllowed(DateTimeOffset.Now))
+        {
+            await logWriter.InfoAsync("dexis-download-deferred-not-before", cancellationToken);
+            return (0, 0, 0);
+        }
+
+        var utcNow = DateTimeOffset.UtcNow;
+        if (_lastDexisPollUtc is { } lastPoll && utcNow - lastPoll < DexisPollingInterval)
+        {
+            await logWriter.InfoAsync($"dexis-poll-skipped waitUntilUtc={lastPoll.Add(DexisPollingInterval):O}", cancellationToken);
+            return (0, 0, 0);
+        }
+
+        _lastDexisPollUtc = utcNow;
+
+        using var httpClient = new HttpClient();
+        var client = new DexisApiClient(httpClient, CreateDexisApiOptions());
+        DexisAuthorizationContext authorization;
+        IReadOnlyList<PlatformCaseSummary> cases;
+        try
+        {
+            authorization = await BuildDexisAuthorizationContextAsync(cancellationToken);
+            var listed = await client.ListDentalCasesAsync(
+                authorization,
+                new DexisListCasesRequest(100, Expand: "dentist,laboratory,submission,patientInfo"),
+                cancellationToken);
+            cases = listed.Cases.Select(ToPlatformCaseSummary).ToList();
+        }
+        catch (InvalidOperationException exception) when (IsMissingDexisAuthorization(exception))
+        {
+            await logWriter.InfoAsync("dexis-auth-required-skip", cancellationToken);
+            return (0, 0, 0);
+        }
+        catch (DexisApiException exception) when (IsAuthorizationError(exception))
+        {
+            HandleExpiredDexisSession();
+            AddErrorMessage($"{DateTime.Now:HH:mm} - Dexis - {BuildDexisExpiredSessionMessage()}");
+            await logWriter.ErrorAsync("dexis-list-pending", exception, cancellationToken);
+            return (0, 1, 0);
+        }
+        catch (Exception exception) when (IsDexisTransientServiceError(exception))
+        {
+            // The service is only momentarily unreachable: the next pass retries by itself.
+            await logWriter.WarningAsync("dexis-transient-service-error reason=" + ToSingleLineLogValue(exception.Message), cancellationToken);
+            return (0, 0, 0);
+        }
+        catch (Exception exception)
+        {
+            AddErrorMessage($"{DateTime.Now:HH:mm} - Dexis - {exception.Message}");
+            await logWriter.ErrorAsync("dexis-list-pending", exception, cancellationToken);
+            return (0, 1, 0);
+        }
+
+        await logWriter.InfoAsync(
+            $"dexis-list-pending count={cases.Count} ids={string.Join(",", cases.Select(order => order.ExternalOrderId))}",
+            cancellationToken);
+
+        var successCount = 0;
+        var errorCount = 0;
+        foreach (var dexisCase in cases)
+        {
+            var caseKey = $"{LabPlatform.Dexis}|{dexisCase.ExternalOrderId}";
+            if (!IsCaseWithinPlatformServicePeriod(LabPlatform.Dexis, dexisCase.ReceivedOn))
+            {
+                await logWriter.InfoAsync(
+                    $"dexis-service-start-skip orderId={dexisCase.ExternalOrderId} receivedOn={dexisCase.ReceivedOn:O}",
+                    cancellationToken);
+                continue;
+            }
+
+            if (_processedCaseKeys.Contains(caseKey))
+            {
+                continue;
+            }
+
+            if (IsCaseAlreadyDownloaded(destinationRoot, LabPlatform.Dexis, dexisCase.ExternalOrderId))
+            {
+                await logWriter.InfoAsync(
+                    $"dexis-already-downloaded-skip orderId={dexisCase.ExternalOrderId}",
+                    cancellationToken);
+                MarkCaseProcessed(caseKey);
+                continue;
+            }
+
+            try
+            {
+                var activitySteps = new List<string>
+                {
+                    FormatActivityStep(DateTime.Now, T(
+                        $"Commande {FormatTrackingCode(dexisCase.TrackingCode)} detectee",
+                        $"Order {FormatTrackingCode(dexisCase.TrackingCode)} detected"))
+                };
+                var downloadedCase = await DownloadDexisCaseAsync(
+                    client,
+                    authorization,
+                    dexisCase,
+                    dexisDownloadSettings,
+                    cancellationToken);
+                downloadedCase = ApplyModelingPlatformSelection(downloadedCase);
+
+                var folderResult = await folderOrganizer.OrganizeAsync(
+                    destinationRoot,
+                    downloadedCase,
+                    cancellationToken);
+                await logWriter.CaseDownloadedAsync(
+                    downloadedCase,
+                    folderResult.CaseFolderPath,
+                    cancellationToken);
+
+                var filesStepText = T("Fichiers telecharges", "Files downloaded");
+                // Dexis downloads carry no case sheet, so a sheet is printed only when the case
+                // folder got one.
+                if (ShouldPrintCaseSheetForPlatform(LabPlatform.Dexis) && !string.IsNullOrWhiteSpace(folderResult.PdfPath))
+                {
+                    var printCopies = GetCaseSheetPrintCopies(downloadedCase);
+                    var printMode = await pdfPrinter.PrintWithDiagnosticsAsync(
+                        folderResult.PdfPath,
+                        printCopies,
+                        cancellationToken);
+                    filesStepText += T($" - Fiche imprimee x{printCopies}", $" - Case sheet printed x{printCopies}");
+                    await logWriter.InfoAsync(
+                        $"dexis-print trackingCode={downloadedCase.TrackingCode} copies={printCopies} mode={printMode} pdfPath={folderResult.PdfPath}",
+                        cancellationToken);
+                }
+
+                activitySteps.Add(FormatActivityStep(DateTime.Now, filesStepText));
+                successCount++;
+                AddCaseActivity(downloadedCase, activitySteps, folderResult.CaseFolderPath);
+                MarkCaseProcessed(caseKey, downloadedCase);
+            }
+            catch (Exception exception)
+            {
+                errorCount++;
+                var failedCase = CreateFallbackDexisCase(dexisCase);
+                if (await HandleCaseSheetPrintFailureAsync(
+                        caseKey,
+                        failedCase,
+                        exception,
+                        logWriter,
+                        cancellationToken))
+                {
+                    continue;
+                }
+
+                AddError(failedCase, exception);
+                await logWriter.ErrorAsync(
+                    $"dexis-processing orderId={dexisCase.ExternalOrderId}",
+                    exception,
+                    cancellationToken);
+            }
+        }
+
+        return (successCount, errorCount, cases.Count);
+    }
+
+    /// <summary>
+    /// The order id is the case's casePk, which its downloads need. Names the case lacks read
+    /// "Dentiste Dexis" and "Patient Dexis"; the received date is the submission's, else the
+    /// case's creation.
+    /// </summary>
+    private static PlatformCaseSummary ToPlatformCaseSummary(DexisCaseSummary dexisCase)
+    {
+        var dentistName = $"{dexisCase.Dentist?.FirstName} {dexisCase.Dentist?.LastName}".Trim();
+        var patientName = $"{dexisCase.PatientInfo?.FirstName} {dexisCase.PatientInfo?.LastName}".Trim();
+        return new PlatformCaseSummary(
+            LabPlatform.Dexis,
+            dexisCase.CasePk.ToString(CultureInfo.InvariantCulture),
+            dexisCase.CaseUid,
+            dexisCase.CaseId,
+            dentistName.Length > 0 ? dentistName : "Dentiste Dexis",
+            patientName.Length > 0 ? patientName : "Patient Dexis",
+            DateOnly.FromDateTime((dexisCase.Submission?.CreatedAt ?? dexisCase.CreatedAt ?? DateTimeOffset.Now).LocalDateTime),
+            dexisCase.Status ?? string.Empty,
+            dexisCase.StatusDate,
+            dexisCase.RawJson);
+    }
+
+    /// <summary>
+    /// The case built from its summary, with one file per enabled format (an Exocad project as
+    /// Exocad, any other as Scan).
+    /// </summary>
+    private static async Task<DentalCase> DownloadDexisCaseAsync(
+        DexisApiClient client,
+        DexisAuthorizationContext authorization,
+        PlatformCaseSummary dexisCase,
+        PlatformDownloadSettings dexisDownloadSettings,
+        CancellationToken cancellationToken)
+    {
+        var casePk = int.Parse(dexisCase.ExternalOrderId!, CultureInfo.InvariantCulture);
+        var files = new List<CaseFile>();
+        foreach (var format in dexisDownloadSettings.EnabledFormats())
+        {
+            var download = await client.DownloadDentalCaseAsync(authorization, casePk, format, dexisCase.TrackingCode!, cancellationToken);
+            files.Add(new CaseFile(download.FileName, format == DownloadFormat.Exocad ? CaseFileKind.Exocad : CaseFileKind.Scan, download.Content));
+        }
+
+        return CreateFallbackDexisCase(dexisCase) with { Files = files };
+    }
+
+    /// <summary>
+    /// Polls Alliedstar once through the licence server and returns (downloaded, failed, listed).
+    /// Every skip returns (0,0,0). A listing the service is too slow for counts one error and
+    /// starts a backoff during which Alliedstar is not asked.
+    /// </summary>
+    private async Task<(int SuccessCount, int ErrorCount, int VisibleOrderCount)> ProcessAlliedstarPendingCasesAsync(
+        string destinationRoot,
+        PlatformDownloadSettings alliedstarDownloadSettings,
+        CaseFolderOrganizer folderOrganizer,
+        WindowsPdfPrinter pdfPrinter,
+        TechnicalLogWriter logWriter,
+        CancellationToken cancellationToken)
+    {
+        if (!_caseSheetPrintRules.IsDownloadAllowed(DateTimeOffset.Now))
+        {
+            await logWriter.InfoAsync("alliedstar-download-deferred-not-before", cancellationToken);
+            return (0, 0, 0);
+        }
+
+        var utcNow = DateTimeOffset.UtcNow;
+        if (ShouldSkipAlliedstarForTransientBackoff(utcNow))
+        {
+            await logWriter.InfoAsync("alliedstar-transient-backoff-skip", cancellationToken);
+            return (0, 0, 0);
+        }
+
+        if (_lastAlliedstarPollUtc is { } lastPoll && utcNow - lastPoll < AlliedstarPollingInterval)
+        {
+            await logWriter.InfoAsync($"alliedstar-poll-skipped waitUntilUtc={lastPoll.Add(AlliedstarPollingInterval):O}", cancellationToken);
+            return (0, 0, 0);
+        }
+
+        _lastAlliedstarPollUtc = utcNow;
+
+        // The Alliedstar session lives on the licence server, so without a connection, the server
+        // or a licence there is nothing to ask.
+        if (!IsPlatformConfigured(LabPlatform.Alliedstar) ||
+            !TryBuildLicenseServerBaseUri(out var serverBaseUri) ||
+            _licenseStatus.Payload is null)
+        {
+            await logWriter.InfoAsync("alliedstar-server-proxy-unavailable-skip", cancellationToken);
+            return (0, 0, 0);
+        }
+
+        IReadOnlyList<PlatformCaseSummary> cases;
+        try
+        {
+            cases = await _connectorProvisioningClient.ListAlliedstarCasesAsync(
+                new Uri(serverBaseUri, "/api/client/connectors/alliedstar/cases/list"),
+                await GetConnectorServerAccessTokenAsync(),
+                new AlliedstarListCasesProxyRequest
+                {
+                    LicenseId = _licenseStatus.Payload.LicenseId,
+                    MachineFingerprint = GetMachineFingerprint(),
+                    ApplicationCode = LicenseApplicationCode,
+                    UpdatedAfter = ShouldSilentlyAcceptCasesBeforeServiceStart() ? null : GetPlatformServiceStartedAtUtc(LabPlatform.Alliedstar),
+                    PageSize = 100
+                },
+                cancellationToken) ?? [];
+        }
+        catch (Exception exception) when (IsAlliedstarTransientServiceError(exception))
+        {
+            AddAlliedstarTransientServiceErrorIfNeeded();
+            await logWriter.WarningAsync("alliedstar-transient-service-error reason=" + ToSingleLineLogValue(exception.Message), cancellationToken);
+            return (0, 1, 0);
+        }
+        catch (Exception exception)
+        {
+            AddErrorMessage($"{DateTime.Now:HH:mm} - Alliedstar - {exception.Message}");
+            await logWriter.ErrorAsync("alliedstar-list-pending", exception, cancellationToken);
+            return (0, 1, 0);
+        }
+
+        await MarkAlliedstarTransientServiceRecoveredAsync(logWriter, cancellationToken);
+        await logWriter.InfoAsync(
+            $"alliedstar-list-pending count={cases.Count} ids={string.Join(",", cases.Select(order => order.ExternalOrderId))}",
+            cancellationToken);
+
+        var successCount = 0;
+        var errorCount = 0;
+        foreach (var alliedstarCase in cases)
+        {
+            var caseKey = $"{LabPlatform.Alliedstar}|{alliedstarCase.ExternalOrderId}";
+            // Orders received outside the service period are either skipped, or, when silent
+            // acceptance is on, only accepted.
+            if (!IsCaseWithinPlatformServicePeriod(LabPlatform.Alliedstar, alliedstarCase.ReceivedOn))
+            {
+                if (!ShouldSilentlyAcceptCasesBeforeServiceStart())
+                {
+                    await logWriter.InfoAsync(
+                        $"alliedstar-service-start-skip orderId={alliedstarCase.ExternalOrderId} receivedOn={alliedstarCase.ReceivedOn:O}",
+                        cancellationToken);
+                    continue;
+                }
+
+                try
+                {
+                    await AcceptAlliedstarOrderAsync(serverBaseUri, alliedstarCase, cancellationToken);
+                    MarkCaseProcessed(caseKey);
+                    await logWriter.InfoAsync(
+                        $"alliedstar-service-start-accepted-silently orderId={alliedstarCase.ExternalOrderId} receivedOn={alliedstarCase.ReceivedOn:O}",
+                        cancellationToken);
+                }
+                catch (Exception exception)
+                {
+                    errorCount++;
+                    await logWriter.ErrorAsync(
+                        $"alliedstar-service-start-accept orderId={alliedstarCase.ExternalOrderId}",
+                        exception,
+                        cancellationToken);
+                }
+
+                continue;
+            }
+
+            if (_processedCaseKeys.Contains(caseKey))
+            {
+                continue;
+            }
+
+            if (IsCaseAlreadyDownloaded(destinationRoot, LabPlatform.Alliedstar, alliedstarCase.ExternalOrderId))
+            {
+                await logWriter.InfoAsync(
+                    $"alliedstar-already-downloaded-skip orderId={alliedstarCase.ExternalOrderId}",
+                    cancellationToken);
+                MarkCaseProcessed(caseKey);
+                continue;
+            }
+
+            try
+            {
+                var activitySteps = new List<string>
+                {
+                    FormatActivityStep(DateTime.Now, T(
+                        $"Commande {FormatTrackingCode(alliedstarCase.TrackingCode)} detectee",
+                        $"Order {FormatTrackingCode(alliedstarCase.TrackingCode)} detected"))
+                };
+                var downloadedCase = await _connectorProvisioningClient.DownloadAlliedstarCaseAsync(
+                    new Uri(serverBaseUri, "/api/client/connectors/alliedstar/cases/download"),
+                    await GetConnectorServerAccessTokenAsync(),
+                    new AlliedstarDownloadCaseProxyRequest
+                    {
+                        LicenseId = _licenseStatus.Payload.LicenseId,
+                        MachineFingerprint = GetMachineFingerprint(),
+                        ApplicationCode = LicenseApplicationCode,
+                        Case = alliedstarCase,
+                        DownloadSettings = new PlatformDownloadSettingsDto
+                        {
+                            DownloadStl = alliedstarDownloadSettings.DownloadStl,
+                            DownloadPly = alliedstarDownloadSettings.DownloadPly,
+                            DownloadExocad = alliedstarDownloadSettings.DownloadExocad,
+                            DownloadThreeShapePly = alliedstarDownloadSettings.DownloadThreeShapePly,
+                            DownloadObj = alliedstarDownloadSettings.DownloadObj,
+                            DownloadXOrder = alliedstarDownloadSettings.DownloadXOrder
+                        }
+                    },
+                    cancellationToken) ?? throw new InvalidOperationException("Réponse Alliedstar serveur invalide.");
+                downloadedCase = ApplyModelingPlatformSelection(downloadedCase);
+
+                var folderResult = await folderOrganizer.OrganizeAsync(
+                    destinationRoot,
+                    downloadedCase,
+                    cancellationToken);
+                await logWriter.CaseDownloadedAsync(
+                    downloadedCase,
+                    folderResult.CaseFolderPath,
+                    cancellationToken);
+
+                var filesStepText = T("Fichiers telecharges", "Files downloaded");
+                if (ShouldPrintCaseSheetForPlatform(LabPlatform.Alliedstar))
+                {
+                    // With printing on, a missing PDF throws here. That skips the accept step
+                    // and MarkCaseProcessed for this case.
+                    if (string.IsNullOrWhiteSpace(folderResult.PdfPath) || !File.Exists(folderResult.PdfPath))
+                    {
+                        throw new InvalidOperationException(T(
+                            "Fiche PDF Alliedstar introuvable apres telechargement.",
+                            "Alliedstar PDF case sheet not found after download."));
+                    }
+
+                    var printCopies = GetCaseSheetPrintCopies(downloadedCase);
+                    var printMode = await pdfPrinter.PrintWithDiagnosticsAsync(
+                        folderResult.PdfPath,
+                        printCopies,
+                        cancellationToken);
+                    filesStepText += T($" - Fiche imprimee x{printCopies}", $" - Case sheet printed x{printCopies}");
+                    await logWriter.InfoAsync(
+                        $"alliedstar-print trackingCode={downloadedCase.TrackingCode} copies={printCopies} mode={printMode} pdfPath={folderResult.PdfPath}",
+                        cancellationToken);
+                }
+
+                activitySteps.Add(FormatActivityStep(DateTime.Now, filesStepText));
+
+                if (ShouldAutoAcceptPlatform(LabPlatform.Alliedstar))
+                {
+                    await AcceptAlliedstarOrderAsync(serverBaseUri, alliedstarCase, cancellationToken);
+                    await logWriter.InfoAsync(
+                        $"alliedstar-accepted trackingCode={downloadedCase.TrackingCode} orderId={downloadedCase.ExternalOrderId ?? alliedstarCase.ExternalOrderId}",
+                        cancellationToken);
+                    activitySteps.Add(FormatActivityStep(DateTime.Now, T("Commande acceptee", "Order accepted")));
+                }
+                else
+                {
+                    await logWriter.InfoAsync(
+                        $"alliedstar-auto-accept-disabled trackingCode={downloadedCase.TrackingCode}",
+                        cancellationToken);
+                    activitySteps.Add(FormatActivityStep(DateTime.Now, T("Commande non acceptee automatiquement", "Order not automatically accepted")));
+                }
+
+                successCount++;
+                AddCaseActivity(downloadedCase, activitySteps, folderResult.CaseFolderPath);
+                MarkCaseProcessed(caseKey, downloadedCase);
+            }
+            catch (Exception exception)
+            {
+                errorCount++;
+                var failedCase = CreateFallbackAlliedstarCase(alliedstarCase);
+                if (await HandleCaseSheetPrintFailureAsync(
+                        caseKey,
+                        failedCase,
+                        exception,
+                        logWriter,
+                        cancellationToken))
+                {
+                    continue;
+                }
+
+                AddError(failedCase, exception);
+                await logWriter.ErrorAsync(
+                    $"alliedstar-processing orderId={alliedstarCase.ExternalOrderId}",
+                    exception,
+                    cancellationToken);
+            }
+        }
+
+        return (successCount, errorCount, cases.Count);
+    }
+
+    private async Task AcceptAlliedstarOrderAsync(Uri serverBaseUri, PlatformCaseSummary order, CancellationToken cancellationToken)
+    {
+        await _connectorProvisioningClient.AcceptAlliedstarOrderAsync(
+            new Uri(serverBaseUri, "/api/client/connectors/alliedstar/cases/accept"),
+            await GetConnectorServerAccessTokenAsync(),
+            new AlliedstarAcceptOrderProxyRequest
+            {
+                LicenseId = _licenseStatus.Payload!.LicenseId,
+                MachineFingerprint = GetMachineFingerprint(),
+                ApplicationCode = LicenseApplicationCode,
+                Order = order
+            },
+            cancellationToken);
     }
 
 
