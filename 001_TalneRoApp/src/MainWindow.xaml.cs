@@ -255,8 +255,8 @@ namespace TalneRo.App
         private static readonly TimeSpan Shining3DMqttForcedPollWindow = TimeSpan.FromMinutes(2);
         private static readonly TimeSpan Shining3DMqttTriggerDebounce = TimeSpan.FromSeconds(10);
         private static readonly TimeSpan Shining3DReconnectNotificationCooldown = TimeSpan.FromMinutes(15);
-        private static readonly TimeSpan DexisPollingInterval;
-        private static readonly TimeSpan AlliedstarPollingInterval;
+        private static readonly TimeSpan DexisPollingInterval = TimeSpan.FromMinutes(5);
+        private static readonly TimeSpan AlliedstarPollingInterval = TimeSpan.FromMinutes(5);
         private static readonly TimeSpan[] Shining3DDownloadRetryDelays = [TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(15), TimeSpan.FromSeconds(30)];
         private const int MeditTransientServiceBackoffFailureThreshold = 3;
         private static readonly TimeSpan AlliedstarTransientServiceNotificationCooldown = TimeSpan.FromMinutes(15);

@@ -22,11 +22,11 @@ public sealed class DevSpaceClient
                 ? new DevSpaceLoginResult(false, null, null, "Réponse de connexion invalide.")
                 : session with { Succeeded = true };
         }
-        catch (LicenseServerApiException ex) when (ex.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
+        catch (HttpRequestException ex) when (ex.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
         {
             return new DevSpaceLoginResult(false, null, null, "Mot de passe refusé.");
         }
-        catch (Exception ex) when (ex is HttpRequestException or LicenseServerApiException or System.Text.Json.JsonException)
+        catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException)
         {
             return new DevSpaceLoginResult(false, null, null, "Connexion impossible : " + ex.Message);
         }
@@ -80,7 +80,7 @@ public sealed class DevSpaceClient
         {
             return await LicenseServerHttp.SendAsync<T>(HttpMethod.Get, uri, sessionToken, null, cancellationToken);
         }
-        catch (Exception ex) when (ex is HttpRequestException or LicenseServerApiException or System.Text.Json.JsonException)
+        catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException)
         {
             return null;
         }

@@ -30,7 +30,7 @@ public sealed class HwidActivationClient
                 new { LicenseId = licenseId, Hwid = hwid, ProductCode = productCode, MachineName = machineName },
                 cancellationToken);
         }
-        catch (Exception ex) when (ex is HttpRequestException or LicenseServerApiException or JsonException
+        catch (Exception ex) when (ex is HttpRequestException or JsonException
             || (ex is TaskCanceledException && !cancellationToken.IsCancellationRequested))
         {
             return null;

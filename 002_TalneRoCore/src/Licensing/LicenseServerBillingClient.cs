@@ -2,7 +2,7 @@ namespace TalneRo.Core.Licensing;
 
 /// <summary>
 /// The subscription side of the licence server: usage, activated devices, plan change and the
-/// payment pages. Non-success statuses raise LicenseServerApiException unless stated otherwise.
+/// payment pages. Non-success statuses raise HttpRequestException unless stated otherwise.
 /// </summary>
 public sealed class LicenseServerBillingClient
 {

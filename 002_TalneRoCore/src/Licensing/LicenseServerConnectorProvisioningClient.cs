@@ -7,7 +7,7 @@ namespace TalneRo.Core.Licensing;
 /// <summary>
 /// The connector routes of the licence server: bootstrap, OAuth through the server, and the
 /// Shining 3D and Alliedstar operations it runs on the App's behalf. Each call posts its request as
-/// JSON with "Authorization: Bearer token"; a non-success status raises LicenseServerApiException.
+/// JSON with "Authorization: Bearer token"; a non-success status raises HttpRequestException.
 /// </summary>
 public sealed class LicenseServerConnectorProvisioningClient
 {

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -40,8 +39,8 @@ internal static class LicenseServerHttp
     }
 
     /// <summary>
-    /// Reads the whole body; a non-success status raises LicenseServerApiException carrying it. An
-    /// empty body gives default.
+    /// Reads the whole body; a non-success status raises HttpRequestException carrying the status
+    /// code, with the code and reason in its message. An empty body gives default.
     /// </summary>
     internal static async Task<T?> SendAsync<T>(
         HttpMethod method,
@@ -54,33 +53,12 @@ internal static class LicenseServerHttp
         var text = await response.Content.ReadAsStringAsync(cancellationToken);
         if (!response.IsSuccessStatusCode)
         {
-            throw new LicenseServerApiException(uri, response.StatusCode, response.ReasonPhrase ?? string.Empty, text);
+            throw new HttpRequestException(
+                $"Le serveur de licence a répondu {(int)response.StatusCode} {response.ReasonPhrase}.",
+                null,
+                response.StatusCode);
         }
 
         return string.IsNullOrWhiteSpace(text) ? default : JsonSerializer.Deserialize<T>(text, JsonOptions);
     }
-}
-
-public sealed class LicenseServerApiException : Exception
-{
-    public LicenseServerApiException(
-        Uri endpoint,
-        HttpStatusCode statusCode,
-        string reasonPhrase,
-        string responseBody)
-        : base($"Le serveur de licence a répondu {(int)statusCode} {reasonPhrase}.")
-    {
-        Endpoint = endpoint;
-        StatusCode = statusCode;
-        ReasonPhrase = reasonPhrase;
-        ResponseBody = responseBody;
-    }
-
-    public Uri Endpoint { get; }
-
-    public HttpStatusCode StatusCode { get; }
-
-    public string ReasonPhrase { get; }
-
-    public string ResponseBody { get; }
 }
