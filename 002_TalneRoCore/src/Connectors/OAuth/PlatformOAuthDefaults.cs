@@ -28,14 +28,15 @@ public static class PlatformOAuthDefaults
             Shining3DOAuthDefaults.DefaultRedirectUri,
             string.Empty,
             TokenRequestFormat: OAuthTokenRequestFormat.Json),
-        // Both default to a locally entered client secret (the LOCAL_SECRET auth mode).
+        // Both default to a locally entered client secret (the LOCAL_SECRET auth mode). Medit asks
+        // for the scopes the window checks for after the exchange.
         LabPlatform.Medit => new(
             LabPlatform.Medit,
             string.Empty,
             string.Empty,
             null,
             "http://localhost:39117/medit/oauth/callback",
-            string.Empty,
+            "USER ORDER CASE FILE",
             OAuthClientAuthenticationMethod.ClientSecretPost),
         LabPlatform.Dexis => new(
             LabPlatform.Dexis,
