@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Shapes;
 using System.Windows.Data;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using TalneRo.App.ViewModels;
@@ -656,6 +657,10 @@ public partial class MainWindow : Window
         StatisticsDentistEmptyTextBlock.Text = "Aucun dentiste sur la période.";
         StatisticsPlatformEmptyTextBlock.Text = "Aucune plateforme sur la période.";
         StatisticsDentistPanel.Visibility = Visibility.Collapsed;
+        // The dentist rows come from markup, so their item containers carry the click that opens the panel.
+        var dentistRowStyle = new Style(typeof(ContentPresenter));
+        dentistRowStyle.Setters.Add(new EventSetter(MouseLeftButtonUpEvent, new MouseButtonEventHandler(StatisticsDentistRow_Click)));
+        StatisticsDentistItemsControl.ItemContainerStyle = dentistRowStyle;
         const string dentistColumns = "<Grid.ColumnDefinitions><ColumnDefinition Width='2*'/><ColumnDefinition Width='60'/><ColumnDefinition Width='80'/>" +
             "<ColumnDefinition Width='80'/><ColumnDefinition Width='100'/><ColumnDefinition Width='*'/><ColumnDefinition Width='80'/><ColumnDefinition Width='80'/></Grid.ColumnDefinitions>";
         var statisticsContent = Stack(
@@ -693,7 +698,7 @@ public partial class MainWindow : Window
                     "<TextBlock Grid.Column='6' Text='Évolution'/><TextBlock Grid.Column='7' Text='Statut'/>"),
                 StatisticsDentistEmptyTextBlock,
                 Items(StatisticsDentistItemsControl,
-                    "<Grid Margin='0,4'>" + dentistColumns + "<StackPanel><TextBlock Text='{Binding Name}' FontWeight='SemiBold'/><TextBlock Text='{Binding Aliases}' FontSize='11'/></StackPanel>" +
+                    "<Grid Margin='0,4' Background='Transparent'>" + dentistColumns + "<StackPanel><TextBlock Text='{Binding Name}' FontWeight='SemiBold'/><TextBlock Text='{Binding Aliases}' FontSize='11'/></StackPanel>" +
                     "<TextBlock Grid.Column='1' Text='{Binding Cases}'/><TextBlock Grid.Column='2' Text='{Binding AverageWeek}'/><TextBlock Grid.Column='3' Text='{Binding AverageMonth}'/>" +
                     "<TextBlock Grid.Column='4' Text='{Binding LastCase}'/><TextBlock Grid.Column='5' Text='{Binding Platform}'/><TextBlock Grid.Column='6' Text='{Binding Trend}'/>" +
                     "<TextBlock Grid.Column='7' Text='{Binding Status}' Foreground='{Binding StatusColor}'/></Grid>")),

@@ -273,14 +273,14 @@ public sealed class FolderNameBuilder
 
         foreach (KeyValuePair<string, string> kvp in input)
         {
-            // Blank keys or values are skipped; later entries whose keys normalize to the same
-            // string overwrite earlier ones.
+            // Blank keys or values are skipped; keys are simplified as the looked-up names are, and
+            // later entries whose keys normalize to the same string overwrite earlier ones.
             if (string.IsNullOrWhiteSpace(kvp.Key) || string.IsNullOrWhiteSpace(kvp.Value))
             {
                 continue;
             }
 
-            string normalizedKey = NormalizeDentistMappingKey(kvp.Key);
+            string normalizedKey = NormalizeDentistMappingKey(SimplifyDentistName(kvp.Key));
             if (string.IsNullOrWhiteSpace(normalizedKey))
             {
                 continue;

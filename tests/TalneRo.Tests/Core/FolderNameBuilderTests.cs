@@ -38,11 +38,12 @@ public sealed class FolderNameBuilderTests
         var builder = new FolderNameBuilder(new FolderNamingOptions
         {
             UseDentistSubfolders = true,
-            DentistFolderNameMappings = new Dictionary<string, string> { ["jean-martin"] = "Cabinet Martin" }
+            DentistFolderNameMappings = new Dictionary<string, string> { ["jean-martin"] = "Cabinet Martin", ["Dr FOURNEL Paul"] = "Cabinet Fournel" }
         });
 
         Assert.Equal(Path.Combine("Cabinet Martin", "Dupont Jean-03-05-2024-DX42"), builder.BuildCaseFolderRelativePath(Case(dentist: "Dr. Jean MARTIN (ortho)")));
         Assert.Equal("Paul Durand", builder.BuildDentistFolderName(Case(dentist: "docteur paul durand, Lyon")));
+        Assert.Equal(Path.Combine("Cabinet Fournel", "Dupont Jean-03-05-2024-DX42"), builder.BuildCaseFolderRelativePath(Case(dentist: "Dr FOURNEL Paul")));
     }
 
     [Fact]
