@@ -431,9 +431,12 @@ internal static class PlyMeshLoader
         for (var vertexIndex = 0; vertexIndex < vertexElement.Count && lineIndex < lines.Length; vertexIndex++, lineIndex++)
         {
             var parts = lines[lineIndex].Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            // A short line is skipped but still uses up one vertex slot.
+            // A short line gives a placeholder vertex at the origin, so the vertices after it keep
+            // the indices the faces use.
             if (parts.Length <= maxVertexPropertyIndex)
             {
+                rawPositions.Add(new Point3D());
+                rawColors?.Add(Colors.White);
                 continue;
             }
 
@@ -468,12 +471,14 @@ internal static class PlyMeshLoader
             return;
         }
 
+        // Scalar properties declared before the index list take one token each.
+        var listTokenIndex = Math.Max(0, faceElement.Properties.FindIndex(p => p.IsList));
         for (var faceIndex = 0; faceIndex < faceElement.Count && lineIndex < lines.Length; faceIndex++, lineIndex++)
         {
             var faceParts = lines[lineIndex].Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            // A face line is a count followed by that many indices. Any tokens after them are
+            // The index list is a count followed by that many indices. Any tokens after them are
             // ignored.
-            if (faceParts.Length == 0 || !int.TryParse(faceParts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var vertexCount) || faceParts.Length < 1 + vertexCount)
+            if (faceParts.Length <= listTokenIndex || !int.TryParse(faceParts[listTokenIndex], NumberStyles.Integer, CultureInfo.InvariantCulture, out var vertexCount) || faceParts.Length < listTokenIndex + 1 + vertexCount)
             {
                 continue;
             }
@@ -481,7 +486,7 @@ internal static class PlyMeshLoader
             var indices = new int[vertexCount];
             for (var i = 0; i < vertexCount; i++)
             {
-                indices[i] = int.Parse(faceParts[1 + i], CultureInfo.InvariantCulture);
+                indices[i] = int.Parse(faceParts[listTokenIndex + 1 + i], CultureInfo.InvariantCulture);
             }
 
             AddFanTriangles(triangles, indices);
@@ -557,8 +562,8 @@ internal static class PlyMeshLoader
             return;
         }
 
-        // Each face record is read as the first list property alone: a count, then that many
-        // items.
+        // Each face record is read through its first list property: a count, then that many
+        // items. The scalar properties around it are skipped by their sizes.
         var listProperty = faceElement.Properties.FirstOrDefault(p => p.IsList);
         if (listProperty is null)
         {
@@ -567,9 +572,13 @@ internal static class PlyMeshLoader
 
         var countTypeSize = TypeSize(listProperty.CountType!);
         var itemTypeSize = TypeSize(listProperty.ListItemType!);
+        var listPropertyIndex = faceElement.Properties.IndexOf(listProperty);
+        var bytesBeforeList = faceElement.Properties.Take(listPropertyIndex).Sum(p => TypeSize(p.Type));
+        var bytesAfterList = faceElement.Properties.Skip(listPropertyIndex + 1).Sum(p => TypeSize(p.Type));
 
         for (var faceIndex = 0; faceIndex < faceElement.Count; faceIndex++)
         {
+            offset += bytesBeforeList;
             if (offset + countTypeSize > bytes.Length)
             {
                 break;
@@ -599,6 +608,7 @@ internal static class PlyMeshLoader
                 break;
             }
 
+            offset += bytesAfterList;
             AddFanTriangles(triangles, indices);
         }
     }

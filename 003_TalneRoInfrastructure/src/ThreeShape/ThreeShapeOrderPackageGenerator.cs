@@ -71,13 +71,14 @@ public sealed class ThreeShapeOrderPackageGenerator
         var patient = SplitPatientName(FirstText(ReadNestedString(orderJson.RootElement, "patient", "name"), dentalCase.PatientName, "Patient Unknown"));
         var dentistName = FirstText(ReadNestedString(orderJson.RootElement, "doctor", "name"), ReadNestedString(orderJson.RootElement, "doctor", "doctorName"), dentalCase.DentistName);
         var labName = FirstText(ReadNestedString(orderJson.RootElement, "lab", "name"), "RENTEVIK LABO");
-        // Numeric FDI order. A tooth that is not an integer sorts last via int.MaxValue.
-        var sortedTeeth = teeth.OrderBy(tooth => int.TryParse(tooth, NumberStyles.Integer, CultureInfo.InvariantCulture, out var fdi) ? fdi : int.MaxValue).ToArray();
+        // Arch order, which is the Universal number's order (18→1 … 11→8, 21→9 … 28→16). A tooth
+        // that is not an integer sorts last via int.MaxValue.
+        var sortedTeeth = teeth.OrderBy(tooth => int.TryParse(ConvertFdiToUniversal(tooth), NumberStyles.Integer, CultureInfo.InvariantCulture, out var universal) ? universal : int.MaxValue).ToArray();
         // A bridge needs at least three teeth and the whole word "bridge" or "pont" in the notes.
         // With two teeth, or no such word, every tooth is an independent crown.
         var isBridge = sortedTeeth.Length >= 3 && Regex.IsMatch(notes, @"\bbridge\b|\bpont\b", RegexOptions.IgnoreCase);
-        // Pontics are every tooth strictly between the first and last in numeric FDI order. For
-        // example, 14,15,16 gives pontic 15, and 11,21,22 gives pontic 21.
+        // Pontics are every tooth strictly between the first and last in arch order. For example,
+        // 14,15,16 gives pontic 15, and 12,11,21 gives pontic 11.
         var pontics = isBridge && sortedTeeth.Length > 2
             ? sortedTeeth.Skip(1).Take(sortedTeeth.Length - 2).ToHashSet(StringComparer.OrdinalIgnoreCase)
             : [];
@@ -211,7 +212,7 @@ public sealed class ThreeShapeOrderPackageGenerator
             return null;
         foreach (var tooth in tooths.EnumerateArray())
         {
-            if (string.Equals(ReadString(tooth, "number"), toothNumber, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(FirstText(ReadString(tooth, "number"), ReadString(tooth, "toothNumber")), toothNumber, StringComparison.OrdinalIgnoreCase))
                 return tooth;
         }
         return null;
@@ -556,8 +557,8 @@ th { background: #f3f3f3; }
         => element is { } value && DateTime.TryParse(ReadNestedString(value, objectPropertyName, propertyName), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var parsed) ? parsed.ToUniversalTime() : null;
 
     /// <summary>
-    /// Numbers come back as their raw text, so tooth 14 stored as a number reads as "14". Any other
-    /// kind, including null, objects and arrays, yields its raw JSON text.
+    /// Numbers come back as their raw text, so tooth 14 stored as a number reads as "14". JSON null
+    /// yields null, and objects and arrays yield their raw JSON text.
     /// </summary>
     private static string? ReadString(JsonElement? element, string propertyName)
         => element is { ValueKind: JsonValueKind.Object } obj && obj.TryGetProperty(propertyName, out var value)
@@ -567,6 +568,7 @@ th { background: #f3f3f3; }
                 JsonValueKind.Number => value.GetRawText(),
                 JsonValueKind.True => "true",
                 JsonValueKind.False => "false",
+                JsonValueKind.Null => null,
                 _ => value.GetRawText()
             }
             : null;
