@@ -180,7 +180,7 @@ public sealed class CaseSheetPrintRulesStore
                 }
             };
 
-            var directory = Path.GetDirectoryName(_filePath) ?? string.Empty;
+            var directory = Path.GetDirectoryName(Path.GetFullPath(_filePath)) ?? string.Empty;
             Directory.CreateDirectory(directory);
             // The stamp has millisecond precision. With overwrite false, a clashing backup name
             // throws and aborts before the rules file is touched.
@@ -263,7 +263,7 @@ public sealed class CaseSheetPrintRulesStore
             return;
         }
 
-        var directory = Path.GetDirectoryName(_filePath);
+        var directory = Path.GetDirectoryName(Path.GetFullPath(_filePath));
         if (string.IsNullOrWhiteSpace(directory))
         {
             return;

@@ -21,8 +21,9 @@ public partial class MainWindow : Window
 {
     /// <summary>
     /// Refreshes connector material from the licence server. A missing endpoint, a throttled check,
-    /// a null reply or any exception leaves the stored material and the last-success time
-    /// unchanged. Passing force skips only the throttle.
+    /// a null reply or any exception leaves the last-success time unchanged, and all but an
+    /// exception while saving the reply leave the stored material unchanged too. Passing force
+    /// skips only the throttle.
     /// </summary>
     private async Task TryRefreshConnectorBootstrapAsync(
         LicensePayload payload,
@@ -69,7 +70,6 @@ public partial class MainWindow : Window
     private void ApplyConnectorBootstrap(ConnectorBootstrapResponse bootstrap)
     {
         _connectorBootstrap = bootstrap;
-        _lastConnectorBootstrapSuccessfulCheckUtc = DateTimeOffset.UtcNow;
 
         foreach (var definition in bootstrap.Platforms ?? [])
         {
@@ -125,6 +125,8 @@ public partial class MainWindow : Window
         // last.
         PersistProvisionedEndpointOverrides(bootstrap);
         _secretsStore.Save(_secrets);
+        // The check counts as successful only once the overrides and secrets are on disk.
+        _lastConnectorBootstrapSuccessfulCheckUtc = DateTimeOffset.UtcNow;
         SaveCurrentSettings();
         RefreshPlatformConnectionCards();
     }

@@ -203,8 +203,12 @@ public partial class MainWindow
     {
         ShowInTaskbar = true;
         Show();
-        // Restores the window if it was minimized before it was hidden.
-        WindowState = WindowState.Normal;
+        // Restores the window if it was minimized before it was hidden; a maximized one stays so.
+        if (WindowState == WindowState.Minimized)
+        {
+            WindowState = WindowState.Normal;
+        }
+
         Activate();
     }
 

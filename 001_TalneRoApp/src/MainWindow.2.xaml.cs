@@ -102,6 +102,15 @@ public partial class MainWindow
         await using var fileStream = File.Create(targetPath);
         await using var responseStream = await response.Content.ReadAsStreamAsync();
         await responseStream.CopyToAsync(fileStream);
+        await fileStream.DisposeAsync();
+
+        // The installer runs with administrator rights, so one without a trusted signature is
+        // deleted instead of returned.
+        if (!NativeMethods.HasTrustedSignature(targetPath))
+        {
+            File.Delete(targetPath);
+            throw new InvalidOperationException("L'installateur téléchargé n'a pas de signature valide.");
+        }
 
         return targetPath;
     }

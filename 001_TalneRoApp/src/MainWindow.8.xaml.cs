@@ -604,7 +604,7 @@ public partial class MainWindow : Window
         {
             var url = "https://update.talnero.example/releases/" + _devSpacePendingUpdate.InstallerFileName;
             var tempPath = await DownloadUpdateInstallerAsync(url);
-            // Pas de SHA256 publié pour la version en attente : on se fie au TLS pour ce test poste unique.
+            // Pas de SHA256 publié pour la version en attente : le téléchargement vérifie la signature de l'installateur.
             Process.Start(new ProcessStartInfo { FileName = tempPath, UseShellExecute = true, Verb = "runas" });
             DevSpaceStatusTextBlock.Text = T("Installateur lancé pour test.", "Installer launched for testing.");
         }

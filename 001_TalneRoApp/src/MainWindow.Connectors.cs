@@ -358,6 +358,7 @@ public partial class MainWindow
         var createdCount = 0;
         var existingCount = 0;
         var failedCount = 0;
+        var authorizationFailedCount = 0;
         var completedCount = 0;
         var index = 0;
         _dsCoreRequestedStatusOrders = (await TestDsCoreOrdersAsync(cancellationToken, GetPlatformServiceStartedAtUtc(LabPlatform.DsCore))).Orders;
@@ -467,7 +468,7 @@ public partial class MainWindow
                 await logWriter.ErrorAsync($"dscore-process orderId={order.Id} failed authorization reason={reason}", cancellationToken);
                 // Only the first authorization failure of the run writes the full snapshot. Later
                 // ones log a single line each. Generic failures below always write a snapshot.
-                if (failedCount == 1)
+                if (++authorizationFailedCount == 1)
                 {
                     await logWriter.ErrorAsync(CreateAutomationFailureSnapshot(
                         LabPlatform.DsCore.Code(),

@@ -25,7 +25,7 @@ public partial class Stl3DPreviewControl : UserControl
     private readonly ObservableCollection<PreviewArchGroup> _modelGroups = new ObservableCollection<PreviewArchGroup>();
     private readonly List<MeshLoadResult> _loadedMeshResults = new List<MeshLoadResult>();
     private readonly OrbitCameraState _cameraState = new OrbitCameraState();
-    private readonly CancellationTokenSource _loadCancellationTokenSource = new CancellationTokenSource();
+    private CancellationTokenSource _loadCancellationTokenSource = new CancellationTokenSource();
     private readonly HashSet<PreviewArchGroup> _pendingGroupStateUpdates = new HashSet<PreviewArchGroup>();
     private bool _loadStarted;
     private bool _cameraUpdatePending;
@@ -59,24 +59,32 @@ public partial class Stl3DPreviewControl : UserControl
 
     private async void Stl3DPreviewControl_Loaded(object sender, RoutedEventArgs e)
     {
-        // Loaded can fire again when the control is re-attached to the tree, so the load only ever
-        // starts once.
-        if (_loadStarted)
+        // Loaded can fire again when the control is re-attached to the tree. The load starts once,
+        // and again only when an unload cancelled it before its models were shown.
+        if (_loadStarted && (!_loadCancellationTokenSource.IsCancellationRequested || LoadingStatePanel.Visibility != Visibility.Visible))
         {
             return;
         }
 
+        if (_loadCancellationTokenSource.IsCancellationRequested)
+        {
+            _loadCancellationTokenSource = new CancellationTokenSource();
+        }
+
         _loadStarted = true;
+        // Each load keeps its own source, so a cancelled earlier load never touches the scene.
+        var loadCancellationTokenSource = _loadCancellationTokenSource;
+        var loadFailed = false;
 
         try
         {
             // File parsing runs off the UI thread. The await resumes on the dispatcher, so the
             // scene is only touched from the UI thread.
             var loadedModels = await Task.Run(
-                () => LoadModelFiles(_modelFilePaths, _loadCancellationTokenSource.Token),
-                _loadCancellationTokenSource.Token);
+                () => LoadModelFiles(_modelFilePaths, loadCancellationTokenSource.Token),
+                loadCancellationTokenSource.Token);
             // Unloaded may have happened during the load, and then the scene is left as it is.
-            if (_loadCancellationTokenSource.IsCancellationRequested)
+            if (loadCancellationTokenSource.IsCancellationRequested)
             {
                 return;
             }
@@ -86,17 +94,19 @@ public partial class Stl3DPreviewControl : UserControl
         catch (OperationCanceledException)
         {
         }
-        catch
+        catch (Exception exception)
         {
+            EmptyStateTextBlock.Text = "Erreur de chargement des modèles : " + exception.Message;
+            loadFailed = true;
         }
         finally
         {
             // When cancelled, the loading text stays as it is, because the control is already off
-            // screen.
-            if (!_loadCancellationTokenSource.IsCancellationRequested)
+            // screen. An error is shown even over models that were already added.
+            if (!loadCancellationTokenSource.IsCancellationRequested)
             {
                 LoadingStatePanel.Visibility = Visibility.Collapsed;
-                EmptyStateTextBlock.Visibility = _modelGroups.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+                EmptyStateTextBlock.Visibility = loadFailed || _modelGroups.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
             }
         }
     }

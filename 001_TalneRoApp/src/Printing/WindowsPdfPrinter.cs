@@ -84,6 +84,9 @@ public sealed class WindowsPdfPrinter
 
         using var process = Process.Start(startInfo)
             ?? throw new InvalidOperationException("Impossible de lancer le moteur PDF Windows TalneRo.");
+        // Both streams are drained while the host runs, so a full pipe cannot block its exit.
+        var standardOutputTask = process.StandardOutput.ReadToEndAsync(cancellationToken);
+        var standardErrorTask = process.StandardError.ReadToEndAsync(cancellationToken);
         try
         {
             // The wait ends at the first of exit, cancellation or 45 seconds. Only the timeout
@@ -95,8 +98,8 @@ public sealed class WindowsPdfPrinter
             TryKillProcessTree(process);
             throw new InvalidOperationException($"Le moteur PDF Windows n'a pas termine l'impression dans le delai de {WindowsPrintTimeout.TotalSeconds:0} secondes.");
         }
-        var standardOutput = await process.StandardOutput.ReadToEndAsync(cancellationToken);
-        var standardError = await process.StandardError.ReadToEndAsync(cancellationToken);
+        var standardOutput = await standardOutputTask;
+        var standardError = await standardErrorTask;
         if (process.ExitCode != 0)
         {
             // A non-zero exit is still treated as success when the output confirms that pages were
