@@ -47,7 +47,7 @@ using WpfStackPanel = System.Windows.Controls.StackPanel;
 using WpfTextChangedEventArgs = System.Windows.Controls.TextChangedEventArgs;
 using WpfTextCompositionEventArgs = System.Windows.Input.TextCompositionEventArgs;
 using TalneRo.Core.Settings;
-using TalneRo.Infrastructure.Printing;
+using TalneRo.Infrastructure.Statistics;
 using TalneRo.Infrastructure.Storage;
 using TalneRo.Core.Cases;
 using TalneRo.Core.Statistics;
@@ -653,7 +653,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         int? numberOfTeeth = null;
         try
         {
-            numberOfTeeth = new UniversalCaseSheetTestGenerator().TryCountTeeth(dentalCase);
+            numberOfTeeth = new CaseToothCounter().TryCountTeeth(dentalCase);
         }
         catch
         {

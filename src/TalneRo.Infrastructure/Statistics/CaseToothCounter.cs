@@ -2,12 +2,12 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using TalneRo.Core.Cases;
 
-namespace TalneRo.Infrastructure.Printing;
+namespace TalneRo.Infrastructure.Statistics;
 
 /// <summary>
 /// Reads the teeth of a case from the order JSON the platforms deliver, for the statistics.
 /// </summary>
-public sealed class UniversalCaseSheetTestGenerator
+public sealed class CaseToothCounter
 {
     private static readonly Regex FdiTooth = new("^[1-4][1-8]$", RegexOptions.Compiled);
 

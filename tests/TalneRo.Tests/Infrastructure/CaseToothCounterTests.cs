@@ -1,9 +1,9 @@
 using TalneRo.Core.Cases;
-using TalneRo.Infrastructure.Printing;
+using TalneRo.Infrastructure.Statistics;
 
 namespace TalneRo.Tests.Infrastructure;
 
-public sealed class UniversalCaseSheetTestGeneratorTests
+public sealed class CaseToothCounterTests
 {
     private static DentalCase Case(params CaseFile[] files) =>
         new(LabPlatform.Shining3D, "SH-1", null, "o", null, "Dr A", "P", new DateOnly(2026, 1, 1), files);
@@ -14,7 +14,7 @@ public sealed class UniversalCaseSheetTestGeneratorTests
         var order = new CaseFile("Shining3D-order-1.json", CaseFileKind.Source,
             """{"content":"{\"tooths\":[{\"number\":\"14\"},{\"number\":\"15\"}]}","items":[{"teeth":[15, 36, 99]}]}""");
 
-        Assert.Equal(3, new UniversalCaseSheetTestGenerator().TryCountTeeth(Case(order, new CaseFile("upper.stl", CaseFileKind.Scan, "solid"))));
-        Assert.Null(new UniversalCaseSheetTestGenerator().TryCountTeeth(Case(new CaseFile("raw.json", CaseFileKind.Source, """{"demo":true}"""))));
+        Assert.Equal(3, new CaseToothCounter().TryCountTeeth(Case(order, new CaseFile("upper.stl", CaseFileKind.Scan, "solid"))));
+        Assert.Null(new CaseToothCounter().TryCountTeeth(Case(new CaseFile("raw.json", CaseFileKind.Source, """{"demo":true}"""))));
     }
 }
