@@ -246,8 +246,8 @@ public sealed class ThreeShapeOrderPackageGenerator
         // The preparation arch's scan is listed first as Preparation, and the opposite arch's scan
         // as Antagonist.
         var scanFilesXml = isLowerPreparation
-            ? $"                      <ScanFile scanProcessState=\"Unprepared\" fileType=\"Preparation\" path=\"{X(lowerEntry)}\" />\r\n                      <ScanFile scanProcessState=\"Unprepared\" fileType=\"Antagonist\" path=\"{X(upperEntry)}\" />"
-            : $"                      <ScanFile scanProcessState=\"Unprepared\" fileType=\"Preparation\" path=\"{X(upperEntry)}\" />\r\n                      <ScanFile scanProcessState=\"Unprepared\" fileType=\"Antagonist\" path=\"{X(lowerEntry)}\" />";
+            ? $"                      <ScanFile scanProcessState=\"Unprepared\" fileType=\"Preparation\" path=\"{EscapeXml(lowerEntry)}\" />\r\n                      <ScanFile scanProcessState=\"Unprepared\" fileType=\"Antagonist\" path=\"{EscapeXml(upperEntry)}\" />"
+            : $"                      <ScanFile scanProcessState=\"Unprepared\" fileType=\"Preparation\" path=\"{EscapeXml(upperEntry)}\" />\r\n                      <ScanFile scanProcessState=\"Unprepared\" fileType=\"Antagonist\" path=\"{EscapeXml(lowerEntry)}\" />";
         // Bridge: one element carrying every tooth's TypeID. Otherwise: one element per tooth.
         var modelElementsXml = modelElementMode == "Single"
             ? BuildSingleModelElementXml(mappings, color, scanFilesXml, created, delivery, isBridge)
@@ -255,15 +255,15 @@ public sealed class ThreeShapeOrderPackageGenerator
         // Per-tooth keys embed the mapping index, e.g. TalneRoTooth0Fdi, so each key is unique
         // within the order.
         var toothAdditionalInfoXml = string.Join(Environment.NewLine, mappings.Select(mapping =>
-            $"              <AdditionalInfoItem key=\"TalneRoTooth{mapping.Index}Fdi\" value=\"{X(mapping.Fdi)}\" datatype=\"string\" />\r\n" +
-            $"              <AdditionalInfoItem key=\"TalneRoTooth{mapping.Index}Universal\" value=\"{X(mapping.Universal)}\" datatype=\"string\" />\r\n" +
-            $"              <AdditionalInfoItem key=\"TalneRoTooth{mapping.Index}SourcePreparationType\" value=\"{X(mapping.SourcePreparationType)}\" datatype=\"string\" />\r\n" +
-            $"              <AdditionalInfoItem key=\"TalneRoTooth{mapping.Index}SourceReconstructionType\" value=\"{X(mapping.SourceReconstructionType)}\" datatype=\"string\" />\r\n" +
-            $"              <AdditionalInfoItem key=\"TalneRoTooth{mapping.Index}SourceMaterial\" value=\"{X(mapping.SourceMaterial)}\" datatype=\"string\" />\r\n" +
-            $"              <AdditionalInfoItem key=\"TalneRoTooth{mapping.Index}SourceMaterialName\" value=\"{X(mapping.SourceMaterialName)}\" datatype=\"string\" />\r\n" +
+            $"              <AdditionalInfoItem key=\"TalneRoTooth{mapping.Index}Fdi\" value=\"{EscapeXml(mapping.Fdi)}\" datatype=\"string\" />\r\n" +
+            $"              <AdditionalInfoItem key=\"TalneRoTooth{mapping.Index}Universal\" value=\"{EscapeXml(mapping.Universal)}\" datatype=\"string\" />\r\n" +
+            $"              <AdditionalInfoItem key=\"TalneRoTooth{mapping.Index}SourcePreparationType\" value=\"{EscapeXml(mapping.SourcePreparationType)}\" datatype=\"string\" />\r\n" +
+            $"              <AdditionalInfoItem key=\"TalneRoTooth{mapping.Index}SourceReconstructionType\" value=\"{EscapeXml(mapping.SourceReconstructionType)}\" datatype=\"string\" />\r\n" +
+            $"              <AdditionalInfoItem key=\"TalneRoTooth{mapping.Index}SourceMaterial\" value=\"{EscapeXml(mapping.SourceMaterial)}\" datatype=\"string\" />\r\n" +
+            $"              <AdditionalInfoItem key=\"TalneRoTooth{mapping.Index}SourceMaterialName\" value=\"{EscapeXml(mapping.SourceMaterialName)}\" datatype=\"string\" />\r\n" +
             $"              <AdditionalInfoItem key=\"TalneRoTooth{mapping.Index}InferredPontic\" value=\"{mapping.IsPontic}\" datatype=\"string\" />\r\n" +
-            $"              <AdditionalInfoItem key=\"TalneRoTooth{mapping.Index}TargetTypeID\" value=\"{X(mapping.TypeId)}\" datatype=\"string\" />\r\n" +
-            $"              <AdditionalInfoItem key=\"TalneRoTooth{mapping.Index}TargetMaterialID\" value=\"{X(mapping.MaterialId)}\" datatype=\"string\" />"));
+            $"              <AdditionalInfoItem key=\"TalneRoTooth{mapping.Index}TargetTypeID\" value=\"{EscapeXml(mapping.TypeId)}\" datatype=\"string\" />\r\n" +
+            $"              <AdditionalInfoItem key=\"TalneRoTooth{mapping.Index}TargetMaterialID\" value=\"{EscapeXml(mapping.MaterialId)}\" datatype=\"string\" />"));
         // Uses the first non-blank code. If all are blank, the number is just the prefix.
         var orderNo = "AUTO-SHINING-" + FirstText(dentalCase.VisiblePlatformCode, dentalCase.ExternalOrderId, dentalCase.LocalCaseCode);
 
@@ -273,10 +273,10 @@ public sealed class ThreeShapeOrderPackageGenerator
   <Command>
     <AddOrderRequest>
       <Order>
-        <Creator accountID="{X(clinicGuid)}" communicateClientDatabaseID="{X(clinicGuid)}" />
-        <UpdateAuthor userId="{X(operatorGuid)}" treatmentGroupId="{X(clinicGuid)}" companyId="{X(clinicGuid)}" />
+        <Creator accountID="{EscapeXml(clinicGuid)}" communicateClientDatabaseID="{EscapeXml(clinicGuid)}" />
+        <UpdateAuthor userId="{EscapeXml(operatorGuid)}" treatmentGroupId="{EscapeXml(clinicGuid)}" companyId="{EscapeXml(clinicGuid)}" />
         <OrderID>{orderGuid}</OrderID>
-        <PatientId>{X(patientGuid)}</PatientId>
+        <PatientId>{EscapeXml(patientGuid)}</PatientId>
         <Origin>
           <Country>FR</Country>
           <Version>15</Version>
@@ -287,7 +287,7 @@ public sealed class ThreeShapeOrderPackageGenerator
           <Flag>Sent</Flag>
         </CommunicateOrderState>
         <Actors>
-          <Actor accountID="{X(clinicGuid)}" accountIdType="TreatmentGroup">
+          <Actor accountID="{EscapeXml(clinicGuid)}" accountIdType="TreatmentGroup">
             <Roles>
               <Role>Scanner</Role>
               <Role>Doctor</Role>
@@ -302,14 +302,14 @@ public sealed class ThreeShapeOrderPackageGenerator
         <InnerOrder>
           <RestorationOrder>
             <OrderInfo>
-              <ThreeShapeOrderNo>{X(orderNo)}</ThreeShapeOrderNo>
-              <Patient_LastName>{X(patient.LastName)}</Patient_LastName>
-              <Patient_FirstName>{X(patient.FirstName)}</Patient_FirstName>
+              <ThreeShapeOrderNo>{EscapeXml(orderNo)}</ThreeShapeOrderNo>
+              <Patient_LastName>{EscapeXml(patient.LastName)}</Patient_LastName>
+              <Patient_FirstName>{EscapeXml(patient.FirstName)}</Patient_FirstName>
               <LabID>LAB_ACCOUNT_ID_PLACEHOLDER</LabID>
-              <LabName>{X(labName)}</LabName>
-              <ClinicID>{X(clinicGuid)}</ClinicID>
-              <Comments>{X(notes)}</Comments>
-              <OperatorID>{X(operatorGuid)}</OperatorID>
+              <LabName>{EscapeXml(labName)}</LabName>
+              <ClinicID>{EscapeXml(clinicGuid)}</ClinicID>
+              <Comments>{EscapeXml(notes)}</Comments>
+              <OperatorID>{EscapeXml(operatorGuid)}</OperatorID>
               <LabOperator>TalneRo</LabOperator>
               <OrderImportance>Normal</OrderImportance>
               <RelativePos>True</RelativePos>
@@ -320,13 +320,13 @@ public sealed class ThreeShapeOrderPackageGenerator
             <AdditionalOrderInfo>
               <AdditionalInfoItem key="A2F93EF0-C088-43C8-A7BF-732B9430B580" value="DigitalImpression" datatype="string" />
               <AdditionalInfoItem key="PrintableOrderForm" value="PrintableOrderForm\PrintableOrderForm.html" datatype="string" />
-              <AdditionalInfoItem key="PatientGuid" value="{X(patientGuid)}" datatype="string" />
-              <AdditionalInfoItem key="TalneRoPlatform" value="{X(dentalCase.Platform.DisplayName())}" datatype="string" />
-              <AdditionalInfoItem key="TalneRoVisiblePlatformCode" value="{X(dentalCase.VisiblePlatformCode)}" datatype="string" />
-              <AdditionalInfoItem key="TalneRoExternalOrderId" value="{X(dentalCase.ExternalOrderId)}" datatype="string" />
-              <AdditionalInfoItem key="TalneRoSourceComment" value="{X(notes)}" datatype="string" />
+              <AdditionalInfoItem key="PatientGuid" value="{EscapeXml(patientGuid)}" datatype="string" />
+              <AdditionalInfoItem key="TalneRoPlatform" value="{EscapeXml(dentalCase.Platform.DisplayName())}" datatype="string" />
+              <AdditionalInfoItem key="TalneRoVisiblePlatformCode" value="{EscapeXml(dentalCase.VisiblePlatformCode)}" datatype="string" />
+              <AdditionalInfoItem key="TalneRoExternalOrderId" value="{EscapeXml(dentalCase.ExternalOrderId)}" datatype="string" />
+              <AdditionalInfoItem key="TalneRoSourceComment" value="{EscapeXml(notes)}" datatype="string" />
               <AdditionalInfoItem key="TalneRoLabProfile" value="RentevikLabo" datatype="string" />
-              <AdditionalInfoItem key="TalneRoLabConfigurationPath" value="{X(labConfigurationPath)}" datatype="string" />
+              <AdditionalInfoItem key="TalneRoLabConfigurationPath" value="{EscapeXml(labConfigurationPath)}" datatype="string" />
               <AdditionalInfoItem key="TalneRoGenerateDigitalModels" value="True" datatype="string" />
               <AdditionalInfoItem key="TalneRoShiningModelElementMode" value="{modelElementMode}" datatype="string" />
               <AdditionalInfoItem key="TalneRoShiningBridgeFromNotes" value="{isBridge}" datatype="string" />
@@ -342,8 +342,8 @@ public sealed class ThreeShapeOrderPackageGenerator
         <Attachments>
           <Attachment>
             <ID>{Guid.NewGuid()}</ID>
-            <Name>{X(orderJsonFileName)}</Name>
-            <Path>Source\{X(orderJsonFileName)}</Path>
+            <Name>{EscapeXml(orderJsonFileName)}</Name>
+            <Path>Source\{EscapeXml(orderJsonFileName)}</Path>
             <Timestamp>{FormatUtc(DateTime.UtcNow)}</Timestamp>
             <AttachmentType>File</AttachmentType>
           </Attachment>
@@ -366,11 +366,11 @@ public sealed class ThreeShapeOrderPackageGenerator
             $"""
             <ModelElement>
               <TypeIDs>
-                <TypeID typeID="{X(mapping.TypeId)}" uNN="{X(mapping.Universal)}" typeClass="{X(mapping.TypeClass)}" />
+                <TypeID typeID="{EscapeXml(mapping.TypeId)}" uNN="{EscapeXml(mapping.Universal)}" typeClass="{EscapeXml(mapping.TypeClass)}" />
               </TypeIDs>
               <ModelElementIndex>{mapping.Index}</ModelElementIndex>
-              <Color displayName="{X(color.DisplayName)}">{X(color.Id)}</Color>
-              <Material displayName="{X(mapping.MaterialDisplayName)}">{X(mapping.MaterialId)}</Material>
+              <Color displayName="{EscapeXml(color.DisplayName)}">{EscapeXml(color.Id)}</Color>
+              <Material displayName="{EscapeXml(mapping.MaterialDisplayName)}">{EscapeXml(mapping.MaterialId)}</Material>
               <NoOfUnits>1</NoOfUnits>
 {(isBridge ? "                <LinkID>LinkTypeConnector6</LinkID>" + Environment.NewLine : string.Empty)}              <OrderDate>{createdText}</OrderDate>
               <ShipmentDate>{createdText}</ShipmentDate>
@@ -387,7 +387,7 @@ public sealed class ThreeShapeOrderPackageGenerator
     private static string BuildSingleModelElementXml(IReadOnlyList<ToothMapping> mappings, ThreeShapeColor color, string scanFilesXml, string createdText, string deliveryText, bool isBridge)
     {
         var typeIds = string.Join(Environment.NewLine, mappings.Select(mapping =>
-            $"                              <TypeID typeID=\"{X(mapping.TypeId)}\" uNN=\"{X(mapping.Universal)}\" typeClass=\"{X(mapping.TypeClass)}\" />"));
+            $"                              <TypeID typeID=\"{EscapeXml(mapping.TypeId)}\" uNN=\"{EscapeXml(mapping.Universal)}\" typeClass=\"{EscapeXml(mapping.TypeClass)}\" />"));
         var linkId = isBridge ? "              <LinkID>LinkTypeConnector6</LinkID>" + Environment.NewLine : string.Empty;
         var linkTypeClass = isBridge ? "              <LinkTypeClass>Connector</LinkTypeClass>" + Environment.NewLine : string.Empty;
         // The single element takes the first mapping's material. All mappings currently share the
@@ -400,8 +400,8 @@ public sealed class ThreeShapeOrderPackageGenerator
 {typeIds}
               </TypeIDs>
               <ModelElementIndex>0</ModelElementIndex>
-              <Color displayName="{X(color.DisplayName)}">{X(color.Id)}</Color>
-              <Material displayName="{X(material.MaterialDisplayName)}">{X(material.MaterialId)}</Material>
+              <Color displayName="{EscapeXml(color.DisplayName)}">{EscapeXml(color.Id)}</Color>
+              <Material displayName="{EscapeXml(material.MaterialDisplayName)}">{EscapeXml(material.MaterialId)}</Material>
               <NoOfUnits>{mappings.Count}</NoOfUnits>
 {linkId}              <OrderDate>{createdText}</OrderDate>
               <ShipmentDate>{createdText}</ShipmentDate>
@@ -419,14 +419,14 @@ public sealed class ThreeShapeOrderPackageGenerator
     private static string BuildPrintableOrderForm(DentalCase dentalCase, string dentistName, PatientName patient, string notes, string shade, IReadOnlyList<ToothMapping> mappings, string labConfigurationPath)
     {
         var rows = string.Join(Environment.NewLine, mappings.Select(mapping =>
-            $"<tr><td>{X(mapping.Fdi)}</td><td>{X(mapping.Universal)}</td><td>{X(mapping.SourcePreparationType)}</td><td>{X(mapping.SourceMaterial)}</td><td>{X(mapping.SourceMaterialName)}</td><td>{X(mapping.TypeId)}</td><td>{X(mapping.MaterialId)}</td></tr>"));
+            $"<tr><td>{EscapeXml(mapping.Fdi)}</td><td>{EscapeXml(mapping.Universal)}</td><td>{EscapeXml(mapping.SourcePreparationType)}</td><td>{EscapeXml(mapping.SourceMaterial)}</td><td>{EscapeXml(mapping.SourceMaterialName)}</td><td>{EscapeXml(mapping.TypeId)}</td><td>{EscapeXml(mapping.MaterialId)}</td></tr>"));
 
         return $"""
 <!doctype html>
 <html>
 <head>
   <meta charset="utf-8">
-  <title>TalneRo Shining Order - {X(patient.LastName)} {X(patient.FirstName)}</title>
+  <title>TalneRo Shining Order - {EscapeXml(patient.LastName)} {EscapeXml(patient.FirstName)}</title>
   <style>
 {"""
 body { font-family: Arial, sans-serif; color: #222; margin: 24px; line-height: 1.35; }
@@ -440,13 +440,13 @@ th { background: #f3f3f3; }
 </head>
 <body>
   <h1>Bon de commande TalneRo / Shining 3D</h1>
-  <p><strong>Patient :</strong> {X(patient.LastName)} {X(patient.FirstName)}</p>
-  <p><strong>Dentiste :</strong> {X(dentistName)}</p>
-  <p><strong>Code plateforme :</strong> {X(dentalCase.TrackingCode)}</p>
-  <p><strong>Note :</strong> {X(notes)}</p>
-  <p><strong>Teinte :</strong> {X(shade)}</p>
+  <p><strong>Patient :</strong> {EscapeXml(patient.LastName)} {EscapeXml(patient.FirstName)}</p>
+  <p><strong>Dentiste :</strong> {EscapeXml(dentistName)}</p>
+  <p><strong>Code plateforme :</strong> {EscapeXml(dentalCase.TrackingCode)}</p>
+  <p><strong>Note :</strong> {EscapeXml(notes)}</p>
+  <p><strong>Teinte :</strong> {EscapeXml(shade)}</p>
   <p><strong>Source scan :</strong> Shining</p>
-  <p><strong>Configuration 3Shape :</strong> {X(labConfigurationPath)}</p>
+  <p><strong>Configuration 3Shape :</strong> {EscapeXml(labConfigurationPath)}</p>
   <h2>Elements</h2>
   <table>
     <thead>
@@ -594,7 +594,7 @@ th { background: #f3f3f3; }
     /// Escapes the five XML special characters. The same helper is used for the HTML order form,
     /// and null becomes an empty string.
     /// </summary>
-    private static string X(string? value) => SecurityElement.Escape(value ?? string.Empty) ?? string.Empty;
+    private static string EscapeXml(string? value) => SecurityElement.Escape(value ?? string.Empty) ?? string.Empty;
 
     private sealed record PatientName(string LastName, string FirstName);
     private sealed record ThreeShapeColor(string Id, string DisplayName);
