@@ -424,8 +424,8 @@ public sealed class ZipCaseImporter
     {
         return new string(value
             .Normalize(NormalizationForm.FormD)
-            .Where(character => System.Globalization.CharUnicodeInfo.GetUnicodeCategory(character)
-                != System.Globalization.UnicodeCategory.NonSpacingMark)
+            .Where(character => CharUnicodeInfo.GetUnicodeCategory(character)
+                != UnicodeCategory.NonSpacingMark)
             .ToArray());
     }
 

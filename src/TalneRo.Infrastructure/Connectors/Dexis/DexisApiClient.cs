@@ -169,10 +169,9 @@ public sealed class DexisApiClient
         CancellationToken cancellationToken = default)
     {
         // Unmapped enum members fall back to their upper-cased name.
-        string dexisFormat = ToDexisFormat(format);
         Dictionary<string, string?> query = new()
         {
-            ["format"] = dexisFormat
+            ["format"] = ToDexisFormat(format)
         };
 
         using HttpResponseMessage response = await SendAsync(

@@ -30,7 +30,7 @@ public sealed class DsCoreApiClient
     public DsCoreApiClient(HttpClient httpClient, DsCoreApiOptions? options = null)
     {
         _httpClient = httpClient;
-        _options = options ?? new DsCoreApiOptions("https://api.r2.dscore.com/v1beta");
+        _options = options ?? new DsCoreApiOptions(DsCoreOAuthDefaults.ApiBaseUrl);
     }
 
     public async Task<DsCoreListOrdersResult> ListOrdersAsync(
@@ -92,10 +92,6 @@ public sealed class DsCoreApiClient
     {
         var orderId = ExtractResourceId(orderIdOrResourceName, "orders/");
         var uri = BuildUri($"/orders/{Uri.EscapeDataString(orderId)}:changeState", null);
-        using var request = new HttpRequestMessage(HttpMethod.Post, uri);
-        request.Headers.TryAddWithoutValidation("Authorization", authorizationHeaderValue);
-        request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-        request.Content = JsonContent.Create(new { state });
         // Each attempt builds a new message with its own JSON content, because content that has
         // been sent cannot be sent again.
         using var response = await SendWithNetworkRetryAsync(() =>
