@@ -61,12 +61,12 @@ public partial class MainWindow : Window
         ApplyAutoAcceptSetting(settings, "DsCore", DsCoreAutoAcceptCheckBox);
         ApplyAutoAcceptSetting(settings, "Dexis", DexisAutoAcceptCheckBox);
         ApplyAutoAcceptSetting(settings, "Shining3D", ShiningAutoAcceptCheckBox);
-        ApplyAutoAcceptSetting(settings, "Alliedstar", IteroAutoAcceptCheckBox);
+        ApplyAutoAcceptSetting(settings, "Alliedstar", AlliedstarAutoAcceptCheckBox);
     }
 
     /// <summary>
     /// A platform that is missing from the saved dictionary leaves the checkbox as it is. The keys
-    /// here, including "Alliedstar" for the Itero checkbox, must match the keys written in
+    /// here, "Alliedstar" among them, must match the keys written in
     /// SaveCurrentSettings.
     /// </summary>
     private static void ApplyAutoAcceptSetting(UserSettings settings, string platform, CheckBox checkBox)
@@ -267,7 +267,7 @@ public partial class MainWindow : Window
                     ["DsCore"] = PrintSheetDsCoreCheckBox.IsChecked == true,
                     ["Dexis"] = PrintSheetDexisCheckBox.IsChecked == true,
                     ["Shining3D"] = PrintSheetShiningCheckBox.IsChecked == true,
-                    ["Alliedstar"] = PrintSheetIteroCheckBox.IsChecked == true
+                    ["Alliedstar"] = PrintSheetAlliedstarCheckBox.IsChecked == true
                 },
                 CasesToday = _casesToday,
                 CasesTodayDate = _casesTodayDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
@@ -308,8 +308,8 @@ public partial class MainWindow : Window
                     },
                     ["Alliedstar"] = new()
                     {
-                        Stl = IteroStlCheckBox.IsChecked == true,
-                        Ply = IteroPlyCheckBox.IsChecked == true
+                        Stl = AlliedstarStlCheckBox.IsChecked == true,
+                        Ply = AlliedstarPlyCheckBox.IsChecked == true
                     }
                 },
                 AutoAcceptPlatforms = new Dictionary<string, bool>
@@ -318,7 +318,7 @@ public partial class MainWindow : Window
                     ["DsCore"] = DsCoreAutoAcceptCheckBox.IsChecked == true,
                     ["Dexis"] = DexisAutoAcceptCheckBox.IsChecked == true,
                     ["Shining3D"] = ShiningAutoAcceptCheckBox.IsChecked == true,
-                    ["Alliedstar"] = IteroAutoAcceptCheckBox.IsChecked == true
+                    ["Alliedstar"] = AlliedstarAutoAcceptCheckBox.IsChecked == true
                 }
             });
         }

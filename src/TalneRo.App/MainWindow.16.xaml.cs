@@ -88,11 +88,11 @@ public partial class MainWindow : Window
         DexisStatusDot = new Ellipse();
         DexisStatusTextBlock = new TextBlock();
         DexisFormatTextBlock = new TextBlock();
-        IteroPlatformCard = new Border();
-        IteroPlatformCard.MouseLeftButtonUp += IteroPlatformCard_Click;
-        IteroStatusDot = new Ellipse();
-        IteroStatusTextBlock = new TextBlock();
-        IteroFormatTextBlock = new TextBlock();
+        AlliedstarPlatformCard = new Border();
+        AlliedstarPlatformCard.MouseLeftButtonUp += AlliedstarPlatformCard_Click;
+        AlliedstarStatusDot = new Ellipse();
+        AlliedstarStatusTextBlock = new TextBlock();
+        AlliedstarFormatTextBlock = new TextBlock();
 
         DestinationPathTextBox = new TextBox();
         // TextChanged fires on every keystroke and on every assignment from code. Filling the box
@@ -268,9 +268,9 @@ public partial class MainWindow : Window
         PrintSheetDexisCheckBox = new CheckBox();
         PrintSheetDexisCheckBox.Checked += SettingsControl_Changed;
         PrintSheetDexisCheckBox.Unchecked += SettingsControl_Changed;
-        PrintSheetIteroCheckBox = new CheckBox();
-        PrintSheetIteroCheckBox.Checked += SettingsControl_Changed;
-        PrintSheetIteroCheckBox.Unchecked += SettingsControl_Changed;
+        PrintSheetAlliedstarCheckBox = new CheckBox();
+        PrintSheetAlliedstarCheckBox.Checked += SettingsControl_Changed;
+        PrintSheetAlliedstarCheckBox.Unchecked += SettingsControl_Changed;
         // PrintCopiesTextBlock is a TextBlock, not an input, so the copy count can only change
         // through these two buttons.
         CopiesMinusButton = new Button();
@@ -335,12 +335,12 @@ public partial class MainWindow : Window
         DexisObjCheckBox = new CheckBox();
         DexisObjCheckBox.Checked += SettingsControl_Changed;
         DexisObjCheckBox.Unchecked += SettingsControl_Changed;
-        IteroStlCheckBox = new CheckBox();
-        IteroStlCheckBox.Checked += SettingsControl_Changed;
-        IteroStlCheckBox.Unchecked += SettingsControl_Changed;
-        IteroPlyCheckBox = new CheckBox();
-        IteroPlyCheckBox.Checked += SettingsControl_Changed;
-        IteroPlyCheckBox.Unchecked += SettingsControl_Changed;
+        AlliedstarStlCheckBox = new CheckBox();
+        AlliedstarStlCheckBox.Checked += SettingsControl_Changed;
+        AlliedstarStlCheckBox.Unchecked += SettingsControl_Changed;
+        AlliedstarPlyCheckBox = new CheckBox();
+        AlliedstarPlyCheckBox.Checked += SettingsControl_Changed;
+        AlliedstarPlyCheckBox.Unchecked += SettingsControl_Changed;
         ModelingPlatformComboBox = new ComboBox();
         ModelingPlatformComboBox.SelectionChanged += SettingsControl_Changed;
 
@@ -358,9 +358,9 @@ public partial class MainWindow : Window
         DexisAutoAcceptCheckBox = new CheckBox();
         DexisAutoAcceptCheckBox.Checked += SettingsControl_Changed;
         DexisAutoAcceptCheckBox.Unchecked += SettingsControl_Changed;
-        IteroAutoAcceptCheckBox = new CheckBox();
-        IteroAutoAcceptCheckBox.Checked += SettingsControl_Changed;
-        IteroAutoAcceptCheckBox.Unchecked += SettingsControl_Changed;
+        AlliedstarAutoAcceptCheckBox = new CheckBox();
+        AlliedstarAutoAcceptCheckBox.Checked += SettingsControl_Changed;
+        AlliedstarAutoAcceptCheckBox.Unchecked += SettingsControl_Changed;
 
         // These buttons are kept only as locals. Nothing but the handler each one is given ties it
         // to a platform.
@@ -380,8 +380,8 @@ public partial class MainWindow : Window
         dexisConnectionButton.Click += SettingsDexisConnectionButton_Click;
         var dexisDisconnectButton = new Button();
         dexisDisconnectButton.Click += SettingsDexisDisconnectButton_Click;
-        var iteroConnectionButton = new Button();
-        iteroConnectionButton.Click += SettingsIteroConnectionButton_Click;
+        var alliedstarConnectionButton = new Button();
+        alliedstarConnectionButton.Click += SettingsAlliedstarConnectionButton_Click;
         var alliedstarDisconnectButton = new Button();
         alliedstarDisconnectButton.Click += SettingsAlliedstarDisconnectButton_Click;
 
@@ -607,7 +607,7 @@ public partial class MainWindow : Window
                 PlatformCard(DsCorePlatformCard, DsCoreStatusDot, "DS Core", DsCoreStatusTextBlock, DsCoreFormatTextBlock),
                 PlatformCard(ShiningPlatformCard, ShiningStatusDot, "Shining 3D", ShiningStatusTextBlock, ShiningFormatTextBlock),
                 PlatformCard(DexisPlatformCard, DexisStatusDot, "Dexis", DexisStatusTextBlock, DexisFormatTextBlock),
-                PlatformCard(IteroPlatformCard, IteroStatusDot, "Alliedstar", IteroStatusTextBlock, IteroFormatTextBlock)),
+                PlatformCard(AlliedstarPlatformCard, AlliedstarStatusDot, "Alliedstar", AlliedstarStatusTextBlock, AlliedstarFormatTextBlock)),
             Row(Card(CasesTodaySummaryCard, Caption("Cas aujourd'hui"), Styled(CasesTodayTextBlock, 28, FontWeights.SemiBold), Styled(LastUpdateTextBlock, 12, foregroundKey: "TextSecondaryBrush")),
                 Card(ErrorsSummaryCard, Caption("Erreurs"), Styled(ErrorCountTextBlock, 28, FontWeights.SemiBold), Labeled(viewErrorsButton, "Voir les erreurs")),
                 Card(TimeSavedTitleTextBlock, Styled(TimeSavedTextBlock, 28, FontWeights.SemiBold), Styled(TimeSavedSubtitleTextBlock, 12, foregroundKey: "TextSecondaryBrush"))),
@@ -769,7 +769,7 @@ public partial class MainWindow : Window
             Card(Caption("Impression", 15, FontWeights.SemiBold),
                 Labeled(PrintCaseSheetCheckBox, "Imprimer la fiche de chaque cas"),
                 Row(Labeled(PrintSheetMeditCheckBox, "Medit"), Labeled(PrintSheetDsCoreCheckBox, "DS Core"), Labeled(PrintSheetShiningCheckBox, "Shining 3D"),
-                    Labeled(PrintSheetDexisCheckBox, "Dexis"), Labeled(PrintSheetIteroCheckBox, "Alliedstar")),
+                    Labeled(PrintSheetDexisCheckBox, "Dexis"), Labeled(PrintSheetAlliedstarCheckBox, "Alliedstar")),
                 Row(Caption("Copies"), Labeled(CopiesMinusButton, "−"), PrintCopiesTextBlock, Labeled(CopiesPlusButton, "+"))),
             Card(Caption("Dossiers", 15, FontWeights.SemiBold),
                 Labeled(UseDentistFoldersCheckBox, "Ranger les cas dans un sous-dossier par dentiste"),
@@ -785,8 +785,8 @@ public partial class MainWindow : Window
                     Labeled(ShiningStlCheckBox, "STL"), Labeled(ShiningPlyCheckBox, "PLY"), Labeled(ShiningExocadCheckBox, "exocad"), Labeled(ShiningThreeShapePlyCheckBox, "PLY 3Shape")),
                 PlatformSettings("Dexis", dexisConnectionButton, dexisDisconnectButton, DexisAutoAcceptCheckBox, DexisServiceStartDatePicker,
                     Labeled(DexisStlCheckBox, "STL"), Labeled(DexisPlyCheckBox, "PLY"), Labeled(DexisXOrderCheckBox, "XORDER"), Labeled(DexisDentalProjectCheckBox, "dentalProject"), Labeled(DexisObjCheckBox, "OBJ")),
-                PlatformSettings("Alliedstar", iteroConnectionButton, alliedstarDisconnectButton, IteroAutoAcceptCheckBox, AlliedstarServiceStartDatePicker,
-                    Labeled(IteroStlCheckBox, "STL"), Labeled(IteroPlyCheckBox, "PLY")),
+                PlatformSettings("Alliedstar", alliedstarConnectionButton, alliedstarDisconnectButton, AlliedstarAutoAcceptCheckBox, AlliedstarServiceStartDatePicker,
+                    Labeled(AlliedstarStlCheckBox, "STL"), Labeled(AlliedstarPlyCheckBox, "PLY")),
                 Row(Caption("Logiciel de modélisation"), Sized(ModelingPlatformComboBox, 180)),
                 Labeled(SilentHistoricalCaseAcceptanceCheckBox, "Accepter sans notification les cas antérieurs au début du service")),
             Card(Caption("Tests des API", 15, FontWeights.SemiBold),

@@ -609,7 +609,7 @@ public partial class MainWindow : Window
         return (created, signaled, pendingCases.Count);
     }
 
-    private void IteroPlatformCard_Click(object sender, MouseButtonEventArgs e)
+    private void AlliedstarPlatformCard_Click(object sender, MouseButtonEventArgs e)
     {
         if (IsPlatformConfigured(LabPlatform.Alliedstar))
         {
@@ -794,7 +794,7 @@ public partial class MainWindow : Window
     }
 
 
-    private void SettingsIteroConnectionButton_Click(object sender, RoutedEventArgs e)
+    private void SettingsAlliedstarConnectionButton_Click(object sender, RoutedEventArgs e)
     {
         OpenPlatformCredentials(LabPlatform.Alliedstar);
     }

@@ -46,7 +46,7 @@ public partial class MainWindow : Window
                 LabPlatform.DsCore => PrintSheetDsCoreCheckBox.IsChecked != false,
                 LabPlatform.Dexis => PrintSheetDexisCheckBox.IsChecked != false,
                 LabPlatform.Shining3D => PrintSheetShiningCheckBox.IsChecked != false,
-                LabPlatform.Alliedstar => PrintSheetIteroCheckBox.IsChecked != false,
+                LabPlatform.Alliedstar => PrintSheetAlliedstarCheckBox.IsChecked != false,
                 _ => true
             };
 
@@ -61,7 +61,7 @@ public partial class MainWindow : Window
             LabPlatform.DsCore => DsCoreAutoAcceptCheckBox.IsChecked == true,
             LabPlatform.Dexis => DexisAutoAcceptCheckBox.IsChecked == true,
             LabPlatform.Shining3D => ShiningAutoAcceptCheckBox.IsChecked == true,
-            LabPlatform.Alliedstar => IteroAutoAcceptCheckBox.IsChecked == true,
+            LabPlatform.Alliedstar => AlliedstarAutoAcceptCheckBox.IsChecked == true,
             _ => true
         };
 
@@ -79,7 +79,7 @@ public partial class MainWindow : Window
         // The Shining3D call passes no 3Shape PLY box, so this box is always reset to unchecked
         // whatever was saved.
         ShiningThreeShapePlyCheckBox.IsChecked = false;
-        ApplyPlatformFormatSettings(settings, "Alliedstar", IteroStlCheckBox, IteroPlyCheckBox);
+        ApplyPlatformFormatSettings(settings, "Alliedstar", AlliedstarStlCheckBox, AlliedstarPlyCheckBox);
     }
 
     private static void ApplyPlatformFormatSettings(
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
         ApplyPrintCaseSheetPlatformSetting(settings, "DsCore", PrintSheetDsCoreCheckBox);
         ApplyPrintCaseSheetPlatformSetting(settings, "Dexis", PrintSheetDexisCheckBox);
         ApplyPrintCaseSheetPlatformSetting(settings, "Shining3D", PrintSheetShiningCheckBox);
-        ApplyPrintCaseSheetPlatformSetting(settings, "Alliedstar", PrintSheetIteroCheckBox);
+        ApplyPrintCaseSheetPlatformSetting(settings, "Alliedstar", PrintSheetAlliedstarCheckBox);
     }
 
     private static void ApplyPrintCaseSheetPlatformSetting(UserSettings settings, string platform, CheckBox checkBox)

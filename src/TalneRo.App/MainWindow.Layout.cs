@@ -31,7 +31,7 @@ public partial class MainWindow
     private TextBlock LicenseStatusTextBlock, LicenseCustomerTextBlock, LicenseExpiryTextBlock,
         SidebarVersionTextBlock, GreetingTextBlock, MeditStatusTextBlock, MeditFormatTextBlock,
         DsCoreStatusTextBlock, DsCoreFormatTextBlock, ShiningStatusTextBlock, ShiningFormatTextBlock,
-        DexisStatusTextBlock, DexisFormatTextBlock, IteroStatusTextBlock, IteroFormatTextBlock,
+        DexisStatusTextBlock, DexisFormatTextBlock, AlliedstarStatusTextBlock, AlliedstarFormatTextBlock,
         LowDiskSpaceWarningTextBlock, CasesTodayTextBlock, LastUpdateTextBlock, ErrorCountTextBlock,
         StatusTitleTextBlock, StatusSubtitleTextBlock, ActivityTitleTextBlock, ActivitySearchLabelTextBlock,
         StatisticsTitleTextBlock, StatisticsPeriodSummaryTextBlock, StatisticsPeriodErrorTextBlock,
@@ -62,10 +62,10 @@ public partial class MainWindow
         DevSpaceView, TicketView, SubscriptionView;
     private ToggleButton ThemeToggle;
     private Border MeditPlatformCard, DsCorePlatformCard, ShiningPlatformCard, DexisPlatformCard,
-        IteroPlatformCard, LowDiskSpaceWarningCard, CasesTodaySummaryCard, ErrorsSummaryCard,
+        AlliedstarPlatformCard, LowDiskSpaceWarningCard, CasesTodaySummaryCard, ErrorsSummaryCard,
         StatisticsDentistPanel, StatisticsRenameOverlay, AppToastNotification, PlatformCredentialsOverlay,
         LicenseOverlay, DevSpaceLoginOverlay;
-    private Ellipse MeditStatusDot, DsCoreStatusDot, ShiningStatusDot, DexisStatusDot, IteroStatusDot;
+    private Ellipse MeditStatusDot, DsCoreStatusDot, ShiningStatusDot, DexisStatusDot, AlliedstarStatusDot;
     private TextBox DestinationPathTextBox, ActivitySearchTextBox, StatisticsDentistSearchTextBox,
         StatisticsCustomStartTextBox, StatisticsCustomEndTextBox, ErrorsSearchTextBox, HwidTextBox,
         TicketDescriptionTextBox, PlatformClientIdTextBox, AlliedstarOpenIdTextBox, AlliedstarUnionIdTextBox,
@@ -83,12 +83,12 @@ public partial class MainWindow
     private ComboBox LanguageComboBox, ModelingPlatformComboBox, TicketSubjectComboBox;
     private CheckBox RunInBackgroundCheckBox, StartWithWindowsCheckBox, AutoStartMonitoringCheckBox,
         PrintCaseSheetCheckBox, PrintSheetDsCoreCheckBox, PrintSheetMeditCheckBox, PrintSheetShiningCheckBox,
-        PrintSheetDexisCheckBox, PrintSheetIteroCheckBox, UseDentistFoldersCheckBox, MeditStlCheckBox,
+        PrintSheetDexisCheckBox, PrintSheetAlliedstarCheckBox, UseDentistFoldersCheckBox, MeditStlCheckBox,
         MeditPlyCheckBox, DsCoreStlCheckBox, DsCorePlyCheckBox, DsCoreExocadCheckBox, ShiningStlCheckBox,
         ShiningPlyCheckBox, ShiningExocadCheckBox, ShiningThreeShapePlyCheckBox, DexisStlCheckBox,
         DexisPlyCheckBox, DexisXOrderCheckBox, DexisDentalProjectCheckBox, DexisObjCheckBox,
-        IteroStlCheckBox, IteroPlyCheckBox, MeditAutoAcceptCheckBox, DsCoreAutoAcceptCheckBox,
-        ShiningAutoAcceptCheckBox, DexisAutoAcceptCheckBox, IteroAutoAcceptCheckBox,
+        AlliedstarStlCheckBox, AlliedstarPlyCheckBox, MeditAutoAcceptCheckBox, DsCoreAutoAcceptCheckBox,
+        ShiningAutoAcceptCheckBox, DexisAutoAcceptCheckBox, AlliedstarAutoAcceptCheckBox,
         SilentHistoricalCaseAcceptanceCheckBox;
     private DatePicker MeditServiceStartDatePicker, DsCoreServiceStartDatePicker,
         ShiningServiceStartDatePicker, DexisServiceStartDatePicker, AlliedstarServiceStartDatePicker;

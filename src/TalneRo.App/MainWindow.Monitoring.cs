@@ -325,7 +325,7 @@ public partial class MainWindow
         RefreshPlatformConnectionCardState(LabPlatform.DsCore, DsCorePlatformCard, DsCoreStatusDot, DsCoreStatusTextBlock, false);
         RefreshPlatformConnectionCardState(LabPlatform.Dexis, DexisPlatformCard, DexisStatusDot, DexisStatusTextBlock, false);
         RefreshPlatformConnectionCardState(LabPlatform.Shining3D, ShiningPlatformCard, ShiningStatusDot, ShiningStatusTextBlock, false);
-        RefreshPlatformConnectionCardState(LabPlatform.Alliedstar, IteroPlatformCard, IteroStatusDot, IteroStatusTextBlock, _isAlliedstarTransientServiceIncidentActive);
+        RefreshPlatformConnectionCardState(LabPlatform.Alliedstar, AlliedstarPlatformCard, AlliedstarStatusDot, AlliedstarStatusTextBlock, _isAlliedstarTransientServiceIncidentActive);
         // Only DS Core, Medit and Dexis are listed, because IsPlatformReconnectRequired can be
         // true only for those platforms.
         ReconnectAllButton.Visibility = IsPlatformReconnectRequired(LabPlatform.Medit)

@@ -61,9 +61,9 @@ public partial class MainWindow
             ShiningPlyCheckBox is null ||
             ShiningExocadCheckBox is null ||
             ShiningThreeShapePlyCheckBox is null ||
-            IteroFormatTextBlock is null ||
-            IteroStlCheckBox is null ||
-            IteroPlyCheckBox is null ||
+            AlliedstarFormatTextBlock is null ||
+            AlliedstarStlCheckBox is null ||
+            AlliedstarPlyCheckBox is null ||
             FolderRulePreviewTextBlock is null)
         {
             return;
@@ -75,7 +75,7 @@ public partial class MainWindow
         // instead of "exocad".
         DexisFormatTextBlock.Text = CreateFormatLabel(DexisStlCheckBox.IsChecked == true, DexisPlyCheckBox.IsChecked == true, DexisDentalProjectCheckBox.IsChecked == true, false, DexisObjCheckBox.IsChecked == true, DexisXOrderCheckBox.IsChecked == true, "DentalProject");
         ShiningFormatTextBlock.Text = CreateFormatLabel(ShiningStlCheckBox.IsChecked == true, ShiningPlyCheckBox.IsChecked == true, ShiningExocadCheckBox.IsChecked == true, false, false, false, "exocad");
-        IteroFormatTextBlock.Text = CreateFormatLabel(IteroStlCheckBox.IsChecked == true, IteroPlyCheckBox.IsChecked == true, false, false, false, false, "exocad");
+        AlliedstarFormatTextBlock.Text = CreateFormatLabel(AlliedstarStlCheckBox.IsChecked == true, AlliedstarPlyCheckBox.IsChecked == true, false, false, false, false, "exocad");
         PrintCopiesTextBlock.Text = _printCopies.ToString();
         // A fixed date keeps the preview text the same from day to day. Indexing [1] needs the
         // demo factory to return at least two cases.
@@ -165,8 +165,8 @@ public partial class MainWindow
                 false),
             new PlatformDownloadSettings(
                 LabPlatform.Alliedstar,
-                IteroStlCheckBox.IsChecked == true,
-                IteroPlyCheckBox.IsChecked == true,
+                AlliedstarStlCheckBox.IsChecked == true,
+                AlliedstarPlyCheckBox.IsChecked == true,
                 false,
                 false,
                 false,
@@ -320,7 +320,7 @@ public partial class MainWindow
             ["printCaseSheets.dexis"] = (PrintSheetDexisCheckBox.IsChecked == true).ToString(),
             ["printCaseSheets.medit"] = (PrintSheetMeditCheckBox.IsChecked == true).ToString(),
             ["printCaseSheets.shining3d"] = (PrintSheetShiningCheckBox.IsChecked == true).ToString(),
-            ["printCaseSheets.alliedstar"] = (PrintSheetIteroCheckBox.IsChecked == true).ToString(),
+            ["printCaseSheets.alliedstar"] = (PrintSheetAlliedstarCheckBox.IsChecked == true).ToString(),
             ["printCopies"] = _printCopies.ToString(),
             ["useDentistSubfolders"] = (UseDentistFoldersCheckBox.IsChecked == true).ToString(),
             ["destinationPathSet"] = (!string.IsNullOrWhiteSpace(DestinationPathTextBox.Text)).ToString(),
