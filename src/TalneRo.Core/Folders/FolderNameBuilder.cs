@@ -69,8 +69,7 @@ public sealed class FolderNameBuilder
 
     public string BuildDentistFolderName(DentalCase dentalCase)
     {
-        string resolvedDentistFolderName = ResolveDentistFolderName(dentalCase.DentistName);
-        return SanitizeSegment(resolvedDentistFolderName);
+        return SanitizeSegment(ResolveDentistFolderName(dentalCase.DentistName));
     }
 
     private string BuildCustomFolderName(DentalCase dentalCase)
@@ -170,7 +169,7 @@ public sealed class FolderNameBuilder
             }
         }
 
-        // For MediT, a code is kept only if it contains "Cloner" or the dentist is the matched
+        // For Medit, a code is kept only if it contains "Cloner" or the dentist is the matched
         // cabinet and the code looks like MF, CO or CE followed by at least four digits.
         if (dentalCase.Platform == LabPlatform.Medit
             && !visibleCode.Contains("Cloner", StringComparison.OrdinalIgnoreCase)
@@ -252,13 +251,13 @@ public sealed class FolderNameBuilder
     private bool IsCabinetZentenor(string dentistName)
     {
         string simplifiedNormalized = NormalizeDentistMappingKey(SimplifyDentistName(dentistName));
-        string foldered = NormalizeDentistMappingKey(ResolveDentistFolderName(dentistName));
+        string resolvedNormalized = NormalizeDentistMappingKey(ResolveDentistFolderName(dentistName));
 
         // Compared against normalized keys, so accents and punctuation in the dentist name do not
         // matter.
         return simplifiedNormalized == "CABINET ZENTENOR"
             || simplifiedNormalized == "CENTRE SOURIRE EXEMPLE"
-            || foldered == "CABINET ZENTENOR";
+            || resolvedNormalized == "CABINET ZENTENOR";
     }
 
     private static IReadOnlyDictionary<string, string> BuildNormalizedDentistFolderNameMappings(
@@ -296,11 +295,11 @@ public sealed class FolderNameBuilder
     {
         // FormD splits accented letters into base letter plus marks, which are then dropped, so
         // "Élodie" keys as "ELODIE".
-        string ascii = value.Normalize(NormalizationForm.FormD);
-        var builder = new StringBuilder(ascii.Length);
+        string decomposed = value.Normalize(NormalizationForm.FormD);
+        var builder = new StringBuilder(decomposed.Length);
         bool previousWasSeparator = false;
 
-        foreach (char character in ascii)
+        foreach (char character in decomposed)
         {
             UnicodeCategory category = CharUnicodeInfo.GetUnicodeCategory(character);
             if (category == UnicodeCategory.NonSpacingMark)

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace TalneRo.Core.Licensing;
 
 /// <summary>

@@ -43,12 +43,12 @@ public static class StatisticsEngine
         var dentists = BuildDentists(normalized, currentRecords, previousRecords, period, today);
         var platforms = BuildPlatforms(currentRecords);
         // Ties on case count go to the earliest day.
-        var busiestDay = currentRecords.GroupBy(record => record.LocalDate)
+        var casesByDay = currentRecords.GroupBy(record => record.LocalDate)
             .Select(group => new { Day = group.Key, Cases = group.Count() })
             .OrderByDescending(item => item.Cases)
             .ThenBy(item => item.Day)
             .ToArray();
-        var busiestDayItem = busiestDay.FirstOrDefault();
+        var busiestDay = casesByDay.FirstOrDefault();
         var kpis = new StatisticsKpis(
             currentRecords.Length,
             normalized.Count(record => record.LocalDate == today),
@@ -71,9 +71,9 @@ public static class StatisticsEngine
             BuildAlerts(normalized, currentTotals, previousTotals, previousPeriod, today),
             new StatisticsDetails(
                 previousRecords.Length,
-                busiestDay.Length,
-                busiestDayItem?.Day.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture),
-                busiestDayItem?.Cases ?? 0,
+                casesByDay.Length,
+                busiestDay?.Day.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture),
+                busiestDay?.Cases ?? 0,
                 currentRecords.Count(record => record.Source.IsPartial)),
             currentRecords.Any(record => record.Source.IsPartial));
     }
@@ -85,11 +85,11 @@ public static class StatisticsEngine
     {
         // Coverage is the share of cases that carry a tooth count; cases without one add zero
         // teeth, which is why the decline alert checks coverage.
-        var countedTeeth = records.Count(record => record.Source.ToothCount is not null);
+        var casesWithToothCount = records.Count(record => record.Source.ToothCount is not null);
         return new InternalTotals(
             records.Count,
             records.Sum(record => record.Source.ToothCount ?? 0),
-            records.Count == 0 ? 0.0 : countedTeeth / (double)records.Count);
+            records.Count == 0 ? 0.0 : casesWithToothCount / (double)records.Count);
     }
 
     private static IReadOnlyList<DentistStatistics> BuildDentists(
