@@ -43,7 +43,7 @@ using ValueTask = System.Threading.Tasks.ValueTask;
 namespace TalneRo.App;
 
 /// <summary>
-/// Logique d'interaction pour MainWindow.xaml
+/// The main window. It has no XAML: CreateLayoutElements (MainWindow.LayoutBuilder.cs) builds its controls.
 /// </summary>
 public partial class MainWindow : Window
 {
