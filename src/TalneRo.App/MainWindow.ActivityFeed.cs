@@ -156,7 +156,7 @@ public partial class MainWindow
     // Envoi automatique d'un cas fraîchement importé vers le lien public. N'empêche jamais
     // l'import lui-même de continuer en cas d'échec (pas de licence, pas de lien encore
     // partagé, hors-ligne, serveur refuse) : la prochaine importation retentera tout.
-    private async void SyncNewCaseToActivityFeedAsync(ActivityItem item)
+    private async void SyncNewCaseToActivityFeed(ActivityItem item)
     {
         if (string.IsNullOrWhiteSpace(_activityFeedToken) || !item.HasCaseFolder)
         {

@@ -230,7 +230,7 @@ namespace TalneRo.App
         private SubscriptionViewModel _subscriptionViewModel;
         private const int MaxBillingReturnPollAttempts = 40;
         private const string DsCoreRequestedOrderState = "REQUESTED";
-        private const string Shining3DCheckCode = "<shining3d-check-code>";
+        private const string Shining3DCodeVerifier = "<shining3d-check-code>";
         private const string Shining3DRedirectUri = "http://localhost:39117/shining3d/oauth/callback";
         private const string Shining3DDefaultDentalCloudAuthorizationEndpoint = "https://ff.dental3dcloud.com/p/index";
         private const string Shining3DDefaultApiBaseUrl = "https://ffapi.shining3d.com";

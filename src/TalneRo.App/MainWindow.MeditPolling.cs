@@ -381,7 +381,7 @@ public partial class MainWindow : Window
         _meditTransientServiceConsecutiveFailures++;
         // From the third failure in a row, each new failure pushes the backoff to two minutes from
         // now. The counter is only reset by MarkMeditTransientServiceRecoveredAsync.
-        if (_meditTransientServiceConsecutiveFailures >= 3)
+        if (_meditTransientServiceConsecutiveFailures >= MeditTransientServiceBackoffFailureThreshold)
         {
             _meditTransientServiceBackoffUntilUtc = nowUtc.Add(MeditTransientServiceBackoffDelay);
         }
@@ -528,8 +528,8 @@ public partial class MainWindow : Window
             return (0, 0, 0);
         }
 
-        int created = 0;
-        int signaled = 0;
+        int successCount = 0;
+        int errorCount = 0;
 
         foreach (MeditCaseSummary summary in pendingCases)
         {
@@ -589,7 +589,7 @@ public partial class MainWindow : Window
             {
                 AddCaseActivity(dentalCase, [FormatActivityStep(DateTime.Now, T("Commande acceptee", "Order accepted"))], folderResult.CaseFolderPath);
                 MarkCaseProcessed($"{LabPlatform.Medit}|{summary.ExternalOrderId}", dentalCase);
-                created++;
+                successCount++;
                 await logWriter.InfoAsync(
                     "medit-case-accepted-silent",
                     cancellationToken,
@@ -598,7 +598,7 @@ public partial class MainWindow : Window
             }
 
             AddError(dentalCase, new InvalidOperationException(result.Message));
-            signaled++;
+            errorCount++;
             await logWriter.ErrorAsync(
                 "medit-case-accept-failed",
                 string.IsNullOrWhiteSpace(result.Message) ? "unknown" : result.Message,
@@ -606,7 +606,7 @@ public partial class MainWindow : Window
                 ("caseId", dentalCase.LocalCaseCode));
         }
 
-        return (created, signaled, pendingCases.Count);
+        return (successCount, errorCount, pendingCases.Count);
     }
 
     private void AlliedstarPlatformCard_Click(object sender, MouseButtonEventArgs e)

@@ -471,18 +471,18 @@ public partial class MainWindow
         // Failures are counted per case key, so the third failure for the same case stops
         // automatic printing.
         var attemptNumber = _caseSheetPrintFailureStore.RegisterFailure(caseKey);
-        var automaticPrintingStopped = attemptNumber >= 3;
+        var automaticPrintingStopped = attemptNumber >= MaximumCaseSheetPrintAttempts;
         var message = automaticPrintingStopped
             ? T(
                 "Impression automatique arretee apres 3 echecs. La fiche est telechargee : imprime-la manuellement et verifie la commande sur la plateforme.",
                 "Automatic printing stopped after 3 failures. The case sheet was downloaded: print it manually and check the order on the platform.")
             : T(
-                $"Echec d'impression ({attemptNumber}/3). TalneRo reessaiera cette meme commande au prochain cycle.",
-                $"Printing failed ({attemptNumber}/3). TalneRo will retry this same order on the next cycle.");
+                $"Echec d'impression ({attemptNumber}/{MaximumCaseSheetPrintAttempts}). TalneRo reessaiera cette meme commande au prochain cycle.",
+                $"Printing failed ({attemptNumber}/{MaximumCaseSheetPrintAttempts}). TalneRo will retry this same order on the next cycle.");
 
         AddErrorMessage($"{DateTime.Now:HH:mm} - {dentalCase.Platform.DisplayName()} - {dentalCase.TrackingCode} - {message}");
         await logWriter.ErrorAsync(
-            $"case-sheet-print-failed platform={dentalCase.Platform} trackingCode={dentalCase.TrackingCode} caseKey={caseKey} attempt={attemptNumber} maxAttempts=3 automaticPrintingStopped={automaticPrintingStopped}",
+            $"case-sheet-print-failed platform={dentalCase.Platform} trackingCode={dentalCase.TrackingCode} caseKey={caseKey} attempt={attemptNumber} maxAttempts={MaximumCaseSheetPrintAttempts} automaticPrintingStopped={automaticPrintingStopped}",
             exception,
             cancellationToken);
 

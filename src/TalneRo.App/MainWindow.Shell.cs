@@ -606,7 +606,7 @@ public partial class MainWindow
         // Zero or a negative count becomes 1, and anything above 10 is capped. For example, 25
         // gives 10.
         _printCopies = Math.Clamp(settings.PrintCopies <= 0 ? 1 : settings.PrintCopies, 1, 10);
-        this.ApplyPlatformFormatSettings(settings);
+        ApplyPlatformFormatSettings(settings);
         ApplyAutoAcceptSettings(settings);
         ApplyPlatformServiceStartSettings(settings);
         ApplyFolderPartSettings(settings);

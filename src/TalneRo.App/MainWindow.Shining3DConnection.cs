@@ -27,7 +27,7 @@ public partial class MainWindow
             RefreshPlatformConnectionCards();
         }
 
-        var isLegacyOAuthMode = UsesServerProxyMode(LabPlatform.Shining3D);
+        var usesServerProxy = UsesServerProxyMode(LabPlatform.Shining3D);
         var provisionedShining = GetProvisionedConnectorDefinition(LabPlatform.Shining3D);
         var appId = GetLocalShining3DAppId();
         var appKey = FirstNonEmpty(
@@ -44,7 +44,7 @@ public partial class MainWindow
             return;
         }
 
-        if (!isLegacyOAuthMode && (string.IsNullOrWhiteSpace(appKey) || string.IsNullOrWhiteSpace(connectionPublicKey)))
+        if (!usesServerProxy && (string.IsNullOrWhiteSpace(appKey) || string.IsNullOrWhiteSpace(connectionPublicKey)))
         {
             PlatformCredentialsErrorTextBlock.Text = T(
                 "Renseigne l'App Key et la Public Key Shining 3D avant d'ouvrir OAuth.",
@@ -52,7 +52,7 @@ public partial class MainWindow
             return;
         }
 
-        if (HasShining3DConnection() && !isLegacyOAuthMode)
+        if (HasShining3DConnection() && !usesServerProxy)
         {
             PlatformCredentialsErrorTextBlock.Text = string.Empty;
             PlatformCredentialsInfoTextBlock.Text = T(
@@ -103,7 +103,7 @@ public partial class MainWindow
                 provisionedShining?.ApiBaseUrl,
                 _secrets.Shining3D.ApiBaseUrl,
                 Shining3DDefaultApiBaseUrl);
-            var result = isLegacyOAuthMode
+            var result = usesServerProxy
                 ? await ExchangeShining3DOAuthCodeViaServerAsync(
                     callback.Code,
                     domain,
@@ -188,7 +188,7 @@ public partial class MainWindow
     {
         var platformKey = PlatformKey(LabPlatform.Shining3D);
         var missing = new List<string>();
-        var isLegacyOAuthMode = UsesServerProxyMode(LabPlatform.Shining3D);
+        var usesServerProxy = UsesServerProxyMode(LabPlatform.Shining3D);
         TryLoadCodexWorkspaceFallbackSettings(out var fallbackSecrets, out var fallbackSettings);
 
         TryLoadShining3DDeveloperSecrets(out var developerAppId, out var developerAppSecret);
@@ -220,12 +220,12 @@ public partial class MainWindow
             missing.Add("App ID");
         }
 
-        if (!isLegacyOAuthMode && string.IsNullOrWhiteSpace(appKey))
+        if (!usesServerProxy && string.IsNullOrWhiteSpace(appKey))
         {
             missing.Add("App Key locale lisible");
         }
 
-        if (!isLegacyOAuthMode && string.IsNullOrWhiteSpace(publicKey))
+        if (!usesServerProxy && string.IsNullOrWhiteSpace(publicKey))
         {
             missing.Add("Public Key");
         }

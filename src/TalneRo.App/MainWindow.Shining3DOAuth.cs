@@ -273,10 +273,10 @@ public partial class MainWindow : Window
         string? authorizationEndpoint = null,
         string? dentalCloudBaseUrl = null)
     {
-        // The challenge is base64url(SHA256(Shining3DCheckCode)), and the same constant is sent as
+        // The challenge is base64url(SHA256(Shining3DCodeVerifier)), and the same constant is sent as
         // codeVerifier in both exchange paths, so all three uses must keep the identical value or
         // the token exchange will not match the challenge.
-        var challenge = Base64UrlEncode(SHA256.HashData(Encoding.UTF8.GetBytes(Shining3DCheckCode)));
+        var challenge = Base64UrlEncode(SHA256.HashData(Encoding.UTF8.GetBytes(Shining3DCodeVerifier)));
         var parameters = new Dictionary<string, string?>
         {
             ["codeChallenge"] = challenge,
@@ -316,7 +316,7 @@ public partial class MainWindow : Window
             JsonSerializer.Serialize(new Dictionary<string, string>
             {
                 ["code"] = code,
-                ["codeVerifier"] = Shining3DCheckCode,
+                ["codeVerifier"] = Shining3DCodeVerifier,
                 ["grantType"] = "authorizationCode",
                 ["redirectUri"] = Shining3DRedirectUri,
                 ["responseType"] = "token"
@@ -340,21 +340,21 @@ public partial class MainWindow : Window
         // code and result text, or with the raw body when there is no result.
         if (!string.Equals(status, "success", StringComparison.OrdinalIgnoreCase))
         {
-            var code1 = ReadJsonString(root, "code");
+            var errorCode = ReadJsonString(root, "code");
             var result = root.TryGetProperty("result", out var failedResult) ? failedResult.ToString() : rawJson;
-            throw new InvalidOperationException($"status={status ?? "unknown"} code={code1 ?? "unknown"} result={result}");
+            throw new InvalidOperationException($"status={status ?? "unknown"} code={errorCode ?? "unknown"} result={result}");
         }
 
         // When the body has no "result" element, the root itself is read for the token fields.
-        var result1 = root.TryGetProperty("result", out var resultElement) ? resultElement : root;
+        var tokenPayload = root.TryGetProperty("result", out var resultElement) ? resultElement : root;
         // A missing accessToken becomes an empty string here rather than an error.
-        var accessToken = ReadJsonString(result1, "accessToken") ?? string.Empty;
-        var refreshToken = ReadJsonString(result1, "refreshToken");
-        var expiry = ReadJsonString(result1, "accessExpiry");
+        var accessToken = ReadJsonString(tokenPayload, "accessToken") ?? string.Empty;
+        var refreshToken = ReadJsonString(tokenPayload, "refreshToken");
+        var expiry = ReadJsonString(tokenPayload, "accessExpiry");
         var expiresIn = TryComputeExpiresInSeconds(expiry);
         // The group uuid is the first factory with a non-blank orgCode, or null when there is
         // none.
-        var groupUuid = ReadFirstShiningFactoryOrgCode(result1);
+        var groupUuid = ReadFirstShiningFactoryOrgCode(tokenPayload);
         // The SDK connection token is requested only after the OAuth code exchange succeeds, and
         // any failure there throws, so the whole exchange fails even when an access token was
         // already received.
@@ -396,7 +396,7 @@ public partial class MainWindow : Window
                 PlatformCode = LabPlatform.Shining3D.Code(),
                 AuthorizationCode = code,
                 RedirectUri = Shining3DRedirectUri,
-                CodeVerifier = Shining3DCheckCode,
+                CodeVerifier = Shining3DCodeVerifier,
                 Domain = domain
             },
             cancellationToken);

@@ -357,7 +357,7 @@ public partial class MainWindow : Window
         };
         // Newest activity goes first in the list.
         _activityItems.Insert(0, item);
-        SyncNewCaseToActivityFeedAsync(item);
+        SyncNewCaseToActivityFeed(item);
         _historyStore.Append(new LocalHistoryEntry
         {
             TimestampUtc = DateTimeOffset.UtcNow,
@@ -759,7 +759,7 @@ public partial class MainWindow : Window
 
         // Estimate of 3 minutes saved per case. Example: 45 cases give 135 minutes, shown as "≈2 h
         // 15".
-        int totalMinutes = casesThisMonth * 3;
+        int totalMinutes = casesThisMonth * EstimatedManualMinutesPerCase;
         int hours = totalMinutes / 60;
         int minutes = totalMinutes % 60;
 
