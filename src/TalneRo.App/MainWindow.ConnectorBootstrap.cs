@@ -79,7 +79,7 @@ public partial class MainWindow : Window
             }
 
             // Server-proxy mode clears the stored client ID even when the reply carries one.
-            if (string.Equals(definition.AuthMode, "SERVER_PROXY", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(definition.AuthMode, ConnectorAuthModes.ServerProxy, StringComparison.OrdinalIgnoreCase))
             {
                 // Managed server-proxy OAuth providers must not persist client IDs in Windows secrets.
                 SetPlatformClientId(platform, null);
@@ -175,8 +175,7 @@ public partial class MainWindow : Window
             Directory.CreateDirectory(directory);
         }
 
-        var json = JsonSerializer.Serialize(overrides, EndpointOverrideJsonOptions);
-        File.WriteAllText(filePath, json);
+        File.WriteAllText(filePath, JsonSerializer.Serialize(overrides, EndpointOverrideJsonOptions));
     }
 
     private bool TryBuildLicenseServerBaseUri(out Uri baseUri)
@@ -201,9 +200,7 @@ public partial class MainWindow : Window
     {
         if (!TryBuildLicenseServerBaseUri(out var baseUri))
         {
-            // Awaiting the faulted task throws this exception to the caller.
-            return await Task.FromException<OAuthTokenSet?>(
-                new InvalidOperationException(T("Serveur de licence indisponible pour l'échange OAuth.", "License server is unavailable for OAuth exchange.")));
+            throw new InvalidOperationException(T("Serveur de licence indisponible pour l'échange OAuth.", "License server is unavailable for OAuth exchange."));
         }
 
         var accessToken = await GetConnectorServerAccessTokenAsync();
@@ -226,8 +223,7 @@ public partial class MainWindow : Window
             cancellationToken);
         if (response is null || string.IsNullOrWhiteSpace(response.AccessToken))
         {
-            return await Task.FromException<OAuthTokenSet?>(
-                new InvalidOperationException(T("Réponse OAuth serveur invalide.", "Invalid server OAuth response.")));
+            throw new InvalidOperationException(T("Réponse OAuth serveur invalide.", "Invalid server OAuth response."));
         }
 
         return new OAuthTokenSet

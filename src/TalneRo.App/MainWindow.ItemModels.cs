@@ -145,7 +145,7 @@ public partial class MainWindow
         }
     }
 
-    private sealed partial record ActivityItem(
+    private sealed record ActivityItem(
         DateTimeOffset TimestampUtc,
         string DateLabel,
         string Time,

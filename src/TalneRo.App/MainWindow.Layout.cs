@@ -16,7 +16,7 @@ public partial class MainWindow
 #nullable disable
     private Button DashboardNavButton, ActivityNavButton, StatisticsNavButton, ErrorsNavButton,
         TicketNavButton, SubscriptionNavButton, SettingsNavButton, UpdatesNavButton, AboutNavButton,
-        SidebarUpdateButton, ReconnectAllButton, TestDestinationButton, RunDemoButton, StopButton,
+        SidebarUpdateButton, ReconnectAllButton, TestDestinationButton, StartMonitoringButton, StopButton,
         CopyActivityButton, ExportActivityCsvButton, ClearActivityLogButton, ShareActivityFeedButton,
         Statistics7DaysButton, Statistics30DaysButton, Statistics90DaysButton, StatisticsYearButton,
         StatisticsCustomButton, CopyErrorsButton, AcknowledgeErrorsButton, CopiesMinusButton,

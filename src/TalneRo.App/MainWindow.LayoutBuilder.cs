@@ -117,8 +117,8 @@ public partial class MainWindow : Window
         viewErrorsButton.Click += ViewErrorsButton_Click;
         StatusTitleTextBlock = new TextBlock();
         StatusSubtitleTextBlock = new TextBlock();
-        RunDemoButton = new Button();
-        RunDemoButton.Click += RunDemoButton_Click;
+        StartMonitoringButton = new Button();
+        StartMonitoringButton.Click += StartMonitoringButton_Click;
         StopButton = new Button();
         StopButton.Click += StopButton_Click;
 
@@ -602,7 +602,7 @@ public partial class MainWindow : Window
         LowDiskSpaceWarningCard.SetResourceReference(Border.BorderBrushProperty, "OrangeBrush");
         View(DashboardView,
             Row(Styled(GreetingTextBlock, 24, FontWeights.SemiBold), ReconnectAllButton, Labeled(ThemeToggle, "Mode sombre")),
-            Card(Styled(StatusTitleTextBlock, 16, FontWeights.SemiBold), StatusSubtitleTextBlock, Row(RunDemoButton, Labeled(StopButton, "Arrêter"))),
+            Card(Styled(StatusTitleTextBlock, 16, FontWeights.SemiBold), StatusSubtitleTextBlock, Row(StartMonitoringButton, Labeled(StopButton, "Arrêter"))),
             Row(PlatformCard(MeditPlatformCard, MeditStatusDot, "Medit", MeditStatusTextBlock, MeditFormatTextBlock),
                 PlatformCard(DsCorePlatformCard, DsCoreStatusDot, "DS Core", DsCoreStatusTextBlock, DsCoreFormatTextBlock),
                 PlatformCard(ShiningPlatformCard, ShiningStatusDot, "Shining 3D", ShiningStatusTextBlock, ShiningFormatTextBlock),

@@ -247,7 +247,7 @@ public partial class MainWindow
             _isRunning = false;
             _monitoringTimer.Stop();
             _shining3DMqttBridge.Stop();
-            RunDemoButton.IsEnabled = true;
+            StartMonitoringButton.IsEnabled = true;
             RefreshRunButtonLabel();
             StopButton.IsEnabled = false;
             // The stage is added to the user message only for I/O errors. The log entry always

@@ -75,7 +75,7 @@ public partial class MainWindow : Window
         bool IsAccessible,
         string? ErrorMessage);
 
-    /// <summary>Minimal Win32 second source used only to identify mapped drive letters.</summary>
+    /// <summary>Minimal Win32 import used only to identify mapped drive letters.</summary>
     private static class NativeNetworkMethods
     {
         private const int NoError = 0;

@@ -542,12 +542,12 @@ public partial class MainWindow
 
     private void RefreshRunButtonLabel()
     {
-        if (RunDemoButton is null)
+        if (StartMonitoringButton is null)
         {
             return;
         }
 
-        RunDemoButton.Content = _isRunning ? T("Lancé", "Started") : T("Lancer", "Start");
+        StartMonitoringButton.Content = _isRunning ? T("Lancé", "Started") : T("Lancer", "Start");
     }
 
     private async Task<bool> EnsureLicenseIsValidAsync()

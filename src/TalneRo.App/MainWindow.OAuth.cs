@@ -17,6 +17,7 @@ using System.Windows.Threading;
 using TalneRo.Core.Cases;
 using TalneRo.Core.Connectors;
 using TalneRo.Core.Connectors.OAuth;
+using TalneRo.Core.Connectors.Provisioning;
 using TalneRo.Core.Rules;
 using TalneRo.Infrastructure.Connectors.DsCore;
 using TalneRo.Infrastructure.Connectors.Dexis;
@@ -62,7 +63,7 @@ public partial class MainWindow : Window
         // A client secret is demanded only for ClientSecretPost, and not in server proxy mode,
         // where the exchange goes through the server.
         if (configuration.ClientAuthenticationMethod == OAuthClientAuthenticationMethod.ClientSecretPost &&
-            !string.Equals(authMode, "SERVER_PROXY", StringComparison.OrdinalIgnoreCase) &&
+            !string.Equals(authMode, ConnectorAuthModes.ServerProxy, StringComparison.OrdinalIgnoreCase) &&
             string.IsNullOrWhiteSpace(clientSecret))
         {
             PlatformCredentialsErrorTextBlock.Text = T("Client secret manquant.", "Missing client secret.");
@@ -95,7 +96,7 @@ public partial class MainWindow : Window
             }
 
             PlatformCredentialsInfoTextBlock.Text = T("Connexion reçue. Validation du token...", "Connection received. Validating token...");
-            var tokenSet = string.Equals(authMode, "SERVER_PROXY", StringComparison.OrdinalIgnoreCase)
+            var tokenSet = string.Equals(authMode, ConnectorAuthModes.ServerProxy, StringComparison.OrdinalIgnoreCase)
                 ? await ExchangeAuthorizationCodeViaServerAsync(platform, callback.Code, configuration.RedirectUri, pkce.CodeVerifier, cancellation.Token)
                 : await _oauthTokenExchangeClient.ExchangeAuthorizationCodeAsync(
                     configuration,
@@ -655,7 +656,7 @@ public partial class MainWindow : Window
         _lastShining3DMqttTriggerUtc = null;
         _lastShining3DMqttConnectionState = null;
         _isShining3DReconnectIncidentActive = false;
-        RunDemoButton.IsEnabled = false;
+        StartMonitoringButton.IsEnabled = false;
         RefreshRunButtonLabel();
         StopButton.IsEnabled = true;
         SetStatus(T("Surveillance active", "Monitoring active"), T("Recherche et classement des nouveaux cas...", "Searching and filing new cases..."));

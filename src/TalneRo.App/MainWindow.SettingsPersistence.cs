@@ -555,7 +555,7 @@ public partial class MainWindow : Window
             }
 
             var oauthDefaults = PlatformOAuthDefaults.Get(platform);
-            if (!string.Equals(definition.AuthMode, "SERVER_PROXY", StringComparison.OrdinalIgnoreCase) &&
+            if (!string.Equals(definition.AuthMode, ConnectorAuthModes.ServerProxy, StringComparison.OrdinalIgnoreCase) &&
                 oauthDefaults?.ClientAuthenticationMethod == OAuthClientAuthenticationMethod.ClientSecretPost)
             {
                 return true;
@@ -567,7 +567,7 @@ public partial class MainWindow : Window
         // With no provisioned definition, only the "LOCAL_SECRET" auth mode requires local entry.
         return string.Equals(
             GetPlatformConnectorAuthMode(platform),
-            "LOCAL_SECRET",
+            ConnectorAuthModes.LocalSecret,
             StringComparison.OrdinalIgnoreCase);
     }
 
@@ -582,7 +582,7 @@ public partial class MainWindow : Window
     {
         return string.Equals(
             GetPlatformConnectorAuthMode(platform),
-            "SERVER_PROXY",
+            ConnectorAuthModes.ServerProxy,
             StringComparison.OrdinalIgnoreCase);
     }
 

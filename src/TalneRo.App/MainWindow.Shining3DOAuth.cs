@@ -156,8 +156,8 @@ public partial class MainWindow : Window
         return platform switch
         {
             LabPlatform.DsCore => "PKCE",
-            LabPlatform.Alliedstar => "SERVER_PROXY",
-            _ => "LOCAL_SECRET"
+            LabPlatform.Alliedstar => ConnectorAuthModes.ServerProxy,
+            _ => ConnectorAuthModes.LocalSecret
         };
     }
 

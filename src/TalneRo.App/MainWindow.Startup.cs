@@ -167,10 +167,8 @@ public partial class MainWindow : Window
         RefreshDiskSpaceWarning();
         UpdateSettingsPreview();
         CheckForNewChangelog();
-#pragma warning disable CS4014
         _ = RunStartupLicenseChecksAsync();
         _ = CheckForUpdateAsync();
-#pragma warning restore CS4014
 
         // The daily counter timer is started last, after the stored counter state has been
         // applied.
@@ -348,10 +346,10 @@ public partial class MainWindow : Window
         {
             var destination = dialog.FileName;
             var appDataPath = GetApplicationDataPath();
-            var databasePath = GetHistoryFilePath();
+            var historyPath = GetHistoryFilePath();
             var logsPath = System.IO.Path.Combine(GetApplicationDataPath(), "Log");
             var supportInfo = await BuildSupportInfoAsync();
-            SupportReportExporter.CreateReport(destination, appDataPath, databasePath, logsPath, supportInfo);
+            SupportReportExporter.CreateReport(destination, appDataPath, historyPath, logsPath, supportInfo);
 
             SupportReportStatusTextBlock.Foreground = (System.Windows.Media.Brush)Resources["GreenBrush"];
             SupportReportStatusTextBlock.Text = T("Rapport support créé.", "Support report created.");
@@ -476,7 +474,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void RunDemoButton_Click(object sender, RoutedEventArgs e)
+    private async void StartMonitoringButton_Click(object sender, RoutedEventArgs e)
     {
         await StartMonitoringAsync();
     }
@@ -488,7 +486,7 @@ public partial class MainWindow : Window
         _isRunning = false;
         _monitoringTimer.Stop();
         _shining3DMqttBridge.Stop();
-        RunDemoButton.IsEnabled = true;
+        StartMonitoringButton.IsEnabled = true;
         RefreshRunButtonLabel();
         StopButton.IsEnabled = false;
         SetStatus(T("Surveillance arrêtée", "Monitoring stopped"), T("TalneRo reste lancé.", "TalneRo is still running."));

@@ -33,7 +33,4 @@ public partial class MainWindow : Window
         CaseFolderResult FolderResult,
         string AcceptedOrderId,
         IReadOnlyList<string> Events);
-    private sealed partial record ActivityItem
-    {
-    }
 }
