@@ -307,7 +307,7 @@ public partial class MainWindow
         var hasProvisionedConnector = GetProvisionedConnectorDefinition(platform) is not null;
         // This is evaluated before AppId is overwritten below. Any newly typed App Key or public
         // key also counts as a change and discards the existing tokens.
-        var shiningAppIdChanged = platform == LabPlatform.Shining3D &&
+        var shiningCredentialsChanged = platform == LabPlatform.Shining3D &&
                                   (HasShining3DAppIdChanged(clientId) ||
                                    !string.IsNullOrWhiteSpace(secret) ||
                                    !string.IsNullOrWhiteSpace(shiningPublicKey));
@@ -337,7 +337,7 @@ public partial class MainWindow
 
         if (platform == LabPlatform.Shining3D)
         {
-            if (shiningAppIdChanged)
+            if (shiningCredentialsChanged)
             {
                 ClearShining3DAuthorizationTokens();
             }
@@ -376,7 +376,7 @@ public partial class MainWindow
         PlatformCredentialsErrorTextBlock.Text = string.Empty;
         // Tells the user a new token is needed, because changed Shining 3D identifiers have just
         // cleared the previous tokens.
-        PlatformCredentialsInfoTextBlock.Text = shiningAppIdChanged
+        PlatformCredentialsInfoTextBlock.Text = shiningCredentialsChanged
             ? T("Identifiants enregistrés. Reconnecte Shining 3D pour créer un nouveau token.", "Credentials saved. Reconnect Shining 3D to create a new token.")
             : T("Identifiants enregistrés.", "Credentials saved.");
         return true;
