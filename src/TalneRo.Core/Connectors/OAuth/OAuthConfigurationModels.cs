@@ -1,5 +1,4 @@
 using TalneRo.Core.Cases;
-using TalneRo.Core.Connectors.Provisioning;
 
 namespace TalneRo.Core.Connectors.OAuth;
 
