@@ -1,6 +1,4 @@
-using System.IO;
 using System.Text;
-using System.Text.Json;
 using TalneRo.Core.Rules;
 using TalneRo.Core.Statistics;
 

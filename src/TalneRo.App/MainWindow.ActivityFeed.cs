@@ -1,28 +1,17 @@
 using System.Diagnostics;
-using System.IO;
-using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Json;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
-using System.Security;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Windows;
 using System.Windows.Input;
-using TalneRo.App.Printing;
 using TalneRo.Core.Cases;
 using TalneRo.Core.Connectors;
 using TalneRo.Core.Connectors.Provisioning;
-using TalneRo.Core.Licensing;
-using TalneRo.Core.Settings;
 using TalneRo.Infrastructure.Connectors.Dexis;
 using TalneRo.Infrastructure.Logging;
-using TalneRo.Infrastructure.Storage;
-using Microsoft.Win32;
 
 namespace TalneRo.App;
 

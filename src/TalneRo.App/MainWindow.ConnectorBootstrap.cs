@@ -1,19 +1,9 @@
 using TalneRo.Core.Cases;
-using TalneRo.Core.Connectors;
 using TalneRo.Core.Connectors.OAuth;
 using TalneRo.Core.Connectors.Provisioning;
 using TalneRo.Core.Licensing;
-using System.Buffers.Binary;
-using System.IO;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-using System.Net.Http;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 
 namespace TalneRo.App;
 

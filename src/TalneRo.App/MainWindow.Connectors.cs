@@ -1,10 +1,7 @@
 using System.Text.Json;
-using System.IO;
-using System.Security.Cryptography;
 using System.Net;
 using System.Net.Http;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using TalneRo.App.Printing;
@@ -14,10 +11,8 @@ using TalneRo.Core.Folders;
 using TalneRo.Core.Jobs;
 using TalneRo.Core.Settings;
 using TalneRo.Infrastructure.Connectors.DsCore;
-using TalneRo.Infrastructure.Connectors.Medit;
 using TalneRo.Infrastructure.Logging;
 using TalneRo.Infrastructure.Storage;
-using Forms = System.Windows.Forms;
 
 namespace TalneRo.App;
 

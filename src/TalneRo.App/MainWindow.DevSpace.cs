@@ -1,25 +1,9 @@
 using System.Diagnostics;
-using System.IO;
-using System.IO.Compression;
-using System.Management;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security;
 using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Interop;
 using TalneRo.Core.Cases;
-using TalneRo.Core.DevSpace;
-using TalneRo.Core.Licensing;
-using Microsoft.Win32;
-using TalneRo.Infrastructure.Connectors;
 using TalneRo.Infrastructure.Connectors.Shining3D;
-using System.Windows.Threading;
-using ProtectedData = System.Security.Cryptography.ProtectedData;
 using WinForms = System.Windows.Forms;
 
 namespace TalneRo.App;

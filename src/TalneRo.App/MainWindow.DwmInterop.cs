@@ -1,28 +1,6 @@
-using System;
-using System.Collections.Concurrent;
-using System.Management;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text.Encodings.Web;
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
 using TalneRo.Core.Cases;
-using TalneRo.Core.Connectors;
-using TalneRo.Core.Folders;
-using TalneRo.Core.Connectors.Provisioning;
-using TalneRo.Core.Rules;
-using TalneRo.Core.Settings;
-using TalneRo.Core.Statistics;
-using TalneRo.Infrastructure.Connectors.DsCore;
-using TalneRo.Infrastructure.Connectors.Dexis;
-using TalneRo.Infrastructure.Connectors.Medit;
-using Microsoft.Win32;
 
 namespace TalneRo.App;
 

@@ -5,7 +5,6 @@ using System.Windows.Data;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using TalneRo.App.ViewModels;
 
 namespace TalneRo.App;
 

@@ -1,30 +1,12 @@
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.IO;
-using System.Linq;
 using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Forms;
 using TalneRo.Core.Cases;
 using TalneRo.Core.Connectors;
 using TalneRo.Core.Connectors.OAuth;
 using TalneRo.Core.Folders;
-using TalneRo.Core.Settings;
 using TalneRo.Infrastructure.Connectors.Medit;
 using TalneRo.Infrastructure.Logging;
 using TalneRo.Infrastructure.Storage;
-using Microsoft.Win32;
 
 namespace TalneRo.App;
 

@@ -1,17 +1,10 @@
 using System.Data;
 using System.Globalization;
-using System.IO;
 using System.Net.Http;
 using System.Net;
 using System.Text.Json;
-using System.Text.RegularExpressions;
-using System.Text;
 using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
 using System.Windows.Input;
-using System.Threading;
-using System.Windows.Forms;
 using TalneRo.App.Printing;
 using TalneRo.Infrastructure.Connectors.DsCore;
 using TalneRo.Infrastructure.Connectors.Medit;
@@ -20,7 +13,6 @@ using TalneRo.Core.Connectors;
 using TalneRo.Core.Settings;
 using TalneRo.Infrastructure.Logging;
 using TalneRo.Infrastructure.Storage;
-using Microsoft.Win32;
 
 namespace TalneRo.App;
 

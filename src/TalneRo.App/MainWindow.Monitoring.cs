@@ -1,14 +1,8 @@
-using System.IO;
 using System.Windows;
-using System.Windows.Input;
 using TalneRo.Core.Cases;
 using TalneRo.Core.Connectors;
 using TalneRo.Core.Connectors.OAuth;
-using TalneRo.Core.Connectors.Provisioning;
 using TalneRo.Core.Folders;
-using TalneRo.Core.Settings;
-using TalneRo.App.Printing;
-using TalneRo.Infrastructure.Connectors;
 using TalneRo.Infrastructure.Logging;
 using TalneRo.Infrastructure.Storage;
 using Forms = System.Windows.Forms;

@@ -1,17 +1,8 @@
-using System;
-using System.Linq;
-using System.Net.Http;
-using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Text.Json;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
 using TalneRo.Core.Statistics;
-using TalneRo.Core.Updates;
 
 namespace TalneRo.App;
 

@@ -1,21 +1,15 @@
-using System.Buffers;
 using System.Diagnostics;
 using System.Globalization;
-using System.IO;
 using System.Media;
-using System.Runtime.InteropServices;
-using System.Text;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using System.Windows.Forms;
 using TalneRo.App.Printing;
 using TalneRo.Core.Cases;
 using TalneRo.Core.Licensing;
-using TalneRo.Infrastructure.Connectors;
 using TalneRo.Infrastructure.Logging;
 
 namespace TalneRo.App;

@@ -1,15 +1,8 @@
 using System.Globalization;
-using System.Linq;
 using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows;
 using TalneRo.Core.Cases;
 using TalneRo.Core.Connectors;
 using TalneRo.Core.Connectors.Provisioning;
-using TalneRo.Core.Licensing;
-using TalneRo.Core.Rules;
 using TalneRo.Core.Settings;
 using TalneRo.Infrastructure.Connectors.Dexis;
 using TalneRo.Infrastructure.Connectors.Shining3D;

@@ -1,14 +1,8 @@
 using System.Diagnostics;
-using TalneRo.Core.Licensing;
 using TalneRo.Core.Cases;
 using TalneRo.Core.Connectors.Provisioning;
-using TalneRo.Infrastructure.Connectors;
 using TalneRo.Infrastructure.OAuth;
-using System.Net.Http.Headers;
-using System.Net.Http;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
 
 namespace TalneRo.App;
 

@@ -1,20 +1,10 @@
-using System.Collections.Concurrent;
 using System.Globalization;
-using System.IO;
 using System.Windows;
-using System.Windows.Markup;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
-using System.Linq;
 using System.Net.Http;
-using System.Threading;
-using System.Threading.Tasks;
 using TalneRo.Core.Cases;
 using TalneRo.Infrastructure.Connectors.DsCore;
-using TalneRo.Infrastructure.Storage;
-using Microsoft.Win32;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace TalneRo.App;
 

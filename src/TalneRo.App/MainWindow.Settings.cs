@@ -1,16 +1,6 @@
-using System.IO;
-using System.Linq;
-using System.Windows.Media;
 using TalneRo.Core.Cases;
 using TalneRo.Core.Folders;
 using TalneRo.Core.Settings;
-using ColorConverter = System.Windows.Media.ColorConverter;
-using CheckBox = System.Windows.Controls.CheckBox;
-using Color = System.Windows.Media.Color;
-using ComboBox = System.Windows.Controls.ComboBox;
-using MessageBox = System.Windows.MessageBox;
-using TextBox = System.Windows.Controls.TextBox;
-using ToggleButton = System.Windows.Controls.Primitives.ToggleButton;
 
 namespace TalneRo.App;
 

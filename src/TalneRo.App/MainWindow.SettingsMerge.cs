@@ -1,18 +1,4 @@
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Threading;
-using TalneRo.Core.Cases;
-using TalneRo.Core.Licensing;
-using TalneRo.Core.Settings;
-using Forms = System.Windows.Forms;
-using DrawingImage = System.Drawing.Image;
-using DrawingColor = System.Drawing.Color;
-using DrawingPoint = System.Drawing.Point;
-using ComboBox = System.Windows.Controls.ComboBox;
-using Application = System.Windows.Application;
-using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 
 namespace TalneRo.App;
 

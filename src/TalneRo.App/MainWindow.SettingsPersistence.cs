@@ -1,22 +1,12 @@
 using TalneRo.Core.Cases;
 using TalneRo.Core.Folders;
 using TalneRo.Core.Licensing;
-using TalneRo.Infrastructure.OAuth;
-using TalneRo.Infrastructure.ThreeShape;
 using TalneRo.Core.Connectors.OAuth;
 using TalneRo.Core.Connectors.Provisioning;
-using TalneRo.Core.Connectors.Shining3D;
-using Microsoft.Win32;
 using System.Globalization;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Threading;
-using Forms = System.Windows.Forms;
 
 namespace TalneRo.App;
 

@@ -1,18 +1,8 @@
-using System;
-using System.Collections.Generic;
 using System.Net.Sockets;
-using System.IO;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
 using TalneRo.Core.Cases;
 using TalneRo.Core.Connectors;
-using TalneRo.Core.Connectors.Provisioning;
-using TalneRo.Infrastructure.Connectors;
 using TalneRo.Infrastructure.Connectors.Shining3D;
 using TalneRo.Infrastructure.Logging;
-using TalneRo.Infrastructure.OAuth;
-using TalneRo.Infrastructure.Storage;
 
 namespace TalneRo.App;
 

@@ -1,32 +1,14 @@
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Buffers;
-using System.ComponentModel;
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Compression;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Threading;
-using System.Threading;
-using System.Threading.Tasks;
 using TalneRo.Core.Cases;
-using TalneRo.Core.Connectors;
-using TalneRo.Core.Connectors.DsCore;
 using TalneRo.Core.Connectors.Provisioning;
 using TalneRo.Core.Connectors.OAuth;
 using TalneRo.Core.Connectors.Shining3D;
-using TalneRo.Core.Licensing;
-using TalneRo.Core.Rules;
-using Microsoft.Win32;
 
 namespace TalneRo.App;
 

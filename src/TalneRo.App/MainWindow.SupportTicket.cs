@@ -1,26 +1,6 @@
-using System;
-using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.Net.Http;
-using System.Security.Principal;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Controls;
-using System.Windows.Threading;
-using System.Windows.Media.Media3D;
-using TalneRo.App.Printing;
-using TalneRo.Core.Cases;
-using TalneRo.Core.Connectors;
-using TalneRo.Core.Connectors.Provisioning;
-using TalneRo.Core.Licensing;
-using TalneRo.Core.Settings;
-using TalneRo.Infrastructure.Connectors.Dexis;
-using TalneRo.Infrastructure.Connectors.DsCore;
-using TalneRo.Infrastructure.Connectors.Medit;
-using TalneRo.Infrastructure.Logging;
-using TalneRo.Infrastructure.Storage;
-using Microsoft.Win32;
 
 namespace TalneRo.App
 {

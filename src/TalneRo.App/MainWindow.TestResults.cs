@@ -1,7 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.Windows;
-using Microsoft.Win32;
 using TalneRo.Core.Cases;
 using TalneRo.Core.Settings;
 using TalneRo.Infrastructure.Connectors.Medit;

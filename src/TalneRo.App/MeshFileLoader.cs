@@ -1,9 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Windows.Media.Media3D;
-
 namespace TalneRo.App
 {
     internal static class MeshFileLoader

@@ -1,5 +1,3 @@
-using System;
-
 namespace TalneRo.App;
 
 internal sealed class ProcessedCaseEntry

@@ -1,8 +1,4 @@
-using System.Collections.Generic;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media.Media3D;
-using System.Windows.Threading;
 
 namespace TalneRo.App;
 

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Windows.Media.Media3D;
 
 namespace TalneRo.App;

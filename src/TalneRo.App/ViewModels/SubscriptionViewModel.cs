@@ -1,5 +1,3 @@
-using System;
-using System.Threading.Tasks;
 using TalneRo.Core.Licensing;
 using TalneRo.App.Mvvm;
 
