@@ -617,13 +617,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             // Teeth counting is a best-effort statistic; never fail processing for it.
         }
 
-        var dentistName = dentalCase.DentistName;
-
         _statisticsCaseStore.Append(new StatisticsCaseRecord(
             DateTimeOffset.UtcNow,
             caseKey,
             LabPlatformExtensions.DisplayName(dentalCase.Platform),
-            dentistName,
+            dentalCase.DentistName,
             numberOfTeeth,
             false));
     }
