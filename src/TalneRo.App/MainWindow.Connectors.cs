@@ -356,7 +356,7 @@ public partial class MainWindow
         var authorizationFailedCount = 0;
         var completedCount = 0;
         var index = 0;
-        _dsCoreRequestedStatusOrders = (await TestDsCoreOrdersAsync(cancellationToken, GetPlatformServiceStartedAtUtc(LabPlatform.DsCore))).Orders;
+        _dsCoreRequestedStatusOrders = (await ListDsCoreRequestedOrdersAsync(cancellationToken, GetPlatformServiceStartedAtUtc(LabPlatform.DsCore))).Orders;
 
         foreach (var order in _dsCoreRequestedStatusOrders)
         {

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Net.Http;
 using TalneRo.Core.Cases;
+using TalneRo.Core.Connectors.DsCore;
 using TalneRo.Infrastructure.Connectors.DsCore;
 using System.Text.Json;
 
@@ -25,7 +26,7 @@ public partial class MainWindow : Window
         try
         {
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-            var result = await TestDsCoreOrdersAsync(timeout.Token);
+            var result = await ListDsCoreRequestedOrdersAsync(timeout.Token);
             var message = result.Orders.Count == 0
                 ? T("DS Core API OK : aucune commande demandée visible pour ce compte.", "DS Core API OK: no requested order visible for this account.")
                 : T($"DS Core API OK : {result.Orders.Count} commande(s) demandée(s) visible(s).", $"DS Core API OK: {result.Orders.Count} visible requested order(s).");
@@ -172,8 +173,7 @@ public partial class MainWindow : Window
                     "No DS Core test PDF found. Run \"Test DS Core download\" first."));
             }
 
-            var printer = CreateCaseSheetPrinter();
-            await printer.PrintAsync(pdfPath, _printCopies, timeout.Token);
+            await CreateCaseSheetPrinter().PrintAsync(pdfPath, _printCopies, timeout.Token);
 
             DsCoreApiTestResultTextBlock.Foreground = (Brush)Resources["GreenBrush"];
             DsCoreApiTestResultTextBlock.Text =
@@ -220,9 +220,8 @@ public partial class MainWindow : Window
                     "The downloaded case PDF was not found. The order was not accepted."));
             }
 
-            var printer = CreateCaseSheetPrinter();
             // Uses the per-case copy count, while the print-only test uses _printCopies.
-            await printer.PrintAsync(pdfPath, GetCaseSheetPrintCopies(result.DentalCase), timeout.Token);
+            await CreateCaseSheetPrinter().PrintAsync(pdfPath, GetCaseSheetPrintCopies(result.DentalCase), timeout.Token);
 
             // Falls back to LocalCaseCode when ExternalOrderId is null.
             var orderId = result.DentalCase.ExternalOrderId ?? result.DentalCase.LocalCaseCode;
@@ -446,7 +445,7 @@ public partial class MainWindow : Window
             return overrideUri.ToString().TrimEnd('/');
         }
 
-        return "https://api.r2.dscore.com/v1beta";
+        return DsCoreOAuthDefaults.ApiBaseUrl;
     }
     /// <summary>
     /// Retries only once, after a successful token refresh. If the refresh fails or leaves an empty
@@ -455,7 +454,7 @@ public partial class MainWindow : Window
     /// ListDsCoreOrdersWithTokenAsync, one call can reach the API up to four times: raw, prefixed,
     /// then raw and prefixed with the refreshed token.
     /// </summary>
-    private async Task<DsCoreListOrdersResult> TestDsCoreOrdersAsync(CancellationToken cancellationToken, DateTimeOffset? updatedAfter = null)
+    private async Task<DsCoreListOrdersResult> ListDsCoreRequestedOrdersAsync(CancellationToken cancellationToken, DateTimeOffset? updatedAfter = null)
     {
         var accessToken = await GetUsablePlatformAccessTokenAsync(LabPlatform.DsCore, cancellationToken);
 
@@ -533,7 +532,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task<DsCoreOrderSummary> TestDsCoreFirstOrderDetailAsync(CancellationToken cancellationToken)
     {
-        var result = await TestDsCoreOrdersAsync(cancellationToken);
+        var result = await ListDsCoreRequestedOrdersAsync(cancellationToken);
         var firstOrder = result.Orders.FirstOrDefault() ?? throw new InvalidOperationException(T("Aucune commande DS Core demandée visible pour tester le détail.", "No requested DS Core order visible to test details."));
         // The token is read again after listing, so a refresh done during listing is used for this
         // call.

@@ -227,8 +227,7 @@ public partial class MainWindow
 
     private DentalCase ApplyModelingPlatformSelection(DentalCase dentalCase)
     {
-        var modelingPlatform = ReadModelingPlatform();
-        return TalneRo.Infrastructure.ThreeShape.ModelingPlatformCaseAugmenter.Apply(dentalCase, modelingPlatform);
+        return TalneRo.Infrastructure.ThreeShape.ModelingPlatformCaseAugmenter.Apply(dentalCase, ReadModelingPlatform());
     }
 
     /// <summary>
@@ -286,7 +285,7 @@ public partial class MainWindow
         var supportInfo = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             ["createdAt"] = DateTimeOffset.Now.ToString("O"),
-            ["version"] = "1.0.0",
+            ["version"] = AppVersion,
             ["licenseValid"] = _licenseStatus.IsValid.ToString(),
             ["language"] = _language switch
             {

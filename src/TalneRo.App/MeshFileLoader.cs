@@ -65,9 +65,9 @@ namespace TalneRo.App
                     result.Mesh.Freeze();
                 }
 
-                if (result.VertexColorPalette is { CanFreeze: true, IsFrozen: false } palette)
+                if (result.FaceColorAtlas is { CanFreeze: true, IsFrozen: false } atlas)
                 {
-                    palette.Freeze();
+                    atlas.Freeze();
                 }
 
                 lock (CacheSync)

@@ -179,9 +179,9 @@ internal static class PlyMeshLoader
             // Build per-face geometry: each triangle gets its own 3 unique vertices,
             // so we can attach a per-face color by mapping each of its 3 texture
             // coordinates to the same pixel of a face-color atlas.
-            var (flatMesh, vertexColorMap) = BuildFlatPerFaceColoredMesh(rawPositions, rawColors, triangles);
+            var (flatMesh, faceColorAtlas) = BuildFlatPerFaceColoredMesh(rawPositions, rawColors, triangles);
 
-            return new MeshLoadResult(flatMesh, averageColor, vertexColorMap);
+            return new MeshLoadResult(flatMesh, averageColor, faceColorAtlas);
         }
         catch
         {
@@ -193,7 +193,7 @@ internal static class PlyMeshLoader
     /// Each kept face gets three fresh vertices and one atlas pixel, with the pixel indexed by
     /// faceIndex.
     /// </summary>
-    private static (MeshGeometry3D flatMesh, BitmapSource? vertexColorMap) BuildFlatPerFaceColoredMesh(
+    private static (MeshGeometry3D flatMesh, BitmapSource? faceColorAtlas) BuildFlatPerFaceColoredMesh(
         List<Point3D> rawPositions,
         List<Color> rawColors,
         List<(int i0, int i1, int i2)> triangles)
@@ -517,13 +517,12 @@ internal static class PlyMeshLoader
             stride += TypeSize(vertexElement.Properties[i].Type);
         }
 
-        var recordSize = stride;
         var hasVertexColors = redIndex >= 0 && greenIndex >= 0 && blueIndex >= 0;
         for (var vertexIndex = 0; vertexIndex < vertexElement.Count; vertexIndex++)
         {
-            var recordStart = offset + vertexIndex * recordSize;
+            var recordStart = offset + vertexIndex * stride;
             // Reading stops at the first record that would run past the end of the data.
-            if (recordStart + recordSize > bytes.Length)
+            if (recordStart + stride > bytes.Length)
             {
                 break;
             }
@@ -552,7 +551,7 @@ internal static class PlyMeshLoader
 
         // Face data is taken to start right after the declared vertex block, even if the vertex
         // loop stopped early.
-        offset += vertexElement.Count * recordSize;
+        offset += vertexElement.Count * stride;
         if (faceElement is null || triangles is null)
         {
             return;

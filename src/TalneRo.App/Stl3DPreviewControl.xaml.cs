@@ -283,10 +283,10 @@ public partial class Stl3DPreviewControl : UserControl
 
     private void UpdateCamera()
     {
-        var y = _cameraState.Target;
+        var target = _cameraState.Target;
         var direction = _cameraState.OrbitDirection;
         // The camera sits Distance away from Target along OrbitDirection.
-        var position = y + (direction * _cameraState.Distance);
+        var position = target + (direction * _cameraState.Distance);
         Camera.Position = ToPoint3D(position);
         Camera.LookDirection = ToVector3D(_cameraState.ForwardDirection * _cameraState.Distance);
         Camera.UpDirection = ToVector3D(_cameraState.UpDirection);

@@ -42,7 +42,7 @@ internal static class StlMeshLoader
         uint triangleCount = BitConverter.ToUInt32(bytes, 80);
         // Computed in long because a large uint count times 50 can exceed the int range. Example:
         // 12 triangles give 84 + 600 = 684 bytes.
-        long expected = 84L + (long)triangleCount * 50L;
+        long expected = 84L + triangleCount * 50L;
         if (expected == bytes.Length)
         {
             return true;
